@@ -1,0 +1,32 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Autodesk.ZenlaTro.PnP3dTagUtil
+{
+    public class PnP3dTagFormat
+    {
+        protected unsafe static AcString* SysStrToAcStr(string sysStr)
+        {
+            System.IntPtr ptrSysStr = System.Runtime.InteropServices.Marshal.StringToHGlobalAuto(sysStr);
+            char* pBuf = (char*)ptrSysStr.ToPointer();
+            // Allocates a fixed 16 bytes before the string is copied in, whatever the length of
+            // the input.
+            void* pptr = Module1.acutNew(16); //memory size: estimate.
+            // The HGlobal buffer from StringToHGlobalAuto is not freed here.
+            return Module1.acStrCopy((AcString*)pptr, pBuf);
+        }
+
+        protected unsafe static string PtrAChToSysStr(char* ptrACh) 
+        {
+            return new string(ptrACh);
+        }
+
+        protected unsafe static Char* SysStrToPtrACh(string sysStr)
+        {
+            System.IntPtr ptrSysStr = System.Runtime.InteropServices.Marshal.StringToHGlobalAuto(sysStr);
+            // The caller receives the unmanaged HGlobal buffer and owns it.
+            return (char*)ptrSysStr.ToPointer();
+        }
+
+    }
+}
