@@ -12,7 +12,6 @@ using Autodesk.ZenlaTro.ACPUtils;
 using Autodesk.ZenlaTro.DataLinks;
 using Autodesk.ZenlaTro.PartsRepository;
 using Autodesk.ZenlaTro.PnP3dContentMgd;
-using Autodesk.ZenlaTro.PnP3dProjectParts;
 
 namespace Autodesk.ZenlaTro.PnP3dEquipment
 {

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 
 
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
-using AcGeo = Autodesk.AutoCAD.Geometry;
 
 using Autodesk.ZenlaTro.P3dProjectParts;
 using Autodesk.ZenlaTro.PlantInstance;
@@ -15,7 +14,6 @@ using Autodesk.ZenlaTro.ACPUtils;
 using Autodesk.ZenlaTro.PartsRepository;
 using Autodesk.ZenlaTro.PnP3dContentMgd;
 using Autodesk.ZenlaTro.DataObjects;
-using Autodesk.ZenlaTro.Common;
 
 namespace Autodesk.ZenlaTro.PnP3dPlaceholderUtil
 {

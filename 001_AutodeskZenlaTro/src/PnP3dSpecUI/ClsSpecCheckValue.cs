@@ -3,8 +3,6 @@ using System.Collections;
 
 using Autodesk.AutoCAD.DatabaseServices;
 
-using Autodesk.ZenlaTro.P3dPartsRepository.Mgd;
-
 namespace Autodesk.ZenlaTro.PnP3dSpecUI
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.PnP3dSpecUI
 {

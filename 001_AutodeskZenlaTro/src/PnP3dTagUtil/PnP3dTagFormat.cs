@@ -7,12 +7,12 @@ namespace Autodesk.ZenlaTro.PnP3dTagUtil
     {
         protected unsafe static AcString* SysStrToAcStr(string sysStr)
         {
-            System.IntPtr ptrSysStr = System.Runtime.InteropServices.Marshal.StringToHGlobalAuto(sysStr);
+            System.IntPtr ptrSysStr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(sysStr);
             char* pBuf = (char*)ptrSysStr.ToPointer();
             // Allocates a fixed 16 bytes before the string is copied in, whatever the length of
             // the input.
             void* pptr = Module1.acutNew(16); //memory size: estimate.
-            // The HGlobal buffer from StringToHGlobalAuto is not freed here.
+            // The HGlobal buffer from StringToHGlobalUni is not freed here.
             return Module1.acStrCopy((AcString*)pptr, pBuf);
         }
 
@@ -23,7 +23,7 @@ namespace Autodesk.ZenlaTro.PnP3dTagUtil
 
         protected unsafe static Char* SysStrToPtrACh(string sysStr)
         {
-            System.IntPtr ptrSysStr = System.Runtime.InteropServices.Marshal.StringToHGlobalAuto(sysStr);
+            System.IntPtr ptrSysStr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(sysStr);
             // The caller receives the unmanaged HGlobal buffer and owns it.
             return (char*)ptrSysStr.ToPointer();
         }
