@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.ZenlaTro.Iso.Data;
-using QuickGraph.Algorithms;
-using QuickGraph.Algorithms.ConnectedComponents;
-using QuickGraph;
+using QuikGraph.Algorithms.ConnectedComponents;
+using QuikGraph;
 
 namespace Autodesk.ZenlaTro.Iso
 {

@@ -8,7 +8,6 @@ using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using IsoGeometry = Autodesk.ZenlaTro.Iso.Geometry;
 using Autodesk.ZenlaTro.Iso.Core;
 using System.Collections.ObjectModel;
 using System.Text.RegularExpressions;
@@ -311,7 +310,7 @@ namespace Autodesk.ZenlaTro.Iso
                 // letter.
                 strCombined = BaseEncode((int)iLabelCode, pchArray);
             }
-            else if (autolabeloption == AutoLabelOption.Numeric)
+            else if (autolabeloption == AutoLabelOption.Number)
             {
                 // The digit count is at least 1 and at least the length of StartFrom, so a start
                 // of "0010" keeps 4 digits even if NumberOfDigits is smaller.

@@ -9,10 +9,6 @@ namespace Autodesk.ZenlaTro.Iso
 	using Autodesk.ZenlaTro.Iso.Config;
 	using Autodesk.ZenlaTro.Iso.Core;
 	using Autodesk.ZenlaTro.Iso.Data;
-	using Autodesk.ZenlaTro.Iso.DataProcessor;
-	using Autodesk.ZenlaTro.Iso.Dimension;
-	using Autodesk.ZenlaTro.Iso.Symbol;
-	using log4net;
 	using System.Data;
 	using System.Security.Cryptography;
 
@@ -189,6 +185,14 @@ namespace Autodesk.ZenlaTro.Iso
 
 	public static class ExtentionUtil
 	{
+		/// <summary>
+		/// True when the reference is null.
+		/// </summary>
+		public static bool IsNull(this object obj)
+		{
+			return obj == null;
+		}
+
 		public static Vector3d GetSafeNormal(this Vector3d vec)
 		{
 			// Zero vectors are returned unchanged since they cannot be normalized.

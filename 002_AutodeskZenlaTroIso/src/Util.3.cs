@@ -11,7 +11,7 @@ using Autodesk.ZenlaTro.Iso.Config;
 
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
+using Dimension = Autodesk.ZenlaTro.Iso.Data.Dimension;
 using System.Xml;
 using System.Linq.Expressions;
 using System.Xml.XPath;
@@ -801,7 +801,7 @@ namespace Autodesk.ZenlaTro.Iso
 				new Point3d(width,0,0)
 			};
         }
-        public static ObjectId FindRecord(ObjectId tableId, string recordName)
+        public static ObjectId FindRecord(this ObjectId tableId, string recordName)
         {
             if (String.IsNullOrEmpty(recordName) || tableId.IsNull)
                 throw new ArgumentNullException();
@@ -884,7 +884,7 @@ namespace Autodesk.ZenlaTro.Iso
         /// <param name="destTableId">destination id</param>
         /// <param name="recordName">record to clone</param>
         /// <returns>cloned id</returns>
-        public static ObjectId CloneRecord(ObjectId sourceTableId, ObjectId destTableId, string recordName)
+        public static ObjectId CloneRecord(this ObjectId sourceTableId, ObjectId destTableId, string recordName)
         {
             if (String.IsNullOrEmpty(recordName))
                 throw new ArgumentNullException();

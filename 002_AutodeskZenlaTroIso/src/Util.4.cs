@@ -4,14 +4,11 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.AutoCAD.Colors;
-using QuickGraph;
-using QuickGraph.Algorithms.ConnectedComponents;
-using QuickGraph.Algorithms.TransitiveReduction;
+using QuikGraph;
+using QuikGraph.Algorithms.ConnectedComponents;
 using Autodesk.ZenlaTro.Iso.Core;
-using QuickGraph.Algorithms;
-using QuickGraph.Algorithms.Search;
-using QuickGraph.Algorithms.Observers;
+using QuikGraph.Algorithms.Search;
+using QuikGraph.Algorithms.Observers;
 
 namespace Autodesk.ZenlaTro.Iso
 {
@@ -47,7 +44,7 @@ namespace Autodesk.ZenlaTro.Iso
         /// <param name="dictName">Sub dict of &lt; NamedObjectsDictionaryId &gt;.</param>
         /// <param name="entryName">Database dictionary key.</param>
         /// <returns>ObjectId found or ObjectId.Null if not found.</returns>
-        public static ObjectId FindDictEntry(Database db, string dictName, string entryName)
+        public static ObjectId FindDictEntry(this Database db, string dictName, string entryName)
         {
             // Empty names are rejected as well as null ones.
             if (String.IsNullOrEmpty(dictName) || String.IsNullOrEmpty(entryName)
@@ -80,7 +77,7 @@ namespace Autodesk.ZenlaTro.Iso
         /// <param name="dictName">Destination dict name.</param>
         /// <param name="entryName">Destination database dictionary entry key.</param>
         /// <returns>ObjectId of the dict entry found or created.</returns>
-        public static ObjectId CloneDictEntry(ObjectId sourceEntryId, ObjectId destDictId,
+        public static ObjectId CloneDictEntry(this ObjectId sourceEntryId, ObjectId destDictId,
             string dictName, string entryName)
         {
             if (String.IsNullOrEmpty(entryName)) throw new ArgumentNullException();
@@ -109,7 +106,7 @@ namespace Autodesk.ZenlaTro.Iso
         /// <param name="db">Database to find the dict ObjectId.</param>
         /// <param name="dictName">Dictionary name key to find.</param>
         /// <returns>ObjectId of the found dictionary.</returns>
-        public static ObjectId FindDict(Database db, string dictName)
+        public static ObjectId FindDict(this Database db, string dictName)
         {
             if (String.IsNullOrEmpty(dictName) || db == null)
                 throw new ArgumentNullException();
@@ -169,7 +166,7 @@ namespace Autodesk.ZenlaTro.Iso
         /// </summary>
         /// <param name="value">Value to test.</param>
         /// <returns>Zero or not, depending on the global system tolerance value.</returns>
-        public static bool FuzzyZero(double value)
+        public static bool FuzzyZero(this double value)
         {
             // The comparison is strict, so a difference exactly equal to the tolerance is not
             // zero.
@@ -585,6 +582,42 @@ namespace Autodesk.ZenlaTro.Iso
         }
 
         /// <summary>
+        /// The line flattened onto the plane; null when it is perpendicular to the plane and so
+        /// flattens to a point.
+        /// </summary>
+        public static Entity3d GetOrthoProjectedEntity(LinearEntity3d line, Plane plane)
+        {
+            if (line.Direction.IsParallelTo(plane.Normal))
+                return null;
+            return line.GetOrthoProjectEntity(plane);
+        }
+
+        /// <summary>
+        /// Scales by sx, sy and sz along X, Y and Z about origin.
+        /// </summary>
+        public static Matrix3d makeScaleMatrix(Point3d origin, double sx, double sy, double sz)
+        {
+            return Matrix3d.AlignCoordinateSystem(origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis,
+                origin, Vector3d.XAxis * sx, Vector3d.YAxis * sy, Vector3d.ZAxis * sz);
+        }
+
+        /// <summary>
+        /// Maps a matrix given in the component's local frame (origin at the component centre, X
+        /// along the component axis, Z along its normal) into world coordinates.
+        /// </summary>
+        public static Matrix3d makeWCSMatrix(Matrix3d local, Component comp)
+        {
+            Vector3d x = comp.XAxis.IsZeroLength() ? Vector3d.XAxis : comp.XAxis.GetNormal();
+            Vector3d y = comp.NormalVector.CrossProduct(x);
+            y = (y.IsZeroLength() ? x.GetPerpendicularVector() : y).GetNormal();
+            Vector3d z = x.CrossProduct(y);
+            Point3d c = comp.CenterPoint;
+            Matrix3d toWorld = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, c, x, y, z);
+            Matrix3d toLocal = Matrix3d.AlignCoordinateSystem(c, x, y, z, Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis);
+            return toWorld.PostMultiplyBy(local).PostMultiplyBy(toLocal);
+        }
+
+        /// <summary>
         /// Find the path of components (excluding start and end components)
         /// between source and target in the pipe-run model.
         /// </summary>
@@ -620,7 +653,7 @@ namespace Autodesk.ZenlaTro.Iso
             dsa.Compute(source);
 
             IEnumerable<Relation<IsoComponent>> relationPath;
-            if (!predRecorder.VertexPredecessors.TryGetPath(target, out relationPath))
+            if (!predRecorder.VerticesPredecessors.TryGetPath(target, out relationPath))
                 return false;
             // A single relation means source and target touch directly, so there is nothing
             // between them and the method reports failure.

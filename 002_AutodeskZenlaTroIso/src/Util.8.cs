@@ -6,6 +6,7 @@ using System.Linq;
 
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
+using Dimension = Autodesk.AutoCAD.DatabaseServices.Dimension;
 
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core.Service;
@@ -106,7 +107,7 @@ namespace Autodesk.ZenlaTro.Iso
                 // The first connection point with a non-zero diameter supplies the size. A matched
                 // component with no sized points leaves the fitting diameters as they are.
                 IsoPoint3d sizedPoint = matchComp.ConnectionPoints.FirstOrDefault( p => p.Diameter != 0 );
-                double diameter = sizedPoint != null ? sizedPoint.Diameter : 0;
+                double diameter = sizedPoint.Diameter;
 
                 if( diameter != 0 )
                 {

@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ZenlaTro.Iso.Data;
-using QuickGraph;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -67,7 +66,7 @@ namespace Autodesk.ZenlaTro.Iso
             return elbow.Planar;
         }
 
-        public static bool IsEndConnection(Component comp)
+        public static bool IsEndConnection(this Component comp)
         {
             if (comp == null)
                 throw new ArgumentNullException();

@@ -12,7 +12,6 @@ namespace Autodesk.ZenlaTro.Iso
         /****This region is created for implementation of Reference Dimension****/
         #region Reference Dimension
 
-        private const string REFERENCE_DIMENSION = "REFERENCE-DIMENSION";
 
         /// <summary>
         /// Picks which end of a reference dimension gets the helper pipe. Item2 tells whether that
@@ -307,8 +306,8 @@ namespace Autodesk.ZenlaTro.Iso
             var pipe = new ReferenceDimensionPipe();
             pipe.ClassName = name;
 
-            pipe.Start = new IsoPoint3d($"{StaticPoints.S1}", startPt.ToArray(), 0, ReferenceDimensionComponent.ENDTYPE, null);
-            pipe.End   = new IsoPoint3d($"{StaticPoints.S2}", endPt.ToArray(), 0, ReferenceDimensionComponent.ENDTYPE, null);
+            pipe.Start = new IsoPoint3d($"{StaticPoints.S1}", startPt, 0, ReferenceDimensionComponent.ENDTYPE, new AcGeo.Vector3d());
+            pipe.End   = new IsoPoint3d($"{StaticPoints.S2}", endPt, 0, ReferenceDimensionComponent.ENDTYPE, new AcGeo.Vector3d());
 
             var centerPt = pipe.CenterPoint;
 

@@ -1,16 +1,8 @@
-using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.ZenlaTro.PnPIsoSearchFramework;
-using log4net;
-using log4net.Appender;
-using log4net.Core;
-using log4net.Repository.Hierarchy;
-using QuickGraph.Algorithms;
-using StarGraph=QuickGraph.BidirectionalGraph<Autodesk.ZenlaTro.Iso.Data.Component,Autodesk.ZenlaTro.Iso.Data.ComponentEdge>;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Data;
 
-using QuickGraph;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {
@@ -114,7 +113,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             List<ReturnElbow> returnElbows = new List<ReturnElbow>();
 
-            foreach (IsoComponent branch in Model.Find(RelationType.EndInboundConnection))
+            foreach (IsoComponent branch in Model.Find(RelationType.BranchConnectsTo))
             {
                 Vector3d branchDir = new Vector3d();
                 Point3d branchStart = new Point3d();
@@ -176,7 +175,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 return Evaluate();
             }
 
-            return GeomStatus.ok;
+            return GeomStatus.Success;
         }
 
         public GeomStatus ManipulateSlopes()
@@ -188,7 +187,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             List<ReturnElbow> returnElbows = new List<ReturnElbow>();
 
-            foreach (IsoComponent branch in Model.Find(RelationType.EndInboundConnection))
+            foreach (IsoComponent branch in Model.Find(RelationType.BranchConnectsTo))
             {
                 Branch branchModel = (Branch)branch.Model;
 
@@ -250,7 +249,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 return Evaluate();
             }
 
-            return GeomStatus.ok;
+            return GeomStatus.Success;
         }
 
         public GeomStatus ExaggerateSkews()
@@ -282,12 +281,12 @@ namespace Autodesk.ZenlaTro.Iso.Core
             }
 
             List<ReturnElbow> returnElbows = new List<ReturnElbow>();
-            // This is set by Util.IsSkewed through its ref argument and chooses between 2D and 3D
+            // This is set by Util.IsSkewed through its out argument and chooses between 2D and 3D
             // skew vectors. It is reused across iterations, so it holds whatever the last call
             // wrote.
             bool b2dSkew = false;
 
-            foreach (IsoComponent branch in Model.Find(RelationType.EndInboundConnection))
+            foreach (IsoComponent branch in Model.Find(RelationType.BranchConnectsTo))
             {
                 Vector3d branchDir = new Vector3d();
                 Point3d branchStart = new Point3d();
@@ -296,7 +295,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
                 // A branch is exaggerated only when both its transformed direction and its model
                 // axis are skewed.
-                if (Util.IsSkewed(branchDir, ref b2dSkew) && Util.IsSkewed(branch.Model.XAxis))
+                if (Util.IsSkewed(branchDir, out b2dSkew) && Util.IsSkewed(branch.Model.XAxis))
                 {
                     Vector3d skewVector = new Vector3d(0, 0, 0);
 
@@ -330,7 +329,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             {
                 bDone = true;
 
-                foreach (Relation<IsoComponent> relation in Model.FindRelations(RelationType.EndInboundConnection))
+                foreach (Relation<IsoComponent> relation in Model.FindRelations(RelationType.BranchConnectsTo))
                 {
                     IsoComponent source = relation.Source;
                     IsoComponent target = relation.Target;
@@ -418,7 +417,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 return Evaluate();
             }
 
-            return GeomStatus.ok;
+            return GeomStatus.Success;
         }
 
         // Model getter and setter
@@ -467,7 +466,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 (Util.FuzzyEqual(xScale, 1.0) && Util.FuzzyEqual(yScale, 1.0)))
             {
                 // Fitting has no dimensions, or requested scale is unity, no work is necessary
-                return GeomStatus.ok;
+                return GeomStatus.Success;
             }
 
             // Uses the fitting as it stands after queued transforms, so the scale axes follow
@@ -573,7 +572,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 }
             }
 
-            return GeomStatus.ok;
+            return GeomStatus.Success;
         }
 
         // Shrink pipe
@@ -583,7 +582,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             EndPointType vType)
         {
             /// Sanity checks
-            if (null == comp || (EndPointType.start != vType && EndPointType.end != vType))
+            if (null == comp || (EndPointType.Start != vType && EndPointType.End != vType))
             {
                 throw new ArgumentException();
             }
@@ -607,7 +606,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             if (Util.FuzzyZero(diff))
             {
                 // No work is necessary
-                return new GeomResult(GeomStatus.ok, 0.0);
+                return new GeomResult(GeomStatus.Success, 0.0);
             }
             Component pipeT = GetTransformedComponent(comp); 
 
@@ -616,7 +615,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             if (Util.FuzzyEqual(diff, pipeT.Length) || diff >= pipeT.Length)
             {
                 // The pipe cannot be shrunk by its whole length or more
-                return new GeomResult(GeomStatus.invalidInput, 0.0);
+                return new GeomResult(GeomStatus.Error, 0.0);
             }
 
             // Scale is applied about the opposite end so that the vType end moves. For example,
@@ -624,7 +623,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             // +5, which keeps the end fixed.
             double scale = 1.0 - (diff/pipeT.Length);
             double dDir;
-            if (EndPointType.start == vType)
+            if (EndPointType.Start == vType)
             {
                 dDir = pipeT.Length * 0.5;
             }
@@ -649,7 +648,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             
                 Vector3d transDir;
 
-                if (EndPointType.start == vType)
+                if (EndPointType.Start == vType)
                 {
                     transDir = pipeT.XAxis;
                 }
@@ -670,7 +669,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 }
             }
 
-            return new GeomResult(GeomStatus.ok, diff);
+            return new GeomResult(GeomStatus.Success, diff);
         }
 
         // Stretch pipe
@@ -681,7 +680,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         {
 
             /// Sanity checks
-            if (null == comp || (EndPointType.start != vType && EndPointType.end != vType))
+            if (null == comp || (EndPointType.Start != vType && EndPointType.End != vType))
             {
                 throw new ArgumentException();
             }
@@ -702,7 +701,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             if (Util.FuzzyZero(diff))
             {
                 // No work is necessary
-                return new GeomResult(GeomStatus.ok, 0.0);
+                return new GeomResult(GeomStatus.Success, 0.0);
             }
 
             //After here we are safe to compute
@@ -712,7 +711,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             double scale = (diff/pipeT.Length) + 1.0;
             double dDir;
 
-            if (EndPointType.start == vType)
+            if (EndPointType.Start == vType)
             {
                 dDir = pipeT.Length * 0.5;
             }
@@ -735,7 +734,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
                 Vector3d transDir;
 
-                if (EndPointType.start == vType)
+                if (EndPointType.Start == vType)
                 {
                     // Outward direction: −X at the start end and +X at the end end, which is the
                     // reverse of ShrinkPipe.
@@ -755,7 +754,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 }
             }
 
-            return new GeomResult(GeomStatus.ok, diff);
+            return new GeomResult(GeomStatus.Success, diff);
         }
 
         public void Dispose()
@@ -940,7 +939,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
                 MoveComponent(comp, translationVec);
 
-                foreach (IsoComponent connectedComp in Model.FindRelated(RelationType.Connection, comp))
+                foreach (IsoComponent connectedComp in Model.FindRelated(RelationType.ConnectsTo, comp))
                 {
                     MoveComponent(connectedComp, translationVec, visitedComps);
                 }
@@ -962,7 +961,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             double dTransAmt)
         {
             IsoPoint3d vPoint;
-            if (EndPointType.start == vType)
+            if (EndPointType.Start == vType)
             {
                 vPoint = comp.Model.Start;
             }
@@ -972,7 +971,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             }
 
             // Endpoints come from the untransformed Model. Comparing them with connection points
-            // also taken from ModelType.Model keeps the two in the same coordinate frame.
+            // also taken from ModelType.Geometric keeps the two in the same coordinate frame.
             Point3d vP = (Point3d)vPoint;           
 
             /// Unit vector in transDir direction
@@ -981,9 +980,9 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             /// Find all components that are connected to comp and 
             /// apply the same transformation
-            foreach (IsoComponent connectedComp in Model.FindRelated(RelationType.Connection, comp))
+            foreach (IsoComponent connectedComp in Model.FindRelated(RelationType.ConnectsTo, comp))
             {
-                Point3d? p3d = Util.FindConnectionPoint(Model, comp, connectedComp, ModelType.Model);
+                Point3d? p3d = Util.FindConnectionPoint(Model, comp, connectedComp, ModelType.Geometric);
                 if (null != p3d )
                 {
                     Point3d vCurP = p3d.Value;
@@ -1023,7 +1022,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 return Evaluate();
             }
 
-            return GeomStatus.ok;
+            return GeomStatus.Success;
         }
 
         /// <summary>
@@ -1066,7 +1065,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             IsoComponent comp,
             IsoComponent prevComp)
         {
-            foreach (IsoComponent connComp in Model.FindRelated(RelationType.Connection, comp))
+            foreach (IsoComponent connComp in Model.FindRelated(RelationType.ConnectsTo, comp))
             {
                 // Don't travel back to any component previously visited
                 if (connComp != prevComp)
@@ -1078,7 +1077,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 }
             }
 
-            foreach (IsoComponent connComp in Model.FindRelated(RelationType.Connection, comp))
+            foreach (IsoComponent connComp in Model.FindRelated(RelationType.ConnectsTo, comp))
             {
                 IsoComponent vNextComp = null;
 
@@ -1111,7 +1110,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             List<IsoComponent> visitedComps = new List<IsoComponent>();
 
             // DFS from each unvisited vertex, stopping at the first cycle found.
-            foreach (IsoComponent vComp in Model.GetGraph(RelationType.Connection).Vertices)
+            foreach (IsoComponent vComp in Model.GetGraph(RelationType.ConnectsTo).Vertices)
             {
                 if (!visitedComps.Contains(vComp))
                 {
@@ -1143,7 +1142,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             visitedComps.Add(comp);
 
-            foreach (IsoComponent connComp in Model.FindRelated(RelationType.Connection, comp))
+            foreach (IsoComponent connComp in Model.FindRelated(RelationType.ConnectsTo, comp))
             {
                 if (connComp != prevComp)
                 {
@@ -1266,8 +1265,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
             // be approximately 3D skewable.
             Branch pBranch = (Branch)branch.Model;
 
-            foreach (IsoComponent connectedBranch in Model.FindRelated(RelationType.EndInboundConnection,
-                branch).Union(Model.FindRelated(RelationType.StartInboundConnection, branch)))
+            foreach (IsoComponent connectedBranch in Model.FindRelated(RelationType.BranchConnectsTo,
+                branch).Union(Model.FindRelated(RelationType.BranchIntersects, branch)))
             {
                 Vector3d branchXY = new Vector3d(0,0,0);
                 Point3d tempStartPt = new Point3d(0,0,0);

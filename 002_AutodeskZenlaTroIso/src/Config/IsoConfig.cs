@@ -1,4 +1,3 @@
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Data;
 using System;
@@ -1371,7 +1370,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
             {
                 // With no connector type, a configured symbol name is used; otherwise the name
                 // falls back to "Weld".
-                if (ConnectorType == ConnectorType.None )
+                if (ConnectorType == ConnectorType.SymbolName )
                 {
                     if (!string.IsNullOrEmpty(this.SymbolName))
                     {

@@ -337,10 +337,10 @@ namespace Autodesk.ZenlaTro.Iso.Config
 
         /// <summary>
         /// This property is set to true or false depending on whether the
-        /// "FittingToFittingGasketGap" element was set.
+        /// "FittingToFittingGasketDimension" element was set.
         /// </summary>
         [XmlIgnore]
-        public bool FittingToFittingGasketSpecified { get; set; }
+        public bool FittingToFittingGasketDimensionSpecified { get; set; }
 
         /// <summary>
         /// List of anchor points to anchor the dimensions of this type.
@@ -439,7 +439,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
                                                                 (PropertyChangeAnchorPoint p) => p.Clone()));
 
             // ConstrainedSpecified, ExclusionsSpecified, PropertyChangeAnchorPointsSpecified and
-            // FittingToFittingGasketSpecified are not copied and start false.
+            // FittingToFittingGasketDimensionSpecified are not copied and start false.
             this.DimensionBranchSpecified = obj.DimensionBranchSpecified;
             this.DimensionOnlyInlineFittingBranchSpecified = obj.DimensionOnlyInlineFittingBranchSpecified;
             this.UseBranchAsRefPointSpecified = obj.UseBranchAsRefPointSpecified;

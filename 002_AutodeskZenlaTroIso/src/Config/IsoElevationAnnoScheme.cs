@@ -2,11 +2,8 @@ using System;
 
 using System.Xml.Serialization;
 using Autodesk.ZenlaTro.Iso.Core;
-using Autodesk.ZenlaTro.Iso.Functor;
 using Autodesk.ZenlaTro.Iso.Properties;
 
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Data;
 
 namespace Autodesk.ZenlaTro.Iso.Config {

@@ -3,7 +3,6 @@ using System;
 using System.Xml.Serialization;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.ZenlaTro.Iso.Functor;
 using Autodesk.ZenlaTro.Iso.Properties;
 
 namespace Autodesk.ZenlaTro.Iso.Config {

@@ -3,11 +3,8 @@ using System.Xml.Serialization;
 
 using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 
 using Autodesk.ZenlaTro.Iso.Properties;
-using Autodesk.ZenlaTro.Iso.Interface;
-using Autodesk.ZenlaTro.Iso.Table;
 
 
 namespace Autodesk.ZenlaTro.Iso.Config {

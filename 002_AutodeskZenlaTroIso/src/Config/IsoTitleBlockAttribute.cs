@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using Autodesk.ZenlaTro.Iso.Config;
 
-using Autodesk.ZenlaTro.Iso.Interface;
 using Autodesk.ZenlaTro.Iso.Properties;
 
 namespace Autodesk.ZenlaTro.Iso.Config {

@@ -5,7 +5,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Data;
-using d = Autodesk.ZenlaTro.Iso.Config.IsoConfigDefaults;
 
 namespace Autodesk.ZenlaTro.Iso.Config
 {

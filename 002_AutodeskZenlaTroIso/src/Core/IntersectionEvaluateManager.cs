@@ -1,4 +1,3 @@
-using GCS.Extensions;
 using System.Collections.Generic;
 
 namespace Autodesk.ZenlaTro.Iso.Core

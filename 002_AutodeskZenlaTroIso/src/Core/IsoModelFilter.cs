@@ -2,10 +2,6 @@ using System.Diagnostics;
 using System.Linq;
 using Autodesk.ZenlaTro.Iso.Data;
 
-using IsoSearchPnPAdapter;
-using GCS.DesignIntent.Data;
-using GCS.DesignIntent;
-using GCS.DesignIntent.Cost;
 using Autodesk.ZenlaTro.Iso.Core.Service;
 using System.Security.Policy;
 

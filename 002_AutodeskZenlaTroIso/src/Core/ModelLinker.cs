@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.ZenlaTro.Iso.Data;
-using QuickGraph;
-using QuickGraph.Algorithms.ConnectedComponents;
-using QuickGraph.Algorithms.Search;
+using QuikGraph;
+using QuikGraph.Algorithms.ConnectedComponents;
+using QuikGraph.Algorithms.Search;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {
@@ -613,7 +613,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             }
 
             BidirectionalGraph<IsoModel, ModelRelation<IsoModel>> undirectGraph =
-                ModelGraph.GetGraph(ModelRelationType.ConnectsTo);
+                (BidirectionalGraph<IsoModel, ModelRelation<IsoModel>>)ModelGraph.GetGraph(ModelRelationType.ConnectsTo);
 
             // Get all intact loops.
             IEnumerable<ModelConnection<IsoModel>> allIntactLoops = FindLoops(undirectGraph);
@@ -744,7 +744,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             {
                 // Any vertex the search reached is no longer White, so it counts, and the source
                 // counts too. Vertices in other components stay White.
-                if (dfsAlgo.VertexColors[v] != QuickGraph.GraphColor.White)
+                if (dfsAlgo.VerticesColors[v] != QuikGraph.GraphColor.White)
                 {
                     count++;
                 }

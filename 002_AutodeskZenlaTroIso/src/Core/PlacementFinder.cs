@@ -211,7 +211,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             bool penalize_if_not_parallel = true;
             // For stacked schemes on a pipe that is not horizontal, the non-parallel penalty is
             // switched off.
-            if (_anno.Scheme != null && _anno.Scheme.Alignment == SchemeAlignment.Stacked)
+            if (_anno.Scheme != null && _anno.Scheme.Alignment == Alignment.Stacked)
             {
                 Vector2d iso_dir = wsSearchParams.Line2d.GetLine().Direction;
                 if (iso_dir.IsParallelTo(Vector2d.XAxis) == false)

@@ -1,9 +1,5 @@
 using System;
 
-using ACD = Autodesk.AutoCAD.DatabaseServices;
-using ACE = Autodesk.AutoCAD.Colors;
-using ACG = Autodesk.AutoCAD.Geometry;
-using ACRx = Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using Autodesk.ZenlaTro.Iso.Builder;
 using Autodesk.ZenlaTro.Iso.Config;
 
 namespace Autodesk.ZenlaTro.Iso.Core

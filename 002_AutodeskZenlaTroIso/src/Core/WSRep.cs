@@ -45,6 +45,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         const double TOLERANCE = 0.000001;
         const double ANGLETOLERANCE = 0.08726646259971647; // represents 5 degrees in radians (approx)
         const double MIN_ARROWSIZE_MULTIPLE = 2.5;
+        public const double ANGLE45_RAD = Math.PI / 4, ANGLE315_RAD = 7 * Math.PI / 4;
 
         /// <summary>
         /// Filled by each FindAnnotationPosition_* call and read again by MoveAnnotation, so it
@@ -1117,7 +1118,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         /// </summary>
         private static bool CheckPipeAboveBelowConstrains(WSSearchParams wsSearchParams, LineSegment2d pipeline, Point ogp)
         {
-            if (wsSearchParams.Positioning != Positioning.Either)
+            if (wsSearchParams.Positioning != Positioning.Anywhere)
             {
                 Vector2d v = new Point2d(ogp.X, ogp.Y) - pipeline.StartPoint;
                 Vector2d lineDir = new Vector2d(wsSearchParams.StartToEndVec.X, wsSearchParams.StartToEndVec.Y);
@@ -1152,7 +1153,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
         private static bool CheckNonPipeAboveBelowConstrains(WSSearchParams wsSearchParams, double deltay, List<Point> offsetgridPoints)
         {
-            if (wsSearchParams.Positioning != Positioning.Either)
+            if (wsSearchParams.Positioning != Positioning.Anywhere)
             {
                 Vector3d lineDir = new Vector3d(wsSearchParams.StartToEndVec.X, wsSearchParams.StartToEndVec.Y, 0.0);
                 if (!Util.FuzzyZero(lineDir.X))
@@ -2016,7 +2017,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             bool leaderToRight = (basePoint.X - gridPoint.X > 0 ? false : true);
 
             if (wsSearchParams.LeaderStyle.LeaderUsage != LeaderUsage.AsNeeded
-                && wsSearchParams.LeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AnnotationEdge
+                && wsSearchParams.LeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AnnotationCorner
                 && !wsSearchParams.IsSkewAligned)
             {
 
@@ -2042,7 +2043,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             if (staticPoints.Count == 0)
             {
-                if (wsSearchParams.LeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AnnotationEdge)
+                if (wsSearchParams.LeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AnnotationCorner)
                 {
                     // Without a text landing, the vertex nearest the base point by squared
                     // distance is the only candidate. Text with a landing makes every vertex a

@@ -10,12 +10,9 @@ using System.Collections;
 
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Colors;
 
 
 
-using QuickGraph;
 
 
 using Autodesk.ZenlaTro.Iso.Data;

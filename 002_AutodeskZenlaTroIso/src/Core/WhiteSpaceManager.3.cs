@@ -1,14 +1,9 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using Autodesk.ZenlaTro.Iso.Common;
-using Autodesk.ZenlaTro.Iso.Common.Util;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core.Service;
-using Autodesk.ZenlaTro.Iso.Core.View;
 using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.ZenlaTro.Iso.Properties;
-using QuickGraph;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.ZenlaTro.Iso.Properties;
 using Autodesk.ZenlaTro.Iso.Data;
 using System;

@@ -4,39 +4,13 @@ using System.Linq;
 using System.Diagnostics;
 using System.Linq.Expressions;
 
-using QuickGraph;
-using QuickGraph.Algorithms;
-using QuickGraph.Algorithms.ShortestPath;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Runtime;
 
-using Autodesk.ZenlaTro.DataObjects;
-using Autodesk.ZenlaTro.DataLinking;
-using Autodesk.ZenlaTro.DataObjects.Measurements;
-using Autodesk.ZenlaTro.Geometry;
-using Autodesk.ZenlaTro.Geometry.Database;
-using Autodesk.ZenlaTro.Geometry.Entities;
-using Autodesk.ZenlaTro.PnPCommon;
-using Autodesk.ZenlaTro.PnPProject;
-using Autodesk.ZenlaTro.MessageHandling;
-using Autodesk.ZenlaTro.PnPLogger;
-using Autodesk.ZenlaTro.AutoCADInterface;
-using SymKind = Autodesk.ZenlaTro.DataObjects.SymbologyKind;
 
-using IsoDataMgd = Autodesk.ZenlaTro.Iso.IsoDataWrapper;
 using Autodesk.ZenlaTro.Iso.Config;
-using Autodesk.ZenlaTro.Iso.Config.Parser;
-using Autodesk.ZenlaTro.Iso.Config.Enums.Annotation;
-using Autodesk.ZenlaTro.Iso.Config.Enums;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.ZenlaTro.Iso.Config.Annotation;
-using Autodesk.ZenlaTro.Iso.Persist;
-using Autodesk.ZenlaTro.Search;
 using Autodesk.ZenlaTro.Iso.Core.Service;
-using Autodesk.ZenlaTro.Iso.Core.Layout;
-using Autodesk.ZenlaTro.Iso.Core.Layout.DV;
 
 namespace Autodesk.ZenlaTro.Iso.Core {
     public partial class WhiteSpaceManager : Autodesk.ZenlaTro.Iso.Core.Service.ControlledService {

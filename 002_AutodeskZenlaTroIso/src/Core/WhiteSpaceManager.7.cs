@@ -370,7 +370,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                     bool upperLeft = false;
                     foreach (Curve curve in curves)
                     {
-                        if (leaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AutomaticWithLanding)
+                        if (leaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AnnotationCorner)
                         {
                             var curvePoints = new Point3dCollection();
                             GetCurvePoints(curve, curvePts: curvePoints);

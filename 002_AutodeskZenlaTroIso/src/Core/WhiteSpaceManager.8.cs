@@ -4,13 +4,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core.Service;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.ZenlaTro.Search.Framework;
-using QuickGraph.Algorithms;
+using Search.Framework;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

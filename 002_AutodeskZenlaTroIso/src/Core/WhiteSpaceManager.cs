@@ -5,10 +5,7 @@ using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.AutoCAD.Colors;
-using QGraph = Autodesk.ZenlaTro.PnPIsoCore.QuickGraph;
-using Autodesk.ZenlaTro.PnPIsoCore;
-using Autodesk.ZenlaTro.QuickGraph.Rtree;
+using Dimension = Autodesk.ZenlaTro.Iso.Data.Dimension;
 using System.Drawing;
 
 namespace Autodesk.ZenlaTro.Iso.Core
@@ -344,7 +341,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
              // rotated linear dimension.
              if (dim is AngDimension) return;
 
-             Dimension dimEnt = parentEnt as Dimension;
+             Autodesk.AutoCAD.DatabaseServices.Dimension dimEnt = parentEnt as Autodesk.AutoCAD.DatabaseServices.Dimension;
 
              if (dimEnt == null) return;
 
@@ -428,7 +425,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                                               , Entity parentEnt
                                               ,WSDimTxtDataCache dataCache)
          {
-             Dimension dimEnt = parentEnt as Dimension;
+             Autodesk.AutoCAD.DatabaseServices.Dimension dimEnt = parentEnt as Autodesk.AutoCAD.DatabaseServices.Dimension;
              WSDimTxtData curWsDimData = dataCache.GetCurWSDimData();
 
              if (dimEnt == null || curWsDimData == null) return;
@@ -463,7 +460,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         /// Moves the dim text to the new position and tests it for overlap. If no overlap is found the dim text
         /// entities are added to the white space and the new position is stored on the iso component.
         /// </summary>
-        private bool TryNewDimTextPosition(Component dim, Dimension dimEnt, Point3d oldPos, Point3d newPos, WSDimTxtDataCache dataCache, bool ignoreLeader = false, bool failedInitialPosition = false)
+        private bool TryNewDimTextPosition(Component dim, Autodesk.AutoCAD.DatabaseServices.Dimension dimEnt, Point3d oldPos, Point3d newPos, WSDimTxtDataCache dataCache, bool ignoreLeader = false, bool failedInitialPosition = false)
         {
             bool retVal = false;
 
@@ -528,7 +525,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         /// record the dimension intersections for it.
         /// Always returns false.
         /// </summary>
-        private bool TryNewDimTextPosition(Dimension dimEnt, Point3d oldPos, Point3d newPos, WSDimTxtDataCache dataCache, bool failedInitialPosition = false)
+        private bool TryNewDimTextPosition(Autodesk.AutoCAD.DatabaseServices.Dimension dimEnt, Point3d oldPos, Point3d newPos, WSDimTxtDataCache dataCache, bool failedInitialPosition = false)
         {
             if (newPos.X < _canvasXStart || newPos.X > _canvasWidth + _canvasXStart || newPos.Y < _canvasYStart || newPos.Y > _canvasHeight + _canvasYStart)
             {
@@ -577,7 +574,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             }
             #endregion
 
-            Dimension dimEnt = parentEnt as Dimension;
+            Autodesk.AutoCAD.DatabaseServices.Dimension dimEnt = parentEnt as Autodesk.AutoCAD.DatabaseServices.Dimension;
             if (dimEnt == null)
             {
                 return false;

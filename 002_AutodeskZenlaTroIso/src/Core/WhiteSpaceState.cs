@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.ZenlaTro.Iso.Search.Framework;
+using Search.Framework;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

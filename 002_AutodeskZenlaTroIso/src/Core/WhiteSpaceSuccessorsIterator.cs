@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.ZenlaTro.Iso.Search.Framework;
+using Search.Framework;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

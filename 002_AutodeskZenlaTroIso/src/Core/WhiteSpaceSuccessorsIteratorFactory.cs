@@ -1,4 +1,4 @@
-using Autodesk.ZenlaTro.Iso.Search.Framework;
+using Search.Framework;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

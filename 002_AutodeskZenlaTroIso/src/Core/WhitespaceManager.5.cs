@@ -1,15 +1,8 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 using Autodesk.ZenlaTro.Iso.Config;
-using Autodesk.ZenlaTro.Iso.Core.EntityManagement;
-using Autodesk.ZenlaTro.Iso.Core.Placements;
 using Autodesk.ZenlaTro.Iso.Core.Service;
 using Autodesk.ZenlaTro.Iso.Data;
-using Autodesk.ZenlaTro.Iso.Diagnostics;
-using Autodesk.ZenlaTro.Iso.SpecLibrary;
-using Autodesk.ZenlaTro.PnPIsoSearchFramework;
-using PnPIsoConfigWrapper;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -42,7 +35,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         return;
       }
 
-      var listAnnotations = new List<Annotation>((from anno in annotations where anno.Key.Representation is Annotation select anno.Key.Representation as Annotation));
+      var listAnnotations = new List<Annotation>((from entry in annotations where entry.Key.Representation is Annotation select entry.Key.Representation as Annotation));
       AnnotationGeometry annotation = EvaluateAnnotations(listAnnotations, basePtInWS);
       if (annotation == null || annotation.Pt3dColl == null || annotation.Curves == null || annotation.Extents.Count != listAnnotations.Count())
       {
@@ -78,7 +71,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
           Point3d startInVS = (Point3d)baseComponent.Representation.Start.TransformBy(_viewXform);
           Point3d endInVS = (Point3d)baseComponent.Representation.End.TransformBy(_viewXform);
           line2dInVs = new LineSegment2d(new Point2d(startInVS.X, startInVS.Y), new Point2d(endInVS.X, endInVS.Y));
-          if (inLeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.Default)
+          if (inLeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AnnotationCorner)
           {
             leaderStyle.LeaderConnectionPoint = LeaderConnectionPoint.AnnotationCenter;
           }
@@ -281,7 +274,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         Point3d startInVS = (Point3d)baseComponent.Representation.Start.TransformBy(_viewXform);
         Point3d endInVS = (Point3d)baseComponent.Representation.End.TransformBy(_viewXform);
         line2dInVs = new LineSegment2d(new Point2d(startInVS.X, startInVS.Y), new Point2d(endInVS.X, endInVS.Y));
-        if (inLeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.Default)
+        if (inLeaderStyle.LeaderConnectionPoint == LeaderConnectionPoint.AnnotationCorner)
         {
           leaderStyle.LeaderConnectionPoint = LeaderConnectionPoint.AnnotationCenter;
         }
@@ -418,7 +411,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
       if (Util.IsEndConnection(comp.Representation))
       {
         //connector
-        List<IsoComponent> inLines = Util.GetNeibours<IsoComponent>(Model, comp, 
+        List<IsoComponent> inLines = Util.GetNeibours(Model, comp, 
                                                                     (Component a) => Util.IsEndConnection(a), (Component a) => !Util.IsEndConnection(a)).ToList();
         List<Point3dCollection> boundary = new List<Point3dCollection>();
         boundary.AddRange(GetExtents(comp));

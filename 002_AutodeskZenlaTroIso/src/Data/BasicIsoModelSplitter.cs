@@ -1,12 +1,11 @@
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Core.Service;
 using Autodesk.ZenlaTro.Iso.IO;
 using Autodesk.ZenlaTro.Iso.Properties;
-using QuickGraph;
-using QuickGraph.Algorithms.Search;
+using QuikGraph;
+using QuikGraph.Algorithms.Search;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -484,7 +483,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
             // Every vertex reached by the DFS (not white) belongs to output1. Unreachable vertices
             // stay white and go to output2.
-            foreach (KeyValuePair<IsoComponent, GraphColor> color in dfs.VertexColors)
+            foreach (KeyValuePair<IsoComponent, GraphColor> color in dfs.VerticesColors)
             {
                 if (color.Value != GraphColor.White)
                 {
@@ -1054,7 +1053,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
             foreach (IsoComponent isocomp in graph.Vertices)
             {
-                if (dfs.VertexColors[isocomp] != GraphColor.White)
+                if (dfs.VerticesColors[isocomp] != GraphColor.White)
                 {
                     var modelcomp = isocomp.Model;
                     if (modelcomp is PipeRunComponent && !modelcomp.Start.Point.IsEqualTo(modelcomp.End.Point))
@@ -1073,7 +1072,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                  CreateUndirectedDFSAlgorithm(graph);
             dfs.Compute(isosource);
 
-            return dfs.VertexColors[isotarget] != GraphColor.White;
+            return dfs.VerticesColors[isotarget] != GraphColor.White;
 
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

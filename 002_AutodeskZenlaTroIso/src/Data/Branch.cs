@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
-using QuickGraph;
 using System.Xml.Serialization;
 using System.ComponentModel;
 using Autodesk.ZenlaTro.Iso.Config;
@@ -284,7 +283,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             // Each component is looked up through the IsoComponent that holds it under the other
             // model type and replaced by that IsoComponent's mType counterpart. Start and end
             // points and their types come from branchGeo; only the directions are recomputed.
-            ModelType type = (mType == ModelType.Geometric) ? ModelType.ViewDirectional : ModelType.Geometric;
+            ModelType type = (mType == ModelType.Geometric) ? ModelType.Representation : ModelType.Geometric;
             _components.Clear();
             _subcomponents.Clear();
 
@@ -605,7 +604,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             // This method will guarantee that complicated components' own logics will be reserved.
             get
             {
-                if(Start != null && End != null)
+                if((IsoPoint3d?)Start != null && (IsoPoint3d?)End != null)
                 {
                     if (_components.All(c => !Util.IsEccentricReducer(c)))
                     {
@@ -651,7 +650,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             // Gitlab:1555;
             get
             {
-                if (Start != null && End != null)
+                if ((IsoPoint3d?)Start != null && (IsoPoint3d?)End != null)
                 {
                     return base.CenterPoint;
                 }

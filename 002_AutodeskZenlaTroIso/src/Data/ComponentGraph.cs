@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
-using QuickGraph;
-using QuickGraph.Algorithms;
+using QuikGraph;
+using QuikGraph.Algorithms;
 using System.Xml.Serialization ;
 using System.Xml;
 using System.Globalization;
 using System.Xml.Schema ;
 using System.Diagnostics.CodeAnalysis;
-using QuickGraph.Serialization;
+using QuikGraph.Serialization;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Autodesk.AutoCAD.Geometry;
-using QuickGraph;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

@@ -1,7 +1,6 @@
 using System;
 
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

@@ -1,5 +1,4 @@
 using System;
-using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {
@@ -91,7 +90,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
         /// </summary>
         FlatHorizontal,
         FlatAligned,
-        SkewAligned
+        SkewAligned,
+        Stacked
     }
 
     // Document backwards-compatibility before doing any changes here!
@@ -107,7 +107,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
     {
         TrianglePlusFallIndicator,
         Box3d,
-        DoubleTriangles
+        DoubleTriangles,
+        None
     }
 
     public enum DataType
@@ -294,7 +295,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
     {
         Anywhere,
         Above,
-        Below
+        Below,
+        LineCentered
     }
 
     // Document backwards-compatibility before doing any changes here!

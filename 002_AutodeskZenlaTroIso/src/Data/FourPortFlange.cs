@@ -1,5 +1,3 @@
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.ZenlaTro.Iso.Util;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

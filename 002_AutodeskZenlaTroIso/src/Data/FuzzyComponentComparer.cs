@@ -1,4 +1,3 @@
-using Autodesk.AutoCAD.Geometry;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
-using QuickGraph;
+using QuikGraph;
 using Autodesk.ZenlaTro.Iso.Data;
 
 namespace Autodesk.ZenlaTro.Iso.Data

@@ -112,7 +112,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             {
                 switch (type)
                 {
-                    case ModelType.Model:
+                    case ModelType.Geometric:
                         return Model;
                     case ModelType.Representation:
                         return Representation;
@@ -125,7 +125,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             {
                 switch (type)
                 {
-                    case ModelType.Model:
+                    case ModelType.Geometric:
                         Model = value;
                         return;
                     case ModelType.Representation:

@@ -9,12 +9,11 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Core.Service;
-using Autodesk.ZenlaTro.Iso.Drafting;
 using Autodesk.ZenlaTro.Iso.Properties;
-using QuickGraph;
-using QuickGraph.Algorithms;
-using QuickGraph.Algorithms.ConnectedComponents;
-using QuickGraph.Algorithms.Search;
+using QuikGraph;
+using QuikGraph.Algorithms;
+using QuikGraph.Algorithms.ConnectedComponents;
+using QuikGraph.Algorithms.Search;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

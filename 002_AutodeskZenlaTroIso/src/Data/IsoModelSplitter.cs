@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;
-using QuickGraph;
+using QuikGraph;
 using Autodesk.ZenlaTro.Iso.Properties;
 using Autodesk.ZenlaTro.Iso.IO;
 
@@ -64,7 +64,7 @@ namespace Autodesk.ZenlaTro.Iso.Data {
                 return models;
             }
             
-            if (split.Model.ModelSplitMethod == ModelSplitMethod.Automatic) {
+            if (split.Model.ModelSplitMethod == ModelSplitMethod.PropertyChange) {
                 // get properties config
                 var propConfig = split.Model.Properties;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.ZenlaTro.Iso.Util;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {
@@ -277,7 +276,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 			if (comps == null)
 				return null;
 
-			IsoComponent isoGasket1 = comps.FirstOrDefault(comp => Util.Util.IsGasket(comp.Representation));
+			IsoComponent isoGasket1 = comps.FirstOrDefault(comp => Util.IsGasket(comp.Representation));
 			if (isoGasket1 == null)
 				return null;
 
@@ -299,7 +298,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
 			comps = GetStaticallyConnectedComponents(isoOrifice);
 
-			IsoComponent isoGasket2 = comps.FirstOrDefault(comp => Util.Util.IsGasket(comp.Representation));
+			IsoComponent isoGasket2 = comps.FirstOrDefault(comp => Util.IsGasket(comp.Representation));
 			if (isoGasket2 == null)
 				return null;
 
@@ -329,7 +328,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 			_model.RemoveRelation(edge2);
 
 
-			QuickGraph.IBidirectionalGraph<IsoComponent, Relation<IsoComponent>> isoGraph = _model.GetGraph(RelationType.ConnectsTo);
+			QuikGraph.IBidirectionalGraph<IsoComponent, Relation<IsoComponent>> isoGraph = _model.GetGraph(RelationType.ConnectsTo);
 
 			if (isoGraph == null)
 				return null;
@@ -341,7 +340,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 			foreach (var isoComp in _model.Components)
 			{
 				// Vertices not left White were reached by the search.
-				if (algorithm.VertexColors.ContainsKey(isoComp) && (algorithm.VertexColors[isoComp] != QuickGraph.GraphColor.White))
+				if (algorithm.VerticesColors.ContainsKey(isoComp) && (algorithm.VerticesColors[isoComp] != QuikGraph.GraphColor.White))
 				{
 					parts.Add(isoComp);
 				}
@@ -382,7 +381,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
 			foreach (IsoComponent comp in comps)
 			{
-				var connPoint = Util.Util.FindConnectionPoint(_model, comp, isoFlange, ModelType.Geometric);
+				var connPoint = Util.FindConnectionPoint(_model, comp, isoFlange, ModelType.Geometric);
 				if (connPoint != null)
 				{
 					// check whether on unified port?

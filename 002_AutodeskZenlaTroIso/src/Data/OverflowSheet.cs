@@ -84,7 +84,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                     if (c < 'A' || c > 'Z') StartFrom = "A";
                 }
             }
-            else if (Option == AutoLabelOption.Numbers)
+            else if (Option == AutoLabelOption.Number)
             {
                 int i;
                 if (!Util.TryParseInvariant(StartFrom, out i))
@@ -120,7 +120,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
                 overflowLabel = Util.BaseEncode(number, alphabet);
             }
-            else if (Option == AutoLabelOption.Numbers)
+            else if (Option == AutoLabelOption.Number)
             {
                 // For example, with NumberOfDigits 3, StartFrom "1" and CurrentNumber 4, the label
                 // part is "005".

@@ -1,5 +1,4 @@
 using System;
-using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

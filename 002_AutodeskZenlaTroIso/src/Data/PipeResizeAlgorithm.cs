@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using QuickGraph;
-using QuickGraph.Algorithms.ConnectedComponents;
-using QuickGraph.Algorithms.Search;
+using QuikGraph;
+using QuikGraph.Algorithms.Search;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

@@ -1,5 +1,4 @@
 using System;
-using Autodesk.AutoCAD.Geometry;
 using System.Xml.Serialization;
 using SBinStorage = System.Collections.Generic.IDictionary<string, object>;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Xml.Serialization;
-using QuickGraph;
+using QuikGraph;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

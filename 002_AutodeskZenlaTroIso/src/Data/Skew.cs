@@ -228,7 +228,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                         }
                     }
                 }
-                else if (!Fall && (Skew3D.TriPlusNormalDim == Skew3d || Skew3D.BoxWithTriangles == Skew3d) || (Fall && Slope.Box3d == Slope))
+                else if (!Fall && (Skew3D.Box == Skew3d || Skew3D.BoxWithTriangles == Skew3d) || (Fall && Slope.Box3d == Slope))
                 {
                     // Builds the two faces of the box from vertices 0-3 and 4-7; each face closes
                     // back to vertex 0, so the second face ends at vertex 0 rather than vertex 4.

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Data;
 using System.Xml.XPath;
 
-using QuickGraph;
-using QuickGraph.Algorithms;
-using QuickGraph.Algorithms.ShortestPath;
-using QuickGraph.Algorithms.Search;
+using QuikGraph;
+using QuikGraph.Algorithms.Search;
 
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;
 
@@ -1052,7 +1049,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 			foreach (IsoComponent v in graph.Vertices)
 			{
 				// Any colour other than white means the search reached the vertex from the source.
-				if (dfs.VertexColors[v] != GraphColor.White)
+				if (dfs.VerticesColors[v] != GraphColor.White)
 				{
 					if (non0LengthPipeRunOnly)  // 仅针对存在有0长度管子的情况！否则会影响到正常的功能！尤其是 BUG 68292 、BUG 76452！
 					{

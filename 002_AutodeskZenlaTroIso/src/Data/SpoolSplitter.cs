@@ -1,9 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.ZenlaTro.DataObjects;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Properties;
-using QuickGraph;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -504,7 +502,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 {
                     var scomp = branch.Last();
 
-                    IEnumerable<IsoComponent> relcomps = model.FindRelated(Enums.RelationType.ConnectsTo, scomp);
+                    IEnumerable<IsoComponent> relcomps = model.FindRelated(RelationType.ConnectsTo, scomp);
                     if (relcomps.Contains(comp) && comp != nonbranchcomp)
                     {
                         // An excluded component is skipped without ending the chain, but the next
@@ -583,7 +581,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 if (listCount <= compList.Count)
                     continue;
 
-                var spCompList = model.FindRelated(Enums.RelationType.ConnectsTo, isocomp).Where(comp => { return compList.Contains(comp); })
+                var spCompList = model.FindRelated(RelationType.ConnectsTo, isocomp).Where(comp => { return compList.Contains(comp); })
                     .ToList();
                 // The branch that simply carries on the main run (the new head of compList) is
                 // dropped. Add-on fittings are then moved to the front so they are handled before
@@ -943,7 +941,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
                 foreach (var comp in comps)
                 {
-                    var relComps = model.FindRelated(Enums.RelationType.ConnectsTo, comp);
+                    var relComps = model.FindRelated(RelationType.ConnectsTo, comp);
                     if (Util.IsTapWeld(comp, model) && relComps.Count() == 2)
                     {
                         if (!relComps.Any(c => !spool.Components.Contains(c)))
@@ -1018,7 +1016,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 if (spool.Components.Count == 1 && Util.IsWeld(spool[0].Model))
                 {
                     var comp = spool[0];
-                    var complist = model.FindRelated(Enums.RelationType.ConnectsTo, comp);
+                    var complist = model.FindRelated(RelationType.ConnectsTo, comp);
                     if (complist.Count() != 0)
                     {
                         complist = complist.Where(comp2 => !Util.IsEndConnection(comp2.Model)).Except(_exclusions);
@@ -1274,7 +1272,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
         /// </summary>
         private void WalkThroughComponentGraph(IsoModel model, List<IsoComponent> compList, List<IsoComponent> otherComps, IsoComponent isocomp, IsoComponent secondcomp, bool locateMainBranch, EndPointType lastEndType)
         {
-            var relComps = model.FindRelated(Enums.RelationType.ConnectsTo, isocomp);
+            var relComps = model.FindRelated(RelationType.ConnectsTo, isocomp);
             foreach (var comp in relComps)
             {
                 if (compList.Contains(comp)) continue;
@@ -1353,7 +1351,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             if (model.Components.Count() == 1)
                 return true;
 
-            var graph = model.GetGraph(Enums.RelationType.ConnectsTo);
+            var graph = model.GetGraph(RelationType.ConnectsTo);
             IsoComponent smallest = null; // variable to store the current smallest component, used for calculating dynamic connection
             IsoComponent mainbranch = isocomp; // main branch is the one containing atlest one end connection
             var visitedComps = new List<IsoComponent>();
@@ -1450,7 +1448,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
             var allComplist = new List<IsoComponent>();
             var compList = new List<IsoComponent>();
-            var allComps = model.GetGraph(Enums.RelationType.ConnectsTo).Vertices;
+            var allComps = model.GetGraph(RelationType.ConnectsTo).Vertices;
             // Remove other vertices which are not required from graph
             int count = 0;
             bool found;
@@ -1497,7 +1495,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 secondsmallest = null;
 
                 found = false;
-                var graph1 = clone.GetGraph(Enums.RelationType.ConnectsTo);
+                var graph1 = clone.GetGraph(RelationType.ConnectsTo);
                 var roots = graph1.Vertices.Where(v => graph1.InDegree(v) == 0);
                 // Starts from vertices with no incoming edges. If there are none, as with a closed
                 // loop, any vertex may be a start.
@@ -1522,7 +1520,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                     if (containers.Count() != 0)
                     {
                         smallest = containers.First();
-                        var secondcomps = clone.FindRelated(Enums.RelationType.ConnectsTo, smallest);
+                        var secondcomps = clone.FindRelated(RelationType.ConnectsTo, smallest);
                         foreach (var comp in secondcomps)
                         {
                             if (!allComplist.Contains(comp, FuzzyComponentComparer.Default))
@@ -1574,11 +1572,11 @@ namespace Autodesk.ZenlaTro.Iso.Data
             {
                 if (isocomp.Model.GetConnectionPoints().Intersect(_comp.Model.GetConnectionPoints()).Any())
                 {
-                    var relations = model.FindRelations(Enums.RelationType.ConnectsTo, isocomp, _comp).OfType<Connection<IsoComponent>>();
+                    var relations = model.FindRelations(RelationType.ConnectsTo, isocomp, _comp).OfType<Connection<IsoComponent>>();
                     if (relations.Count() == 0)
                     {
-                        var isoc1Rels = model.FindRelated(Enums.RelationType.ConnectsTo, isocomp).Where(isoc => Util.IsFieldWeld(isoc, model));
-                        var isoc2Rels = model.FindRelated(Enums.RelationType.ConnectsTo, _comp).Where(isoc => Util.IsFieldWeld(isoc, model));
+                        var isoc1Rels = model.FindRelated(RelationType.ConnectsTo, isocomp).Where(isoc => Util.IsFieldWeld(isoc, model));
+                        var isoc2Rels = model.FindRelated(RelationType.ConnectsTo, _comp).Where(isoc => Util.IsFieldWeld(isoc, model));
                         if (isoc1Rels.Intersect(isoc2Rels).Any() && spoolconfig.SpoolSplitMethod != SpoolSplitMethod.OnPropertyChange)
                             return false;
                     }
@@ -1719,7 +1717,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
         private static void AddToExcludedPointList(IsoModel model, Spools spools, IsoComponent isocomp)
         {
             // Assumption: Connection points are located such as {end1, connpt1, connpt2, end2}
-            var relcomps = model.FindRelated(Enums.RelationType.ConnectsTo, isocomp);
+            var relcomps = model.FindRelated(RelationType.ConnectsTo, isocomp);
 
             // When every connection point is taken, only the first end connection point not yet
             // recorded is added.

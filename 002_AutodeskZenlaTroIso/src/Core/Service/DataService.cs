@@ -1042,7 +1042,7 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
         {
             string[] itemMeasurements = itemGroup.SelectMany((r) => r.Field<string[]>(DataService.MeasurementColumnNames)).Distinct().ToArray();
 
-            MeasurementType type = useAltUnitsStyle ? MeasurementType.PipingComponentAlternate : MeasurementType.PipingComponent;
+            MeasurementType type = useAltUnitsStyle ? MeasurementType.PipeLengthAlt : MeasurementType.PipeLength;
 
             row[DataService.Count] = itemGroup.Count();
 

@@ -187,7 +187,7 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
             // The view direction's Y axis is the normal used to orient the fitting's coordinate
             // system.
             var norm = Vector3d.YAxis.TransformBy(Matrix3d.PlaneToWorld(Controller.Config.Settings.View.Direction));           
-            var coord = Util.GetCoordinateSystem(fitting, norm);            
+            var coord = Util.GetCoordinateSystem(fitting, norm, _log);            
             // Scale is applied first and the result is then aligned to the fitting's axes, which
             // maps block-local tap points into world space.
             Matrix3d mat = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, coord.Origin, coord.Xaxis, coord.Yaxis, coord.Zaxis) * Matrix3d.Scaling(fitting.Scale, Point3d.Origin);

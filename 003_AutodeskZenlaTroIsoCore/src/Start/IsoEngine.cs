@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.ZenlaTro.Iso.Config;
+using Autodesk.ZenlaTro.Iso.Data;
+using Autodesk.ZenlaTro.Iso.IO;
+
+namespace Autodesk.ZenlaTro.Iso.Core
+{
+    /// <summary>
+    /// The start a host command calls: builds a Controller with the model file source, the split,
+    /// layout and link filters and the drawing writer, runs it once and returns the files written
+    /// (drawings, split and start point maps, log).
+    /// </summary>
+    public static class IsoEngine
+    {
+        /// <param name="configFile">Configuration file; null or empty gives the default settings.</param>
+        /// <param name="overrides">Overrides laid over the configuration; may be null.</param>
+        /// <param name="breakPoints">The break points the user picked in the host (the model XML form
+        /// does not hold them); each model gets those on it. May be null.</param>
+        public static IList<string> Run(string configFile, IsoConfigOverrides overrides, IEnumerable<string> modelFiles, string outputFolder,
+            IEnumerable<Point3d> breakPoints = null)
+        {
+            if (modelFiles == null) throw new ArgumentNullException("modelFiles");
+            if (String.IsNullOrEmpty(outputFolder)) throw new ArgumentNullException("outputFolder");
+
+            // Init makes the output folder the current directory, so every path is made absolute first.
+            outputFolder = Path.GetFullPath(outputFolder);
+            Directory.CreateDirectory(outputFolder);
+            // The split point map gathers into static state; each run starts it empty.
+            XMLFileMapUtil.CleanSplitPointInfos();
+            XMLFileMapUtil.Model = null;
+
+            Controller controller = new Controller { WorkingDirectory = outputFolder };
+            controller.Config.ConfigFile = String.IsNullOrEmpty(configFile) ? null : Path.GetFullPath(configFile);
+            controller.Config.Overrides = overrides;
+            controller.Input = new IsoModelFileSource(controller, modelFiles.Select(Path.GetFullPath), breakPoints);
+            controller.Filters.Add(new IsoModelSplitFilter(controller));
+            controller.Filters.Add(new IsoModelLayoutFilter(controller));
+            controller.Filters.Add(new IsoModelLinkFilter(controller));
+            CompositeFileWriter<IsoModel> output = new CompositeFileWriter<IsoModel>(controller);
+            output.Writers.Add(new IsoModelFileWriter(controller));
+            output.OutputPath = outputFolder;
+            controller.Output = output;
+
+            List<string> files;
+            try
+            {
+                controller.Init();
+                controller.ProcessInput();
+            }
+            finally
+            {
+                files = output.GeneratedFiles.ToList();
+                controller.Terminate();
+            }
+            string log = controller.Log.LogFilePath;
+            if (!String.IsNullOrEmpty(log) && File.Exists(log)) files.Add(log);
+            return files;
+        }
+    }
+}
