@@ -23,10 +23,12 @@ namespace Autodesk.ZenlaTro.Iso.Data
         public Component Model;
 
         [XmlAttribute]
-        public long Id { get; set; }
+        public long Id { get { return _id; } set { _id = value; if (value > CurrentId) CurrentId = value; } }
+        private long _id;
         /// <summary>
         /// Shared counter for all instances and not thread-safe. Ids start at 1; the copy
-        /// constructor keeps the source id, while AssignNewId issues a fresh one.
+        /// constructor keeps the source id, while AssignNewId issues a fresh one. An id set from
+        /// outside (e.g. read from XML) raises the counter, so later new ids don't repeat it.
         /// </summary>
         protected static long CurrentId = 0;
         [XmlIgnore]

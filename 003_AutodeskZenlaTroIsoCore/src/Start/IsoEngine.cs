@@ -19,7 +19,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         /// <param name="configFile">Configuration file; null or empty gives the default settings.</param>
         /// <param name="overrides">Overrides laid over the configuration; may be null.</param>
         /// <param name="breakPoints">The break points the user picked in the host (the model XML form
-        /// does not hold them); each model gets those on it. May be null.</param>
+        /// does not hold them); every model gets them all, and the split drops those not on it. May be null.</param>
         public static IList<string> Run(string configFile, IsoConfigOverrides overrides, IEnumerable<string> modelFiles, string outputFolder,
             IEnumerable<Point3d> breakPoints = null)
         {

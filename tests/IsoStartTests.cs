@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.ZenlaTro.Iso;
+using Autodesk.ZenlaTro.Iso.Core;
+using Autodesk.ZenlaTro.Iso.Data;
+using Autodesk.ZenlaTro.Iso.IO;
+using Xunit;
+
+namespace AutodeskZenlaTro.Tests
+{
+    /// <summary>
+    /// The start of the iso engine (IsoEngine.Run), called as the host example calls it: model files
+    /// in, drawing files, split and start point maps and the log out.
+    /// </summary>
+    public class IsoStartTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "IsoStartTests_" + Guid.NewGuid().ToString("N"));
+
+        public IsoStartTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        static IsoComponent Add(IsoModel model, Component comp, string className, double x0, double y0, double x1, double y1)
+        {
+            comp.ClassName = className;
+            comp.Start = new IsoPoint3d("S1", new Point3d(x0, y0, 0), 100, "FL", new Vector3d());
+            comp.End = new IsoPoint3d("S2", new Point3d(x1, y1, 0), 100, "FL", new Vector3d());
+            comp.Attributes["Size"] = "100";
+            IsoComponent isoc = new IsoComponent(comp);
+            model.Add(isoc);
+            return isoc;
+        }
+
+        static void Chain(IsoModel model, IList<IsoComponent> comps)
+        {
+            for (int i = 0; i + 1 < comps.Count; i++) model.Relate(RelationType.ConnectsTo, comps[i], comps[i + 1], "S2", "S1");
+        }
+
+        /// <summary>flange, pipe, flange, valve, flange, pipe, elbow, pipe, flange along +X, then up +Y.</summary>
+        string WriteLine(out long[] ids)
+        {
+            IsoModel model = new IsoModel();
+            Elbow elbow = new Elbow { Center = new IsoPoint3d("CP", new Point3d(2150, 0, 0), 100, null, new Vector3d()) };
+            List<IsoComponent> comps = new List<IsoComponent>
+            {
+                Add(model, new Flange(), "Flange", 0, 0, 10, 0), Add(model, new Pipe(), "Pipe", 10, 0, 1000, 0),
+                Add(model, new Flange(), "Flange", 1000, 0, 1010, 0), Add(model, new Fitting(), "Valve", 1010, 0, 1200, 0),
+                Add(model, new Flange(), "Flange", 1200, 0, 1210, 0), Add(model, new Pipe(), "Pipe", 1210, 0, 2000, 0),
+                Add(model, elbow, "Elbow", 2000, 0, 2150, 150), Add(model, new Pipe(), "Pipe", 2150, 150, 2150, 1500),
+                Add(model, new Flange(), "Flange", 2150, 1500, 2150, 1510),
+            };
+            Chain(model, comps);
+            ids = comps.Select(c => c.Id).ToArray();
+            return Save(model, "line.xml");
+        }
+
+        /// <summary>A pipe from x0 to x1 with pipeline end connections at both ends.</summary>
+        string WriteRun(string name, double x0, double x1)
+        {
+            IsoModel model = new IsoModel();
+            Chain(model, new[]
+            {
+                Add(model, new EndConnection { IsEndConnectionPipe = true }, "EndConnection", x0, 0, x0, 0),
+                Add(model, new Pipe(), "Pipe", x0, 0, x1, 0),
+                Add(model, new EndConnection { IsEndConnectionPipe = true }, "EndConnection", x1, 0, x1, 0),
+            });
+            return Save(model, name);
+        }
+
+        string Save(IsoModel model, string name)
+        {
+            string file = Path.Combine(_dir, name);
+            Util.Serialize(file, model, false);
+            return file;
+        }
+
+        string WriteConfig(string body)
+        {
+            string file = Path.Combine(_dir, "config.xml");
+            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<IsoConfigDefinition Name=\"Test\">" + body + "</IsoConfigDefinition>");
+            return file;
+        }
+
+        string Out { get { return Path.Combine(_dir, "out"); } }
+
+        static List<IsoModel> Drawings(IEnumerable<string> files)
+        {
+            return files.Where(f => f.EndsWith(".xml") && !f.EndsWith("-SplitPoints.xml") && !f.EndsWith("-StartPoint.xml"))
+                .Select(f => Util.Deserialize<IsoModel>(f)).ToList();
+        }
+
+        /// <summary>The components of a drawing without the split marks and continuations the split adds.</summary>
+        static IEnumerable<IsoComponent> Own(IsoModel drawing)
+        {
+            return drawing.Components.Where(c => !Util.IsEndConnection(c.Model));
+        }
+
+        IList<string> RunWithTwoBreakPoints(out long[] ids)
+        {
+            string line = WriteLine(out ids);
+            return IsoEngine.Run(null, null, new[] { line }, Out, new[] { new Point3d(1000, 0, 0), new Point3d(2000, 0, 0) });
+        }
+
+        [Fact]
+        public void TwoBreakPointsGiveThreeDrawingsHoldingTheInputComponents()
+        {
+            long[] ids;
+            List<IsoModel> drawings = Drawings(RunWithTwoBreakPoints(out ids));
+
+            Assert.Equal(3, drawings.Count);
+            Assert.All(drawings, d => Assert.NotEmpty(Own(d)));
+            Assert.Equal(ids.OrderBy(i => i), drawings.SelectMany(Own).Select(c => c.Id).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void SplitPointMapHoldsTheSplitPoints()
+        {
+            long[] ids;
+            string map = RunWithTwoBreakPoints(out ids).Single(f => f.EndsWith("-SplitPoints.xml"));
+
+            var points = XMLFileMapUtil.DeserializeSplitPointMap(map).lineNumbers.Single().splitPoints;
+            Assert.Equal(new[] { "1000,0,0", "2000,0,0" }, points.Select(p => p.X + "," + p.Y + "," + p.Z).OrderBy(s => s));
+        }
+
+        [Fact]
+        public void LogFileIsWritten()
+        {
+            long[] ids;
+            string log = RunWithTwoBreakPoints(out ids).Single(f => f.EndsWith(".txt"));
+
+            Assert.Equal(Path.Combine(Out, "IsoCreationLog.txt"), log);
+            Assert.Contains("1.xml", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void SpoolSplitGivesSpoolModelsWithTheirNumbers()
+        {
+            long[] ids;
+            string line = WriteLine(out ids);
+            string config = WriteConfig(@"<Split>
+  <DefaultSplitPoints><SplitPoint Filter=""Type = 'Flange'"" /></DefaultSplitPoints>
+  <Model Split=""false"" />
+  <Auto DisableAutoSplit=""true"" SplitOnCongestion=""false"" IdentifySpools=""true"" />
+  <Spool SpoolSplitMethod=""OnSize"" SizeLimits=""1500 1500 1500"" OverflowLength=""0"" />
+</Split>");
+
+            List<IsoModel> spools = Drawings(IsoEngine.Run(config, null, new[] { line }, Out));
+
+            Assert.Equal(3, spools.Count);
+            for (int i = 0; i < spools.Count; i++)
+                Assert.All(spools[i].Components, c => Assert.Equal((i + 1).ToString(), c.Model.Attributes["SpoolNumber"]));
+            Assert.Equal(ids.OrderBy(i => i), spools.SelectMany(Own).Select(c => c.Id).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void AutoSplitSplitsACongestedDrawingAtAPreferredPoint()
+        {
+            long[] ids;
+            string line = WriteLine(out ids);
+            string config = WriteConfig(@"<System MinComponents=""1 1 1"" />
+<Split>
+  <DefaultSplitPoints><SplitPoint Filter=""Type = 'Valve'"" /></DefaultSplitPoints>
+  <Model Split=""false"" />
+  <Auto DisableAutoSplit=""false"" SplitOnCongestion=""true"" CongestionLevel=""2"" />
+</Split>");
+
+            List<IsoModel> drawings = Drawings(IsoEngine.Run(config, null, new[] { line }, Out));
+
+            Assert.Equal(2, drawings.Count);
+            Assert.Equal(ids.Take(4), Own(drawings[0]).Select(c => c.Id).OrderBy(i => i));
+            Assert.Equal(ids.Skip(4), Own(drawings[1]).Select(c => c.Id).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void LinkOrderFollowsTheConnections()
+        {
+            string a = WriteRun("a.xml", 0, 1000), b = WriteRun("b.xml", 1000, 2000), c = WriteRun("c.xml", 2000, 3000);
+
+            List<IsoModel> drawings = Drawings(IsoEngine.Run(null, null, new[] { a, c, b }, Out));
+
+            Assert.Equal(new double[] { 1000, 2000, 3000 }, drawings.Select(d => d.Components.Single(x => x.Model is Pipe).Model.End.Point.X));
+        }
+
+        [Fact]
+        public void MissingModelFileFailsWithALoggedErrorAndNoDrawing()
+        {
+            string missing = Path.Combine(_dir, "missing.xml");
+
+            IList<string> files = IsoEngine.Run(null, null, new[] { missing }, Out);
+
+            Assert.Empty(Drawings(files));
+            string log = File.ReadAllText(files.Single(f => f.EndsWith(".txt")));
+            Assert.Contains("ERROR", log);
+            Assert.Contains(missing, log);
+        }
+    }
+}
