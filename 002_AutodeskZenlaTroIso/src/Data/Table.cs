@@ -155,10 +155,10 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 try
                 {
                     var info = new FileInfo(resultFile);
-                    // If the temporary file is empty, no tables produced any text and nothing is
+                    // If the temporary file holds only the UTF-8 mark, no tables produced any text and nothing is
                     // copied unless forceExport is set. In that case the method still reports
                     // success.
-                    if (forceExport || info.Length != 0)
+                    if (forceExport || info.Length > Encoding.UTF8.GetPreamble().Length)
                         File.Copy(resultFile, filePath, true);
                 }
                 catch (Exception)
@@ -187,7 +187,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 try
                 {
                     var info = new FileInfo(resultFile);
-                    if (forceExport || info.Length != 0)
+                    if (forceExport || info.Length > Encoding.UTF8.GetPreamble().Length)
                     {
                         Excel excelFile = new Excel(resultFile);
                         excelFile.SaveAsExcelFile(filePath);
@@ -284,10 +284,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
                                 Cell cell = table.Cells[row, col];
                                 if (cell.Contents == null || cell.Contents.Count == 0)
                                 {
-                                    // A separator goes after every cell except the very last cell
-                                    // of the table. The last row therefore has no trailing
-                                    // delimiter, while every earlier row ends with one.
-                                    if (row != table.Cells.BottomRow || col != table.Cells.RightColumn)
+                                    // A separator goes after every cell except the last of its row.
+                                    if (col != table.Cells.RightColumn)
                                         tableData.Append(horDelimiter);
                                     continue;
                                 }
@@ -296,7 +294,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                                 // items in the same cell are dropped.
                                 var cellData =cell.Contents[0].Value.ToString();
                                 tableData.Append(VerifyData(cellData, (type == ExportFileType.TXT)));
-                                if(row != table.Cells.BottomRow || col != table.Cells.RightColumn)
+                                if(col != table.Cells.RightColumn)
                                     tableData.Append(horDelimiter);
                             }
                             // Row breaks come after every row, and the last row of one table runs

@@ -8,8 +8,9 @@ using Autodesk.ZenlaTro.Iso.Data;
 namespace Autodesk.ZenlaTro.Iso.IO
 {
     /// <summary>
-    /// Writes each drawing model in its XML form into OutputPath, named by Util.GenerateFileName;
-    /// after the last one, the split point and start point maps.
+    /// Writes each drawing model in its XML form into OutputPath, named by Util.GenerateFileName, with
+    /// the tables its schemes export (IsoTableExport); after the last one, the split point and start
+    /// point maps.
     /// </summary>
     public class IsoModelFileWriter : ControlledService, IFileWriter<IsoModel>
     {
@@ -38,6 +39,7 @@ namespace Autodesk.ZenlaTro.Iso.IO
                 string file = Path.Combine(OutputPath, Util.GenerateFileName(model, ++number) + ".xml");
                 Util.Serialize(file, model, false);
                 _files.Add(file);
+                _files.AddRange(IsoTableExport.Write(model, OutputPath, Path.GetFileNameWithoutExtension(file), _log));
                 _log.MessageFormat(LogLevel.Info, "{0}: {1} components", file, model.Components.Count());
             }
 

@@ -1,0 +1,125 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.ZenlaTro.Iso;
+using Autodesk.ZenlaTro.Iso.Core;
+using Autodesk.ZenlaTro.Iso.Data;
+using Xunit;
+
+namespace AutodeskZenlaTro.Tests
+{
+    /// <summary>
+    /// Issue 8, through the start (IsoEngine): the bill of materials of a drawing (flange, pipe, an
+    /// equal flange) exported by its table scheme as Data.Table.ExportTable writes it.
+    /// </summary>
+    public class IsoTableExportTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "IsoTableExportTests_" + Guid.NewGuid().ToString("N"));
+
+        public IsoTableExportTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        static IsoComponent Add(IsoModel model, PipeRunComponent comp, double x0, double x1)
+        {
+            comp.Start = new IsoPoint3d("S1", new Point3d(x0, 0, 0), 100, null, new Vector3d());
+            comp.End = new IsoPoint3d("S2", new Point3d(x1, 0, 0), 100, null, new Vector3d());
+            comp.Attributes["Size"] = "100";
+            IsoComponent isoc = new IsoComponent(comp);
+            model.Add(isoc);
+            return isoc;
+        }
+
+        /// <returns>The files the start gave back that end in "_BOM." + the file type.</returns>
+        string[] Run(string rowFilter, string fileType, bool force)
+        {
+            IsoModel model = new IsoModel { LineNumber = "L100" };
+            IsoComponent a = Add(model, new Flange(), 0, 10);
+            IsoComponent pipe = Add(model, new Pipe(), 10, 1000);
+            IsoComponent b = Add(model, new Flange(), 1000, 1010);
+            model.Relate(RelationType.ConnectsTo, a, pipe, "S2", "S1");
+            model.Relate(RelationType.ConnectsTo, pipe, b, "S2", "S1");
+            string modelFile = Path.Combine(_dir, "model.xml");
+            Util.Serialize(modelFile, model, false);
+
+            string configFile = Path.Combine(_dir, "config.xml");
+            File.WriteAllText(configFile, String.Format(
+@"<?xml version=""1.0"" encoding=""utf-8""?>
+<IsoConfigDefinition xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <Data>
+    <AggregatedLists>
+      <AggregatedList xsi:type=""IsoGeneralDataListConfig"" Name=""Materials"">
+        <RowFilter Filter=""{0}"" />
+        <Index Name=""PartNumber"" />
+        <Columns><Column Name=""Type"" /><Column Name=""Size"" /></Columns>
+      </AggregatedList>
+    </AggregatedLists>
+  </Data>
+  <Table>
+    <TableSchemes>
+      <TableScheme TableType=""BOM"" Name=""BOM"">
+        <ExportToFile Export=""true"" ExportFileType=""{1}"" ForceExportOnEmptyData=""{2}"">
+          <ExportFileNaming Suffix=""_BOM"" />
+        </ExportToFile>
+      </TableScheme>
+    </TableSchemes>
+    <TableTypes><TableType Name=""Bill"" SchemeName=""BOM"" Enabled=""true"" /></TableTypes>
+    <DataLinks><DataLink TableName=""Bill"" DataListName=""Materials"" /></DataLinks>
+  </Table>
+</IsoConfigDefinition>", rowFilter, fileType, force ? "true" : "false"));
+
+            string output = Path.Combine(_dir, "out");
+            string[] files = IsoEngine.Run(configFile, null, new[] { modelFile }, output)
+                .Where(f => f.EndsWith("_BOM." + fileType.ToLowerInvariant())).ToArray();
+            Assert.All(files, f => Assert.Equal(output, Path.GetDirectoryName(f)));
+            Assert.Equal(files.Length, Directory.GetFiles(output, "*_BOM.*").Length);
+            return files;
+        }
+
+        static string[][] Read(string file, string delimiter, bool quoted)
+        {
+            return File.ReadAllLines(file).Where(l => l.Length != 0)
+                .Select(l => l.Split(new[] { delimiter }, StringSplitOptions.None).Select(f => quoted ? f.Trim('"') : f).ToArray())
+                .ToArray();
+        }
+
+        [Fact]
+        public void BillOfMaterialsIsWrittenAsCsvWithOneLinePerAggregatedRow()
+        {
+            string file = Assert.Single(Run("Existing = false", "CSV", false));
+
+            string[][] lines = Read(file, CultureInfo.CurrentCulture.TextInfo.ListSeparator, true);
+            Assert.Equal(new[] { "PartNumber", "Type", "Size", "Quantity" }, lines[0]);
+            // The two equal flanges make one row of quantity 2; the pipe's quantity is its length.
+            Assert.Equal(3, lines.Length);
+            Assert.Equal(new[] { "1", "Flange", "100", "2" }, lines[1]);
+            Assert.Equal(new[] { "Pipe", "100", "990" }, lines[2].Skip(1));
+        }
+
+        [Fact]
+        public void TxtSeparatesFieldsWithTabs()
+        {
+            string file = Assert.Single(Run("Existing = false", "TXT", false));
+
+            string[][] lines = Read(file, "\t", false);
+            Assert.Equal(new[] { "PartNumber", "Type", "Size", "Quantity" }, lines[0]);
+            Assert.Equal(new[] { "1", "Flange", "100", "2" }, lines[1]);
+        }
+
+        [Theory]
+        [InlineData(false, 0)]
+        [InlineData(true, 1)]
+        public void ListWithAllRowsFilteredOutIsWrittenOnlyWhenForced(bool force, int expected)
+        {
+            Assert.Equal(expected, Run("Existing = true", "CSV", force).Length);
+        }
+    }
+}
