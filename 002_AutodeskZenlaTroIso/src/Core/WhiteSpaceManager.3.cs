@@ -456,7 +456,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 Entity entity;
                 if (entities.ElementAt(i).ObjectId.IsNull)
                     continue;
-                entity = tr.GetObject(entities.ElementAt(i).ObjectId, OpenMode.ForRead)
+                entity = tr.GetObject(entities.ElementAt(i).ObjectId, OpenMode.ForWrite)
                                     as Entity;
                 if (entity == null)
                     continue;

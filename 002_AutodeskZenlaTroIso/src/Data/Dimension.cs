@@ -169,10 +169,10 @@ namespace Autodesk.ZenlaTro.Iso.Data
         /// </summary>
         public Dimension()
         {
-            // The default constructor sets only the suppress flags. GasketHacheMarkPositions and
-            // IntersectedDimensionGuids stay null, so TransformBy and RotateBy would throw on such
-            // an instance.
+            // The lists are made here too, so a dimension read from XML can be copied and moved.
             this.ExtensionLinesSupressStatus = new[] { false, false };
+            this.GasketHacheMarkPositions = new System.Collections.ObjectModel.Collection<IsoPoint3d>();
+            this.IntersectedDimensionGuids = new List<string>();
         } 
 
         /// <summary>

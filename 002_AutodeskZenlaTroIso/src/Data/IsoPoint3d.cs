@@ -151,6 +151,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             }
             catch (Exception)
             { }
+            reader.Skip();
         }
 
         public void WriteXml(XmlWriter writer)

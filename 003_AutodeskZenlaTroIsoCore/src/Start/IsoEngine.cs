@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
+using Autodesk.ZenlaTro.Iso.Core.Service;
 using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.ZenlaTro.Iso.IO;
 
@@ -36,6 +37,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             Controller controller = new Controller { WorkingDirectory = outputFolder };
             controller.Config.ConfigFile = String.IsNullOrEmpty(configFile) ? null : Path.GetFullPath(configFile);
             controller.Config.Overrides = overrides;
+            controller.EntityFactory = new EntityFactoryService(controller, false);
             controller.Input = new IsoModelFileSource(controller, modelFiles.Select(Path.GetFullPath), breakPoints);
             controller.Filters.Add(new IsoModelSplitFilter(controller));
             controller.Filters.Add(new IsoModelLayoutFilter(controller));

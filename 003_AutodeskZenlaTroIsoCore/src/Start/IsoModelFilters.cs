@@ -85,8 +85,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
     }
 
     /// <summary>
-    /// Lays out each drawing. The layout (entity factory, constraint manager, white-space placement)
-    /// is not wired yet, so models pass on unchanged.
+    /// Lays out each drawing (see <see cref="IsoModelLayout"/>): constraint manager, dimension text
+    /// and annotation placement.
     /// </summary>
     public class IsoModelLayoutFilter : IsoModelFilter
     {
@@ -94,7 +94,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
         public override IsoModel ProcessIsoModel(IsoModel isomodel)
         {
-            return isomodel;
+            return new IsoModelLayout(Controller).Layout(isomodel);
         }
     }
 

@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.ZenlaTro.Iso;
+using Autodesk.ZenlaTro.Iso.Core;
+using Autodesk.ZenlaTro.Iso.Core.Service;
+using Autodesk.ZenlaTro.Iso.Data;
+using Xunit;
+using IsoDimension = Autodesk.ZenlaTro.Iso.Data.Dimension;
+
+namespace AutodeskZenlaTro.Tests
+{
+    /// <summary>
+    /// Issue 7, through the start: the layout of each drawing of the example's sample (the sample's
+    /// config, model, drawing template and symbol library), with the CAD host stand-in current.
+    /// </summary>
+    public class IsoLayoutTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "IsoLayoutTests_" + Guid.NewGuid().ToString("N"));
+        static readonly Point3d[] BreakPoints = { new Point3d(1000, 0, 0), new Point3d(2000, 0, 0) };
+        // The configured (default) view direction of the sample.
+        static readonly Matrix3d View = Matrix3d.WorldToPlane(new Vector3d(1, -1, 1));
+
+        public IsoLayoutTests()
+        {
+            // The sample config names its files relative to the output folder "out" next to "sample".
+            string sample = Path.Combine(_dir, "sample");
+            Directory.CreateDirectory(sample);
+            foreach (string f in Directory.GetFiles(FindSample())) File.Copy(f, Path.Combine(sample, Path.GetFileName(f)));
+            HostApplicationServices.Current = new HostApplicationServices();
+        }
+
+        public void Dispose()
+        {
+            HostApplicationServices.Current = null;
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        static string FindSample()
+        {
+            for (DirectoryInfo d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
+            {
+                string s = Path.Combine(d.FullName, "examples", "IsoExample", "sample");
+                if (Directory.Exists(s)) return s;
+            }
+            throw new DirectoryNotFoundException("examples/IsoExample/sample");
+        }
+
+        string Sample(string name) { return Path.Combine(_dir, "sample", name); }
+        string Out { get { return Path.Combine(_dir, "out"); } }
+
+        /// <summary>The sample config with one attribute text replaced.</summary>
+        string Config(string from, string to)
+        {
+            string text = File.ReadAllText(Sample("config.xml"));
+            Assert.Contains(from, text);
+            File.WriteAllText(Sample("config.xml"), text.Replace(from, to));
+            return Sample("config.xml");
+        }
+
+        List<IsoModel> Run(string config)
+        {
+            IList<string> files = IsoEngine.Run(config, null, new[] { Sample("model.xml") }, Out, BreakPoints);
+            return files.Where(f => f.EndsWith(".xml") && !f.EndsWith("-SplitPoints.xml") && !f.EndsWith("-StartPoint.xml"))
+                .Select(f => Util.Deserialize<IsoModel>(f)).ToList();
+        }
+
+        string Log() { return File.ReadAllText(Path.Combine(Out, "IsoExample.log")); }
+
+        static Point2d InView(Point3d p) { Point3d v = p.TransformBy(View); return new Point2d(v.X, v.Y); }
+
+        /// <summary>The drawn box of a text annotation in the drawing plane.</summary>
+        static Extents3d Box(AnnotationText anno)
+        {
+            var text = new MText { Contents = anno.Content, Attachment = anno.Align };
+            text.TransformBy(anno.Transform);
+            text.TransformBy(View);
+            return text.GeometricExtents;
+        }
+
+        static bool Overlap(Extents3d a, Extents3d b)
+        {
+            return a.MinPoint.X < b.MaxPoint.X && b.MinPoint.X < a.MaxPoint.X && a.MinPoint.Y < b.MaxPoint.Y && b.MinPoint.Y < a.MaxPoint.Y;
+        }
+
+        /// <summary>Whether the segment a-b runs through the box (clipped against its four sides).</summary>
+        static bool Crosses(Point2d a, Point2d b, Extents3d e)
+        {
+            double t0 = 0, t1 = 1, dx = b.X - a.X, dy = b.Y - a.Y;
+            double[] p = { -dx, dx, -dy, dy };
+            double[] q = { a.X - e.MinPoint.X, e.MaxPoint.X - a.X, a.Y - e.MinPoint.Y, e.MaxPoint.Y - a.Y };
+            for (int i = 0; i < 4; i++)
+            {
+                if (p[i] == 0) { if (q[i] < 0) return false; continue; }
+                double r = q[i] / p[i];
+                if (p[i] < 0) t0 = Math.Max(t0, r); else t1 = Math.Min(t1, r);
+                if (t0 > t1) return false;
+            }
+            return true;
+        }
+
+        /// <summary>Every text annotation of the drawing lies off the pipes' lines and off the others.</summary>
+        static void AssertInFreeSpace(IsoModel drawing)
+        {
+            var pipes = drawing.Components.Where(c => c.Representation is Pipe).Select(c => c.Representation).ToList();
+            var boxes = new List<Extents3d>();
+            foreach (AnnotationText anno in drawing.Components.Select(c => c.Representation).OfType<AnnotationText>())
+            {
+                Extents3d box = Box(anno);
+                Assert.False(pipes.Any(p => Crosses(InView(p.Start), InView(p.End), box)), anno.Content + " lies on a pipe");
+                Assert.False(boxes.Any(b => Overlap(b, box)), anno.Content + " lies on another annotation");
+                boxes.Add(box);
+            }
+        }
+
+        [Fact]
+        public void EachAnnotationOfTheSampleIsPlacedInFreeSpace()
+        {
+            List<IsoModel> drawings = Run(Config("AnnotationOptimization Enabled=\"true\"", "AnnotationOptimization Enabled=\"false\""));
+
+            Assert.Equal(3, drawings.Count);
+            // The four annotations start on their pipe or valve; each drawing keeps its own.
+            Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
+            Assert.All(drawings, AssertInFreeSpace);
+        }
+
+        [Fact]
+        public void OptimisationSearchesAndKeepsTheAnnotationsInFreeSpace()
+        {
+            List<IsoModel> drawings = Run(Config("<Logging LogLevel=\"Info\" />", "<Logging LogLevel=\"Debug\" />"));
+
+            Assert.Contains("Final severity", Log());
+            Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
+            Assert.All(drawings, AssertInFreeSpace);
+        }
+
+        [Fact]
+        public void DimensionTextOnAPipeIsPlacedOffIt()
+        {
+            var controller = new Controller { WorkingDirectory = Directory.CreateDirectory(Out).FullName };
+            controller.Config.ConfigFile = Sample("config.xml");
+            controller.EntityFactory = new EntityFactoryService(controller, false);
+            controller.Init();
+            try
+            {
+                IsoModel model = Util.Deserialize<IsoModel>(Sample("model.xml"));
+                model.Controller = controller;
+                IsoComponent dimComp = model.Components.Single(c => c.Representation is IsoDimension && ((IsoDimension)c.Representation).RibbonPlane.YAxis.Length < 0.01);
+                var dim = (IsoDimension)dimComp.Representation;
+                Point2d a = InView(dim.Start), b = InView(dim.End);
+                var first = (RotatedDimension)controller.EntityFactory.AsEntities(dim).Single().Entity;
+                var parts = new DBObjectCollection();
+                first.Explode(parts);
+                double textHeight = parts.OfType<MText>().Single().ActualHeight;
+                Assert.True(new LineSegment2d(a, b).GetDistanceTo(InView(first.TextPosition)) < textHeight / 2, "text starts on the pipe");
+
+                IsoModel laidOut = new IsoModelLayout(controller).Layout(model);
+
+                dim = (IsoDimension)laidOut.FindComponentById(dimComp.Id).Representation;
+                Assert.True(dim.TextPositionOverride);
+                Assert.True(new LineSegment2d(a, b).GetDistanceTo(InView(dim.TextPosition)) > textHeight / 2, "text placed off the pipe");
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+        }
+
+        [Fact]
+        public void FittingsAreDrawnAsTheirLibrarySymbolsOrThePlaceholder()
+        {
+            var controller = new Controller { WorkingDirectory = Directory.CreateDirectory(Out).FullName };
+            controller.Config.ConfigFile = Sample("config.xml");
+            controller.EntityFactory = new EntityFactoryService(controller, false);
+            controller.Init();
+            try
+            {
+                IsoModel model = Util.Deserialize<IsoModel>(Sample("model.xml"));
+                Func<string, BlockReference> symbol = name => (BlockReference)controller.EntityFactory
+                    .AsEntities(model.Components.Single(c => ((c.Representation as Fitting)?.SymbolName) == name).Representation).Single().Entity;
+
+                Assert.Equal("GateValve", symbol("GateValve").Name);
+                Assert.Equal("JUSLSTA", symbol("BlindFlange").Name);
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+            Assert.Contains("Symbol Name: BlindFlange", Log());
+        }
+    }
+}
