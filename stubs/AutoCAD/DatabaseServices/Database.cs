@@ -69,8 +69,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return o.ObjectId;
         }
 
-        internal void Remove(DBObject o) { _objects.Remove(o.ObjectId.Handle); }
-
         // Copies the source objects into the owner (a symbol table or a dictionary) of this
         // database. An existing record of the same name is kept and mapped to (Ignore).
         // References between cloned objects are not translated.

@@ -176,7 +176,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class RotatedDimension : LinearDimensionBase
     {
         Vector3d _dir = G.V(1, 0, 0);
-        public RotatedDimension() { }
         public RotatedDimension(double rotation, Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
         {
             Rotation = rotation; XLine1Point = line1Point; XLine2Point = line2Point; DimLinePoint = dimensionLinePoint;

@@ -134,7 +134,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Line : Curve
     {
-        public Line() { }
         public Line(Point3d pointer1, Point3d pointer2) { StartPoint = pointer1; EndPoint = pointer2; }
         Point3d _s, _e;
         public override Point3d StartPoint { get { return _s; } set { _s = value; } }
@@ -170,7 +169,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Arc : Circle
     {
         double _a0, _a1;
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle) : this(center, Vector3d.ZAxis, radius, startAngle, endAngle) { }
         public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle)
         {
@@ -209,7 +207,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Polyline3d : PolyBase
     {
-        public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
             foreach (Point3d p in vertices) V.Add(p);
@@ -221,7 +218,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Solid : Entity
     {
         Point3d[] _p;
-        public Solid() { _p = new Point3d[4]; }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) : this(pointer1, pointer2, pointer3, pointer3) { }
         public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) { _p = new[] { pointer1, pointer2, pointer3, pointer4 }; }
         internal override IEnumerable<Point3d> Pts() { return _p; }

@@ -45,7 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double WidthFactor { get; set; } = 1;
         public double Oblique { get; set; }
         public double Rotation { get { return F.Rotation; } set { F.Rotation = value; } }
-        public Vector3d Normal { get { return F.Normal; } set { F.Normal = value; } }
         public string TextString { get; set; } = "";
         Point3d[] Box() { return F.Ring(0, 0, (TextString ?? "").Length * Height * WidthFactor, Height); }
         internal override IEnumerable<Point3d> Pts() { return Box().Take(4); }

@@ -12,8 +12,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Yaxis { get; }
         public Vector3d Zaxis { get; }
 
-        public static bool operator ==(CoordinateSystem3d a, CoordinateSystem3d b) => a.Equals(b);
-        public static bool operator !=(CoordinateSystem3d a, CoordinateSystem3d b) => !a.Equals(b);
         public bool Equals(CoordinateSystem3d o) => Origin == o.Origin && Xaxis == o.Xaxis && Yaxis == o.Yaxis && Zaxis == o.Zaxis;
         public override bool Equals(object o) => o is CoordinateSystem3d c && Equals(c);
         public override int GetHashCode() => ((Origin.GetHashCode() * 397 ^ Xaxis.GetHashCode()) * 397 ^ Yaxis.GetHashCode()) * 397 ^ Zaxis.GetHashCode();

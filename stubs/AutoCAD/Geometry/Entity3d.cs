@@ -26,8 +26,7 @@ namespace Autodesk.AutoCAD.Geometry
 
     public class PointOnCurve3d : PointEntity3d
     {
-        internal PointOnCurve3d(Curve3d curve, double parameter) { Parameter = parameter; Point = curve.EvaluatePoint(parameter); }
-        public double Parameter { get; }
+        internal PointOnCurve3d(Curve3d curve, double parameter) { Point = curve.EvaluatePoint(parameter); }
     }
 
     public abstract class Curve3d : Entity3d

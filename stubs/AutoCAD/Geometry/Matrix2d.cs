@@ -19,19 +19,8 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix2d(new double[] { c, -s, center.X - c * center.X + s * center.Y, s, c, center.Y - s * center.X - c * center.Y, 0, 0, 1 });
         }
 
-        public static Matrix2d operator *(Matrix2d a, Matrix2d b)
-        {
-            double[] x = a.M, y = b.M, r = new double[9];
-            for (int i = 0; i < 3; i++)
-                for (int j = 0; j < 3; j++)
-                    r[i * 3 + j] = x[i * 3] * y[j] + x[i * 3 + 1] * y[3 + j] + x[i * 3 + 2] * y[6 + j];
-            return new Matrix2d(r);
-        }
-
         internal Point2d Apply(Point2d p) { double[] m = M; return new Point2d(m[0] * p.X + m[1] * p.Y + m[2], m[3] * p.X + m[4] * p.Y + m[5]); }
 
-        public static bool operator ==(Matrix2d a, Matrix2d b) => a.Equals(b);
-        public static bool operator !=(Matrix2d a, Matrix2d b) => !a.Equals(b);
         public bool Equals(Matrix2d o)
         {
             double[] a = M, b = o.M;

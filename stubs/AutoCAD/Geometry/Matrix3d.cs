@@ -132,8 +132,6 @@ namespace Autodesk.AutoCAD.Geometry
                                 m[8] * v.X + m[9] * v.Y + m[10] * v.Z);
         }
 
-        public static bool operator ==(Matrix3d a, Matrix3d b) => a.Equals(b);
-        public static bool operator !=(Matrix3d a, Matrix3d b) => !a.Equals(b);
         public bool Equals(Matrix3d o)
         {
             double[] a = M, b = o.M;

@@ -26,12 +26,9 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
-        public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
         public static Point2d operator *(Point2d p, double s) => new Point2d(p.X * s, p.Y * s);
         public static Point2d operator /(Point2d p, double s) => new Point2d(p.X / s, p.Y / s);
-        public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-        public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
         public bool Equals(Point2d p) => X.Equals(p.X) && Y.Equals(p.Y);
         public override bool Equals(object o) => o is Point2d p && Equals(p);
         public override int GetHashCode() => X.GetHashCode() * 397 ^ Y.GetHashCode();

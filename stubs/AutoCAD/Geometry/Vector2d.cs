@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
         public Vector2d GetNormal() { double l = Length; return l == 0 ? this : this / l; }
-        public Vector2d Negate() => new Vector2d(-X, -Y);
         public double GetAngleTo(Vector2d v) => Math.Atan2(Math.Abs(X * v.Y - Y * v.X), DotProduct(v));
         public Vector2d RotateBy(double angle) { double c = Math.Cos(angle), s = Math.Sin(angle); return new Vector2d(X * c - Y * s, X * s + Y * c); }
         public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
@@ -30,12 +29,8 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => a.Negate();
         public static Vector2d operator *(Vector2d a, double s) => new Vector2d(a.X * s, a.Y * s);
-        public static Vector2d operator *(double s, Vector2d a) => a * s;
         public static Vector2d operator /(Vector2d a, double s) => new Vector2d(a.X / s, a.Y / s);
-        public static bool operator ==(Vector2d a, Vector2d b) => a.Equals(b);
-        public static bool operator !=(Vector2d a, Vector2d b) => !a.Equals(b);
         public bool Equals(Vector2d v) => X.Equals(v.X) && Y.Equals(v.Y);
         public override bool Equals(object o) => o is Vector2d v && Equals(v);
         public override int GetHashCode() => X.GetHashCode() * 397 ^ Y.GetHashCode();

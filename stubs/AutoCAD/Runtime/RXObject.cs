@@ -6,8 +6,7 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public abstract class DisposableWrapper : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-        public virtual void Dispose() { IsDisposed = true; }
+        public virtual void Dispose() { }
     }
 
     public abstract class RXObject : DisposableWrapper
@@ -19,14 +18,13 @@ namespace Autodesk.AutoCAD.Runtime
     public sealed class RXClass : RXObject
     {
         static readonly Dictionary<Type, RXClass> _all = new Dictionary<Type, RXClass>();
-        RXClass(Type t) { Name = t.Name; }
-        public string Name { get; private set; }
+        RXClass() { }
         public static new RXClass GetClass(Type type)
         {
             lock (_all)
             {
                 RXClass c;
-                if (!_all.TryGetValue(type, out c)) _all[type] = c = new RXClass(type);
+                if (!_all.TryGetValue(type, out c)) _all[type] = c = new RXClass();
                 return c;
             }
         }
