@@ -49,6 +49,16 @@ namespace AutodeskZenlaTro.Tests
             throw new DirectoryNotFoundException("examples/IsoExample/sample");
         }
 
+        /// <summary>A controller on the sample config, initialized as IsoEngine.Run does.</summary>
+        Controller InitController()
+        {
+            var controller = new Controller { WorkingDirectory = Directory.CreateDirectory(Out).FullName };
+            controller.Config.ConfigFile = Sample("config.xml");
+            controller.EntityFactory = new EntityFactoryService(controller, false);
+            controller.Init();
+            return controller;
+        }
+
         string Sample(string name) { return Path.Combine(_dir, "sample", name); }
         string Out { get { return Path.Combine(_dir, "out"); } }
 
@@ -140,10 +150,7 @@ namespace AutodeskZenlaTro.Tests
         [Fact]
         public void DimensionTextOnAPipeIsPlacedOffIt()
         {
-            var controller = new Controller { WorkingDirectory = Directory.CreateDirectory(Out).FullName };
-            controller.Config.ConfigFile = Sample("config.xml");
-            controller.EntityFactory = new EntityFactoryService(controller, false);
-            controller.Init();
+            Controller controller = InitController();
             try
             {
                 IsoModel model = Util.Deserialize<IsoModel>(Sample("model.xml"));
@@ -172,10 +179,7 @@ namespace AutodeskZenlaTro.Tests
         [Fact]
         public void FittingsAreDrawnAsTheirLibrarySymbolsOrThePlaceholder()
         {
-            var controller = new Controller { WorkingDirectory = Directory.CreateDirectory(Out).FullName };
-            controller.Config.ConfigFile = Sample("config.xml");
-            controller.EntityFactory = new EntityFactoryService(controller, false);
-            controller.Init();
+            Controller controller = InitController();
             try
             {
                 IsoModel model = Util.Deserialize<IsoModel>(Sample("model.xml"));
