@@ -17,7 +17,7 @@ namespace AutodeskZenlaTro.Tests
     /// 002: a style file loaded through the Controller's ConfigService, and an IsoModel round trip
     /// through its XML form.
     /// </summary>
-    public class IsoConfigAndModelTests : IDisposable
+    public class IsoConfigAndModelTests : TempFolderTest
     {
         const string StyleXml =
 @"<?xml version=""1.0"" encoding=""utf-8""?>
@@ -40,18 +40,6 @@ namespace AutodeskZenlaTro.Tests
     <FieldFilter Name=""SmallSizes"" Template=""Size = '{0}' OR Size = '{1}'"" Fields=""2 4"" />
   </Filters>
 </IsoConfigDefinition>";
-
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "IsoConfigAndModelTests_" + Guid.NewGuid().ToString("N"));
-
-        public IsoConfigAndModelTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
 
         Controller NewController(string configFile, IsoConfigOverrides overrides)
         {

@@ -17,9 +17,8 @@ namespace AutodeskZenlaTro.Tests
     /// Issue 7, through the start: the layout of each drawing of the example's sample (the sample's
     /// config, model, drawing template and symbol library), with the CAD host stand-in current.
     /// </summary>
-    public class IsoLayoutTests : IDisposable
+    public class IsoLayoutTests : TempFolderTest
     {
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "IsoLayoutTests_" + Guid.NewGuid().ToString("N"));
         static readonly Point3d[] BreakPoints = { new Point3d(1000, 0, 0), new Point3d(2000, 0, 0) };
         // The configured (default) view direction of the sample.
         static readonly Matrix3d View = Matrix3d.WorldToPlane(new Vector3d(1, -1, 1));
@@ -33,10 +32,10 @@ namespace AutodeskZenlaTro.Tests
             HostApplicationServices.Current = new HostApplicationServices();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             HostApplicationServices.Current = null;
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
+            base.Dispose();
         }
 
         static string FindSample()

@@ -15,19 +15,8 @@ namespace AutodeskZenlaTro.Tests
     /// The start of the iso engine (IsoEngine.Run), called as the host example calls it: model files
     /// in, drawing files, split and start point maps and the log out.
     /// </summary>
-    public class IsoStartTests : IDisposable
+    public class IsoStartTests : TempFolderTest
     {
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "IsoStartTests_" + Guid.NewGuid().ToString("N"));
-
-        public IsoStartTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
 
         static IsoComponent Add(IsoModel model, Component comp, string className, double x0, double y0, double x1, double y1)
         {

@@ -14,19 +14,8 @@ namespace AutodeskZenlaTro.Tests
     /// Issue 8, through the start (IsoEngine): the bill of materials of a drawing (flange, pipe, an
     /// equal flange) exported by its table scheme as Data.Table.ExportTable writes it.
     /// </summary>
-    public class IsoTableExportTests : IDisposable
+    public class IsoTableExportTests : TempFolderTest
     {
-        readonly string _dir = Path.Combine(Path.GetTempPath(), "IsoTableExportTests_" + Guid.NewGuid().ToString("N"));
-
-        public IsoTableExportTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(_dir, true); } catch (IOException) { }
-        }
 
         static IsoComponent Add(IsoModel model, PipeRunComponent comp, double x0, double x1)
         {
