@@ -27,8 +27,13 @@ namespace AutodeskZenlaTro.Tests
             return isoc;
         }
 
+        /// <param name="list">The list's index and columns.</param>
+        /// <param name="models">How many copies of the model the run takes, each its own drawing.</param>
+        /// <param name="edit">Called with the model and its components (flange, pipe, flange) before it is saved.</param>
         /// <returns>The files the start gave back that end in "_BOM." + the file type.</returns>
-        string[] Run(string rowFilter, string fileType, bool force)
+        string[] Run(string rowFilter, string fileType, bool force,
+            string list = @"<Index Name=""PartNumber"" /><Columns><Column Name=""Type"" /><Column Name=""Size"" /></Columns>",
+            int models = 1, Action<IsoModel, IsoComponent[]> edit = null)
         {
             IsoModel model = new IsoModel { LineNumber = "L100" };
             IsoComponent a = Add(model, new Flange(), 0, 10);
@@ -36,8 +41,9 @@ namespace AutodeskZenlaTro.Tests
             IsoComponent b = Add(model, new Flange(), 1000, 1010);
             model.Relate(RelationType.ConnectsTo, a, pipe, "S2", "S1");
             model.Relate(RelationType.ConnectsTo, pipe, b, "S2", "S1");
-            string modelFile = Path.Combine(_dir, "model.xml");
-            Util.Serialize(modelFile, model, false);
+            if (edit != null) edit(model, new[] { a, pipe, b });
+            string[] modelFiles = Enumerable.Range(1, models).Select(i => Path.Combine(_dir, "model" + i + ".xml")).ToArray();
+            foreach (string modelFile in modelFiles) Util.Serialize(modelFile, model, false);
 
             string configFile = Path.Combine(_dir, "config.xml");
             File.WriteAllText(configFile, String.Format(
@@ -47,8 +53,7 @@ namespace AutodeskZenlaTro.Tests
     <AggregatedLists>
       <AggregatedList xsi:type=""IsoGeneralDataListConfig"" Name=""Materials"">
         <RowFilter Filter=""{0}"" />
-        <Index Name=""PartNumber"" />
-        <Columns><Column Name=""Type"" /><Column Name=""Size"" /></Columns>
+        {3}
       </AggregatedList>
     </AggregatedLists>
   </Data>
@@ -63,10 +68,10 @@ namespace AutodeskZenlaTro.Tests
     <TableTypes><TableType Name=""Bill"" SchemeName=""BOM"" Enabled=""true"" /></TableTypes>
     <DataLinks><DataLink TableName=""Bill"" DataListName=""Materials"" /></DataLinks>
   </Table>
-</IsoConfigDefinition>", rowFilter, fileType, force ? "true" : "false"));
+</IsoConfigDefinition>", rowFilter, fileType, force ? "true" : "false", list));
 
             string output = Path.Combine(_dir, "out");
-            string[] files = IsoEngine.Run(configFile, null, new[] { modelFile }, output)
+            string[] files = IsoEngine.Run(configFile, null, modelFiles, output)
                 .Where(f => f.EndsWith("_BOM." + fileType.ToLowerInvariant())).ToArray();
             Assert.All(files, f => Assert.Equal(output, Path.GetDirectoryName(f)));
             Assert.Equal(files.Length, Directory.GetFiles(output, "*_BOM.*").Length);
@@ -101,6 +106,40 @@ namespace AutodeskZenlaTro.Tests
             string[][] lines = Read(file, "\t", false);
             Assert.Equal(new[] { "PartNumber", "Type", "Size", "Quantity" }, lines[0]);
             Assert.Equal(new[] { "1", "Flange", "100", "2" }, lines[1]);
+        }
+
+        [Fact]
+        public void MaterialsOfTheModelFileFillTheirColumnOnEveryRow()
+        {
+            string file = Assert.Single(Run("Existing = false", "CSV", false,
+                @"<Columns><Column Name=""Type"" /><Column Name=""Grade"" /></Columns>", 1, (model, comps) =>
+                {
+                    model.Materials["M1"] = new AttributeDictionary { { "Grade", "A105" } };
+                    model.Materials["M2"] = new AttributeDictionary { { "Grade", "A106" } };
+                    ((PipeRunComponent)comps[0].Model).Code = "M1";
+                    ((PipeRunComponent)comps[1].Model).Code = "M2";
+                    ((PipeRunComponent)comps[2].Model).Code = "M1";
+                }));
+
+            string[][] lines = Read(file, CultureInfo.CurrentCulture.TextInfo.ListSeparator, true);
+            Assert.Equal(new[] { "Type", "Grade", "Quantity" }, lines[0]);
+            Assert.Equal(new[] { "Flange", "A105", "2" }, lines[1]);
+            Assert.Equal(new[] { "Pipe", "A106", "990" }, lines[2]);
+        }
+
+        [Theory]
+        [InlineData(true, "3")]
+        [InlineData(false, "1")]
+        public void ContinuousIndexingNumbersOnAcrossTheDrawingsOfARun(bool continuous, string secondStart)
+        {
+            string[] files = Run("Existing = false", "CSV", false, String.Format(
+                @"<Index Name=""PartNumber"" ContinuousIndexing=""{0}"" /><Columns><Column Name=""Type"" /><Column Name=""Size"" /></Columns>",
+                continuous ? "true" : "false"), 2);
+
+            Assert.Equal(2, files.Length);
+            string separator = CultureInfo.CurrentCulture.TextInfo.ListSeparator;
+            Assert.Equal(new[] { "1", "2" }, Read(files[0], separator, true).Skip(1).Select(l => l[0]));
+            Assert.Equal(secondStart, Read(files[1], separator, true)[1][0]);
         }
 
         [Theory]

@@ -43,10 +43,10 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
 			while (reader.NodeType != XmlNodeType.EndElement)
 			{
-				reader.ReadStartElement(ITEM);
-				// The Key attribute is read after ReadStartElement; a duplicate key makes Add
-				// throw.
+				// The Key attribute is read before ReadStartElement leaves the element; a duplicate
+				// key makes Add throw.
 				string key = reader.GetAttribute(KEY);
+				reader.ReadStartElement(ITEM);
 				TValue value = (TValue)_valueSerializer.Deserialize(reader);
 				Add(key, value);
 				reader.ReadEndElement();

@@ -38,6 +38,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
             controller.Config.ConfigFile = String.IsNullOrEmpty(configFile) ? null : Path.GetFullPath(configFile);
             controller.Config.Overrides = overrides;
             controller.EntityFactory = new EntityFactoryService(controller, false);
+            // Continuous indexing numbers each list on from the drawings issued before it in this run.
+            controller.Data.UpdateLastIndex = true;
             controller.Input = new IsoModelFileSource(controller, modelFiles.Select(Path.GetFullPath), breakPoints);
             controller.Filters.Add(new IsoModelSplitFilter(controller));
             controller.Filters.Add(new IsoModelLayoutFilter(controller));

@@ -1665,8 +1665,8 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
                     if (!(table.Columns.Contains(key)))
                     {
                         table.Columns.Add(key, typeof(string));
-                        row[key] = attributes[key];
                     }
+                    row[key] = attributes[key];
                 }
             }
         }
