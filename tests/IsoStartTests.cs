@@ -96,7 +96,7 @@ namespace AutodeskZenlaTro.Tests
         IList<string> RunWithTwoBreakPoints(out long[] ids)
         {
             string line = WriteLine(out ids);
-            return IsoEngine.Run(null, null, new[] { line }, Out, new[] { new Point3d(1000, 0, 0), new Point3d(2000, 0, 0) });
+            return IsoEngine.Run(WriteConfig(""), null, new[] { line }, Out, new[] { new Point3d(1000, 0, 0), new Point3d(2000, 0, 0) });
         }
 
         [Fact]
@@ -174,9 +174,73 @@ namespace AutodeskZenlaTro.Tests
         {
             string a = WriteRun("a.xml", 0, 1000), b = WriteRun("b.xml", 1000, 2000), c = WriteRun("c.xml", 2000, 3000);
 
-            List<IsoModel> drawings = Drawings(IsoEngine.Run(null, null, new[] { a, c, b }, Out));
+            List<IsoModel> drawings = Drawings(IsoEngine.Run(WriteConfig(""), null, new[] { a, c, b }, Out));
 
             Assert.Equal(new double[] { 1000, 2000, 3000 }, drawings.Select(d => d.Components.Single(x => x.Model is Pipe).Model.End.Point.X));
+        }
+
+        [Fact]
+        public void MapsAndOrderFollowEachModelTheCongestionCutsAndTheStartPoint()
+        {
+            long[] ids;
+            string line = WriteLine(out ids);
+            IsoModel other = new IsoModel();
+            Chain(other, new[] { Add(other, new Pipe(), "Pipe", 0, 3000, 1000, 3000), Add(other, new Pipe(), "Pipe", 1000, 3000, 2000, 3000) });
+            string config = WriteConfig(@"<System MinComponents=""1 1 1"" />
+<Split>
+  <DefaultSplitPoints><SplitPoint Filter=""Type = 'Flange'"" /></DefaultSplitPoints>
+  <Model Split=""true"" ModelSplitMethod=""ModelBreakPoint"" />
+  <Auto DisableAutoSplit=""false"" SplitOnCongestion=""true"" CongestionLevel=""2"" />
+</Split>");
+
+            IList<string> files = IsoEngine.Run(config, null, new[] { line, Save(other, "other.xml") }, Out,
+                new[] { new Point3d(2000, 0, 0), new Point3d(1000, 3000, 0) }, new[] { new Point3d(2150, 1000, 0) });
+
+            // Each model's break point, resolved against its own model, and the congestion cut at a flange.
+            var split = XMLFileMapUtil.DeserializeSplitPointMap(files.Single(f => f.EndsWith("-SplitPoints.xml"))).lineNumbers.Single().splitPoints;
+            Assert.Equal(new[] { "1000,3000,0", "1010,0,0", "2000,0,0" }, split.Select(p => p.X + "," + p.Y + "," + p.Z).OrderBy(p => p));
+            var start = XMLFileMapUtil.DeserializeStartPointMap(files.Single(f => f.EndsWith("-StartPoint.xml"))).lineNumbers.Single().startPoints.Single();
+            Assert.Equal("2150,1000,0", start.X + "," + start.Y + "," + start.Z);
+            // The drawing holding the start point comes first, then the line back to its free end.
+            List<IsoModel> drawings = Drawings(files);
+            Assert.Equal(5, drawings.Count);
+            Assert.Equal(new[] { ids.Skip(6), ids.Skip(3).Take(3), ids.Take(3) },
+                drawings.Take(3).Select(d => Own(d).Select(c => c.Id).OrderBy(i => i)));
+        }
+
+        static ThreePortFitting Tee(double x)
+        {
+            return new ThreePortFitting
+            {
+                Center = new IsoPoint3d("CP", new Point3d(x, 0, 0), 100, null, new Vector3d()),
+                Branch1 = new IsoPoint3d("S3", new Point3d(x, 50, 0), 100, "FL", new Vector3d()),
+            };
+        }
+
+        [Fact]
+        public void CongestedLoopIsCutAtAPreferredPointOnEachPath()
+        {
+            IsoModel loop = new IsoModel();
+            IsoComponent t1 = Add(loop, Tee(0), "Tee", -50, 0, 50, 0), t2 = Add(loop, Tee(2000), "Tee", 1950, 0, 2050, 0);
+            Chain(loop, new[] { t1, Add(loop, new Pipe(), "Pipe", 50, 0, 900, 0), Add(loop, new Fitting(), "Valve", 900, 0, 1100, 0), Add(loop, new Pipe(), "Pipe", 1100, 0, 1950, 0), t2 });
+            IsoComponent up = Add(loop, new Pipe(), "Pipe", 0, 50, 0, 1000), down = Add(loop, new Pipe(), "Pipe", 2000, 1000, 2000, 50);
+            Chain(loop, new[]
+            {
+                up, Add(loop, new Pipe(), "Pipe", 0, 1000, 990, 1000), Add(loop, new Flange(), "Flange", 990, 1000, 1000, 1000),
+                Add(loop, new Flange(), "Flange", 1000, 1000, 1010, 1000), Add(loop, new Pipe(), "Pipe", 1010, 1000, 2000, 1000), down,
+            });
+            loop.Relate(RelationType.ConnectsTo, t1, up, "S3", "S1");
+            loop.Relate(RelationType.ConnectsTo, down, t2, "S2", "S3");
+            string config = WriteConfig(@"<System MinComponents=""4 4 4"" />
+<Split>
+  <DefaultSplitPoints><SplitPoint Filter=""Type = 'Valve' OR Type = 'Flange'"" /></DefaultSplitPoints>
+  <Model Split=""false"" />
+  <Auto DisableAutoSplit=""false"" SplitOnCongestion=""true"" CongestionLevel=""1"" />
+</Split>");
+
+            IList<string> files = IsoEngine.Run(config, null, new[] { Save(loop, "loop.xml") }, Out);
+
+            Assert.Equal(2, Drawings(files).Count);
         }
 
         [Fact]
@@ -184,7 +248,7 @@ namespace AutodeskZenlaTro.Tests
         {
             string missing = Path.Combine(_dir, "missing.xml");
 
-            IList<string> files = IsoEngine.Run(null, null, new[] { missing }, Out);
+            IList<string> files = IsoEngine.Run(WriteConfig(""), null, new[] { missing }, Out);
 
             Assert.Empty(Drawings(files));
             string log = File.ReadAllText(files.Single(f => f.EndsWith(".txt")));

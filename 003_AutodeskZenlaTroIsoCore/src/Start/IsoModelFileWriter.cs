@@ -9,8 +9,7 @@ namespace Autodesk.ZenlaTro.Iso.IO
 {
     /// <summary>
     /// Writes each drawing model in its XML form into OutputPath, named by Util.GenerateFileName, with
-    /// the tables its schemes export (IsoTableExport); after the last one, the split point and start
-    /// point maps.
+    /// the tables its schemes export (IsoTableExport).
     /// </summary>
     public class IsoModelFileWriter : ControlledService, IFileWriter<IsoModel>
     {
@@ -42,18 +41,6 @@ namespace Autodesk.ZenlaTro.Iso.IO
                 _files.AddRange(IsoTableExport.Write(model, OutputPath, Path.GetFileNameWithoutExtension(file), _log));
                 _log.MessageFormat(LogLevel.Info, "{0}: {1} components", file, model.Components.Count());
             }
-
-            // The map files are named by the line number; the files they add or rewrite count as written.
-            var before = Directory.GetFiles(OutputPath).ToDictionary(f => f, File.GetLastWriteTimeUtc);
-            if (XMLFileMapUtil.Model != null)
-            {
-                XMLFileMapUtil.StartPointOnPipeLineRef = XMLFileMapUtil.Model.LineNumber;
-                XMLFileMapUtil.SerializeSplitPointMap(OutputPath);
-                XMLFileMapUtil.SerializeStartPointMap(OutputPath);
-            }
-            string log = Path.GetFullPath(Controller.Log.LogFilePath ?? OutputPath);
-            _files.AddRange(Directory.GetFiles(OutputPath).Where(f => !_files.Contains(f) && f != log &&
-                (!before.ContainsKey(f) || before[f] != File.GetLastWriteTimeUtc(f))));
         }
     }
 }

@@ -3,13 +3,15 @@ using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Data;
+using Autodesk.ZenlaTro.Iso.IO;
 using Autodesk.ZenlaTro.Iso.Properties;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {
     /// <summary>
     /// Splits each model into drawings: at its break points by the configured model split method,
-    /// then automatically where a drawing is too congested, then into spools.
+    /// then automatically where a drawing is too congested, then into spools; then writes the
+    /// model's split point and start point maps into the writer's output folder.
     /// </summary>
     public class IsoModelSplitFilter : IsoModelCacheFilter
     {
@@ -21,6 +23,9 @@ namespace Autodesk.ZenlaTro.Iso.Core
             IsoConfigDefinition settings = Controller.Config.Settings;
             IsoSplitConfig split = settings.Split;
             IEnumerable<IsoModel> models = new[] { isomodel };
+            // The split infos of this model are resolved against it alone.
+            XMLFileMapUtil.CleanSplitPointInfos();
+            XMLFileMapUtil.Model = null;
             if (split.Model.Split)
             {
                 bool needSplit = false;
@@ -28,16 +33,24 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 models = new IsoModelSplitter(Controller).ModelBasedSplit(isomodel, points, ref needSplit).ToList();
                 _log.Message(LogLevel.Info, needSplit ? Resources.ModelSplitDoneInfo : Resources.ModelSplitNotDoneInfo);
             }
+            if (XMLFileMapUtil.Model == null) XMLFileMapUtil.Model = isomodel.DeepClone();
             if (!split.Auto.DisableAutoSplit && split.Auto.SplitOnCongestion)
                 models = models.SelectMany(AutoSplit).ToList();
             if (split.Auto.IdentifySpools)
                 models = models.SelectMany(SpoolSplit).ToList();
+
+            string outputPath = ((IFileWriter<IsoModel>)Controller.Output).OutputPath;
+            XMLFileMapUtil.StartPointOnPipeLineRef = isomodel.LineNumber;
+            XMLFileMapUtil.SerializeSplitPointMap(outputPath);
+            XMLFileMapUtil.SerializeStartPointMap(outputPath);
             return models;
         }
 
         /// <summary>
-        /// Splits a drawing that is complex enough at the preferred split point, level by level, with
-        /// the best split ratio of at least System.NoSplitRatio; each piece is split again.
+        /// Splits a drawing that is complex enough at the preferred split point (two of them where the
+        /// drawing holds a loop, which one cut does not divide), level by level, with the best split
+        /// ratio of at least System.NoSplitRatio; each piece is split again. The split infos of a kept
+        /// split go into the split point map.
         /// </summary>
         private IEnumerable<IsoModel> AutoSplit(IsoModel model)
         {
@@ -54,14 +67,18 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 IEnumerable<Point3d> points = SplitterBase.GetPotentialSplitPoints(model, filters, level, settings.Split.Auto.SpoolSplit);
                 IEnumerable<IEnumerable<Point3d>> combinations = SplitterBase.GetSplitPointsCombinations(model, 1, points);
                 if (combinations == null) continue;
+                if (inLoops)
+                    combinations = combinations.Concat(SplitterBase.GetSplitPointsCombinations(model, 2, points) ?? Enumerable.Empty<IEnumerable<Point3d>>());
                 var best = combinations
                     .Select(pts => new { pts, ratio = SplitterBase.GetSplitRatioWithCombinedPoints(model, pts, inLoops, compsInLoops, minComponents) })
                     .Where(c => c.ratio.Value > 0).OrderBy(c => c.ratio).LastOrDefault();
                 if (best == null || best.ratio.Value < settings.System.NoSplitRatio) continue;
 
-                List<IsoModel> parts = new SplitterBase(Controller).Split(model, best.pts).ToList();
+                SplitterBase splitter = new SplitterBase(Controller) { IsCongestionSplit = true };
+                List<IsoModel> parts = splitter.Split(model, best.pts).ToList();
                 if (parts.Count > 1 && SplitterBase.VerifyModelsAfterSplit(parts))
                 {
+                    XMLFileMapUtil.AddSplitPointInfos(splitter.CongestionSplitPointInfos.ToArray());
                     _log.Message(LogLevel.Info, Resources.SplitOnDwgCongestionInfo);
                     return parts.SelectMany(AutoSplit).ToList();
                 }
@@ -74,7 +91,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         /// </summary>
         private IEnumerable<IsoModel> SpoolSplit(IsoModel model)
         {
-            Spools spools = new SpoolSplitter(Controller).IdentifySpools(model, Controller.Config.Settings.Split, true);
+            Spools spools = new SpoolSplitter(Controller) { LogMessages = true }.IdentifySpools(model, Controller.Config.Settings.Split, true);
             if (spools == null)
             {
                 _log.Message(LogLevel.Error, Resources.SpoolDrawingsCreationError);
@@ -99,7 +116,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
     }
 
     /// <summary>
-    /// Takes all drawings and orders them along their pipeline connections, starting at the first.
+    /// Takes all drawings and orders them along their pipeline connections, starting at the drawing
+    /// that holds the user's start point, else at a free end.
     /// </summary>
     public class IsoModelLinkFilter : IsoModelPullFilter
     {
@@ -108,7 +126,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         public override IEnumerable<IsoModel> ProcessIsoModel(IEnumerable<IsoModel> isomodels)
         {
             List<IsoModel> models = isomodels.Where(m => m != null).ToList();
-            return new ModelLinker(models, models.FirstOrDefault()).LinkModels() ?? models;
+            return new ModelLinker(models, null).LinkModels() ?? models;
         }
     }
 }

@@ -5,8 +5,8 @@ using Autodesk.ZenlaTro.Iso.Properties;
 namespace Autodesk.ZenlaTro.Iso.Core.Service
 {
     /// <summary>
-    /// Holds the iso settings. Init reads them from ConfigFile (or takes the defaults when no file
-    /// is given), lays Overrides over them and applies the angle tolerances. The Controller inits
+    /// Holds the iso settings. Init reads them from ConfigFile, lays Overrides over them and applies
+    /// the angle tolerances. The Controller inits
     /// this service first, so the others can read Settings in their Init.
     /// </summary>
     public class ConfigService : ControlledService
@@ -18,7 +18,7 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
 
         /// <summary>
         /// Configuration file to read; relative paths resolve against the Controller's working
-        /// directory. Null or empty gives the default settings.
+        /// directory.
         /// </summary>
         public string ConfigFile { get; set; }
 
@@ -29,15 +29,12 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
 
         public IsoConfigDefinition Settings { get; private set; }
 
+        /// <exception cref="ArgumentNullException">No ConfigFile is given.</exception>
         /// <exception cref="FileLoadException">ConfigFile is missing or cannot be read.</exception>
         public override void Init()
         {
-            IsoConfigDefinition settings = new IsoConfigDefinition();
-            if (!string.IsNullOrEmpty(ConfigFile))
-            {
-                settings = Util.DeserializeIsoConfigDefinition(ConfigFile);
-                if (settings == null) throw new FileLoadException(Resources.MissingOrCorruptFile, ConfigFile);
-            }
+            IsoConfigDefinition settings = Util.DeserializeIsoConfigDefinition(ConfigFile);
+            if (settings == null) throw new FileLoadException(Resources.MissingOrCorruptFile, ConfigFile);
 
             if (Overrides != null) Overrides.OverlayOn(settings);
 
