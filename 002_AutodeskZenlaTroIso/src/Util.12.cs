@@ -9,6 +9,7 @@ namespace Autodesk.ZenlaTro.Iso
 	using Autodesk.ZenlaTro.Iso.Config;
 	using Autodesk.ZenlaTro.Iso.Core;
 	using Autodesk.ZenlaTro.Iso.Data;
+	using log4net;
 	using System.Data;
 	using System.Security.Cryptography;
 

@@ -11,6 +11,7 @@ using Autodesk.ZenlaTro.Iso.Config;
 
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using Dimension = Autodesk.ZenlaTro.Iso.Data.Dimension;
 using System.Xml;
 using System.Linq.Expressions;

@@ -7,6 +7,7 @@ using Autodesk.ZenlaTro.Iso.Data;
 using QuikGraph;
 using QuikGraph.Algorithms.ConnectedComponents;
 using Autodesk.ZenlaTro.Iso.Core;
+using QuikGraph.Algorithms;
 using QuikGraph.Algorithms.Search;
 using QuikGraph.Algorithms.Observers;
 

@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ZenlaTro.Iso.Data;
+using QuikGraph;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Data;
 
+using QuikGraph;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

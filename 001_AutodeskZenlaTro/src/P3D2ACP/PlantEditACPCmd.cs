@@ -1,6 +1,13 @@
 using System;
+using System.Windows.Forms;
 
+using Autodesk.ZenlaTro.ProjectManager;
+using Autodesk.ZenlaTro.PlantInstance;
 using Autodesk.ZenlaTro.AcPP3dConnectorLib;
+using Autodesk.ZenlaTro.DataObjects;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.ZenlaTro.DataLinks;
 
 namespace Autodesk.ZenlaTro.P3D2ACP
 {

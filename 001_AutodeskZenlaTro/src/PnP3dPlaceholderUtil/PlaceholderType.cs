@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 
 
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
+using AcGeo = Autodesk.AutoCAD.Geometry;
 
 using Autodesk.ZenlaTro.P3dProjectParts;
 using Autodesk.ZenlaTro.PlantInstance;

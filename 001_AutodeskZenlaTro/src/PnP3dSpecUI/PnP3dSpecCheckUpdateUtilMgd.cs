@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.PnP3dSpecUI
 {

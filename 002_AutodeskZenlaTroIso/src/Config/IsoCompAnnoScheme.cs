@@ -2,6 +2,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
 {
   using Autodesk.ZenlaTro.Iso.Core;
   using Autodesk.ZenlaTro.Iso.Data;
+  using log4net;
   using System;
   using System.Collections.ObjectModel;
   using System.Xml.Serialization;

@@ -1,3 +1,4 @@
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Data;
 using System;

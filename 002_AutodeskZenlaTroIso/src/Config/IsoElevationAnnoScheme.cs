@@ -4,6 +4,8 @@ using System.Xml.Serialization;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Properties;
 
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Data;
 
 namespace Autodesk.ZenlaTro.Iso.Config {

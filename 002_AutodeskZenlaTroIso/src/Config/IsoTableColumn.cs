@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 
 using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 
 using Autodesk.ZenlaTro.Iso.Properties;
 

@@ -1,9 +1,11 @@
 using System;
+using QuikGraph;
 using Autodesk.ZenlaTro.Iso.Data;
 using System.Collections;
 using Autodesk.AutoCAD.Geometry;
 using System.Linq;
 using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ZenlaTro.Iso.Config;
 
 namespace Autodesk.ZenlaTro.Iso.Core

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ZenlaTro.Iso.Data;
 using System.Collections;
+using Autodesk.AutoCAD.Geometry;
 using QuikGraph;
 
 namespace Autodesk.ZenlaTro.Iso.Core

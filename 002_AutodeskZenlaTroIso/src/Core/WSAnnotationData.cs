@@ -1,5 +1,8 @@
 using System;
 
+using ACD = Autodesk.AutoCAD.DatabaseServices;
+using ACG = Autodesk.AutoCAD.Geometry;
+using ACRx = Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

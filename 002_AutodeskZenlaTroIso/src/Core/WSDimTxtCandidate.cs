@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ZenlaTro.Iso.Core

@@ -4,6 +4,8 @@ using ACG = Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.ZenlaTro.Iso.Core;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

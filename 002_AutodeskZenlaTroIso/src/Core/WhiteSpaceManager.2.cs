@@ -10,9 +10,11 @@ using System.Collections;
 
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 
 
 
+using QuikGraph;
 
 
 using Autodesk.ZenlaTro.Iso.Data;

@@ -1,9 +1,11 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core.Service;
 using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.ZenlaTro.Iso.Properties;
+using QuikGraph;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

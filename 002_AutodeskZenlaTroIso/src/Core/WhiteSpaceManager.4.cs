@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.ZenlaTro.Iso.Properties;
 using Autodesk.ZenlaTro.Iso.Data;
 using System;

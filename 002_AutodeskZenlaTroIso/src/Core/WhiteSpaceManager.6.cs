@@ -4,9 +4,14 @@ using System.Linq;
 using System.Diagnostics;
 using System.Linq.Expressions;
 
+using QuikGraph;
+using QuikGraph.Algorithms;
+using QuikGraph.Algorithms.ShortestPath;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Runtime;
 
+using Autodesk.ZenlaTro.DataObjects;
 
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Data;

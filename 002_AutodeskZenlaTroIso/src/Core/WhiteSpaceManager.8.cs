@@ -4,11 +4,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core.Service;
 using Autodesk.ZenlaTro.Iso.Data;
 using Search.Framework;
+using QuikGraph.Algorithms;
 
 namespace Autodesk.ZenlaTro.Iso.Core
 {

@@ -8,6 +8,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
     using Autodesk.AutoCAD.Geometry;
     using Autodesk.AutoCAD.DatabaseServices;
     using Autodesk.ZenlaTro.Iso.Data;
+    using Autodesk.AutoCAD.Runtime;
     using Autodesk.ZenlaTro.Iso.Core.Service;
     using Dimension = Autodesk.ZenlaTro.Iso.Data.Dimension;
 

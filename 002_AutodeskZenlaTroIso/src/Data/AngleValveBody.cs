@@ -1,3 +1,4 @@
+using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

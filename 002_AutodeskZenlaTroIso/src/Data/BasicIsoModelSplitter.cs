@@ -1,3 +1,4 @@
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

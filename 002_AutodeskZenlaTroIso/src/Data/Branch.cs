@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
+using QuikGraph;
 using System.Xml.Serialization;
 using System.ComponentModel;
 using Autodesk.ZenlaTro.Iso.Config;

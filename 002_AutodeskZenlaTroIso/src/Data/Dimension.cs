@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Autodesk.AutoCAD.Geometry;
+using QuikGraph;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

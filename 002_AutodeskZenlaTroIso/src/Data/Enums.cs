@@ -1,4 +1,5 @@
 using System;
+using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

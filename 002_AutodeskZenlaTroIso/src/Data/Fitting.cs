@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;

@@ -3,8 +3,10 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Xml.Serialization;
 
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

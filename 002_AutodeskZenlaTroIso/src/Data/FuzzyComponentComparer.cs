@@ -1,3 +1,4 @@
+using Autodesk.AutoCAD.Geometry;
 using System.Collections.Generic;
 using System.Linq;
 

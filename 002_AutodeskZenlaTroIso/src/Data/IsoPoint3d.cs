@@ -6,7 +6,9 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using Autodesk.ZenlaTro.Iso.Properties;
+using Autodesk.AutoCAD.DatabaseServices;
 
 
 namespace Autodesk.ZenlaTro.Iso.Data

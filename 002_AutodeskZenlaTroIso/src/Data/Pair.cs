@@ -1,4 +1,5 @@
 using System;
+using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.ZenlaTro.Iso.Data
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuikGraph;
+using QuikGraph.Algorithms.ConnectedComponents;
 using QuikGraph.Algorithms.Search;
 
 namespace Autodesk.ZenlaTro.Iso.Data

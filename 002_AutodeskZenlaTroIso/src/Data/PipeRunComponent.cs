@@ -1,4 +1,5 @@
 using System;
+using Autodesk.AutoCAD.Geometry;
 using System.Xml.Serialization;
 using SBinStorage = System.Collections.Generic.IDictionary<string, object>;
 

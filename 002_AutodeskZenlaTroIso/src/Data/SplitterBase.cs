@@ -5,9 +5,12 @@ using System.Data;
 using System.Xml.XPath;
 
 using QuikGraph;
+using QuikGraph.Algorithms;
+using QuikGraph.Algorithms.ShortestPath;
 using QuikGraph.Algorithms.Search;
 
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;
 

@@ -1,7 +1,9 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.ZenlaTro.DataObjects;
 using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Properties;
+using QuikGraph;
 using System;
 using System.Collections.Generic;
 using System.Data;
