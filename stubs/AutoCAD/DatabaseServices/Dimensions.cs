@@ -30,6 +30,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d TextPosition { get { return _tp ?? DefaultText().Item1; } set { _tp = value; } }
         public void GenerateLayout() { }
         public double Dimtxt { get { return St.Dimtxt; } set { St.Dimtxt = value; } }
+        // Direction at an angle in the plane of the normal, and the angle of a direction (the plane's axes).
+        internal Vector3d InPlane(double angle) { return new Vector3d(Math.Cos(angle), Math.Sin(angle), 0).TransformBy(Matrix3d.PlaneToWorld(Normal)); }
+        internal double AngleInPlane(Vector3d d) { return d.Convert2d(new Plane(Point3d.Origin, Normal)).Angle; }
 
         internal abstract double Measured { get; }
         internal virtual bool Angular { get { return false; } }
@@ -47,8 +50,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var t = Parts(o);
             var m = new MText { Contents = FormatMeasurement(Measured, DimensionText), TextHeight = TextHeight, Attachment = AttachmentPoint.MiddleCenter, Normal = Normal };
             Vector3d d = t.Item2;
-            if (G.Dot(d, G.AxisX(Normal)) < -1e-9) d = G.Mul(d, -1);
-            m.Rotation = G.AngleInPlane(Normal, d);
+            if (d.DotProduct(InPlane(0)) < -1e-9) d = d * -1;
+            m.Rotation = AngleInPlane(d);
             m.Location = TextPosition;
             o.Add(m);
             return o;
@@ -56,23 +59,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // Point where the text goes by default: offset from the line by the gap and half the text height.
         internal Point3d Above(Point3d mid, Vector3d dir)
         {
-            Vector3d up = G.Unit(G.Cross(Normal, dir));
-            if (G.Dot(dir, G.AxisX(Normal)) < -1e-9) up = G.Mul(up, -1);
-            return G.Add(mid, up, St.Dimgap * K + TextHeight / 2);
+            Vector3d up = Normal.CrossProduct(dir).GetNormal();
+            if (dir.DotProduct(InPlane(0)) < -1e-9) up = up * -1;
+            return mid + up * (St.Dimgap * K + TextHeight / 2);
         }
         internal void ExtLine(List<Entity> o, Point3d x, Point3d d)
         {
-            var e = G.Sub(d, x);
-            double l = G.Len(e);
+            var e = d - x;
+            double l = e.Length;
             if (l < 1e-9) return;
-            e = G.Mul(e, 1 / l);
-            o.Add(new Line(G.Add(x, e, St.Dimexo * K), G.Add(d, e, St.Dimexe * K)));
+            e = e * (1 / l);
+            o.Add(new Line(x + e * (St.Dimexo * K), d + e * (St.Dimexe * K)));
         }
         internal void Arrow(List<Entity> o, Point3d tip, Point3d baseMid)
         {
-            Vector3d w = G.Sub(baseMid, tip);
-            Vector3d p = G.Mul(G.Unit(G.Cross(Normal, w)), G.Len(w) / 6);
-            o.Add(new Solid(tip, G.Add(baseMid, p), G.Add(baseMid, p, -1)));
+            Vector3d w = baseMid - tip;
+            Vector3d p = Normal.CrossProduct(w).GetNormal() * (w.Length / 6);
+            o.Add(new Solid(tip, baseMid + p, baseMid + p * -1));
         }
 
         internal override IEnumerable<Point3d> Pts() { return All().SelectMany(e => e.Pts()); }
@@ -80,7 +83,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Xf(Matrix3d m)
         {
             if (_tp != null) _tp = _tp.Value.TransformBy(m);
-            Normal = G.Unit(Normal.TransformBy(m));
+            Normal = Normal.TransformBy(m).GetNormal();
             XfPoints(m);
         }
         internal abstract void XfPoints(Matrix3d m);
@@ -141,20 +144,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d XLine2Point { get; set; }
         public Point3d DimLinePoint { get; set; }
         internal abstract Vector3d Dir { get; }
-        internal override double Measured { get { return Math.Abs(G.Dot(G.Sub(XLine2Point, XLine1Point), Dir)); } }
+        internal override double Measured { get { return Math.Abs((XLine2Point - XLine1Point).DotProduct(Dir)); } }
         internal override Tuple<Point3d, Vector3d> Parts(List<Entity> o)
         {
             Vector3d u = Dir;
-            Point3d d1 = G.Add(DimLinePoint, u, G.Dot(G.Sub(XLine1Point, DimLinePoint), u));
-            Point3d d2 = G.Add(DimLinePoint, u, G.Dot(G.Sub(XLine2Point, DimLinePoint), u));
+            Point3d d1 = DimLinePoint + u * (XLine1Point - DimLinePoint).DotProduct(u);
+            Point3d d2 = DimLinePoint + u * (XLine2Point - DimLinePoint).DotProduct(u);
             ExtLine(o, XLine1Point, d1);
             ExtLine(o, XLine2Point, d2);
-            double len = G.Dist(d1, d2), a = Math.Min(Asz, len / 2);
-            Vector3d w = len < 1e-12 ? u : G.Mul(G.Sub(d2, d1), 1 / len);
-            Point3d b1 = G.Add(d1, w, a), b2 = G.Add(d2, w, -a);
-            if (G.Dist(b1, b2) > 1e-12) o.Add(new Line(b1, b2));
+            double len = d1.DistanceTo(d2), a = Math.Min(Asz, len / 2);
+            Vector3d w = len < 1e-12 ? u : (d2 - d1) * (1 / len);
+            Point3d b1 = d1 + w * a, b2 = d2 + w * -a;
+            if (b1.DistanceTo(b2) > 1e-12) o.Add(new Line(b1, b2));
             if (a > 0) { Arrow(o, d1, b1); Arrow(o, d2, b2); }
-            return Tuple.Create(Above(G.Lerp(d1, d2, 0.5), w), w);
+            return Tuple.Create(Above(d1 + (d2 - d1) * 0.5, w), w);
         }
         internal override void XfPoints(Matrix3d m)
         {
@@ -169,21 +172,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AlignedDimension() { }
         internal override Vector3d Dir
         {
-            get { var d = G.Sub(XLine2Point, XLine1Point); return G.Len(d) < 1e-12 ? G.AxisX(Normal) : G.Unit(d); }
+            get { var d = XLine2Point - XLine1Point; return d.Length < 1e-12 ? InPlane(0) : d.GetNormal(); }
         }
     }
 
     public class RotatedDimension : LinearDimensionBase
     {
-        Vector3d _dir = G.V(1, 0, 0);
+        Vector3d _dir = Vector3d.XAxis;
         public RotatedDimension(double rotation, Point3d line1Point, Point3d line2Point, Point3d dimensionLinePoint, string dimensionText, ObjectId dimensionStyle)
         {
             Rotation = rotation; XLine1Point = line1Point; XLine2Point = line2Point; DimLinePoint = dimensionLinePoint;
             DimensionText = dimensionText; DimensionStyle = dimensionStyle;
         }
-        public double Rotation { get { return G.AngleInPlane(Normal, _dir); } set { _dir = G.InPlane(Normal, value); } }
+        public double Rotation { get { return AngleInPlane(_dir); } set { _dir = InPlane(value); } }
         internal override Vector3d Dir { get { return _dir; } }
-        internal override void XfPoints(Matrix3d m) { base.XfPoints(m); _dir = G.Unit(_dir.TransformBy(m)); }
+        internal override void XfPoints(Matrix3d m) { base.XfPoints(m); _dir = _dir.TransformBy(m).GetNormal(); }
     }
 
     public class Point3AngularDimension : Dimension
@@ -199,25 +202,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // Start angle and sweep of the measured angle: the side holding ArcPoint.
         Tuple<double, double> Span()
         {
-            double a1 = G.AngleInPlane(Normal, G.Sub(XLine1Point, CenterPoint)), a2 = G.AngleInPlane(Normal, G.Sub(XLine2Point, CenterPoint));
+            double a1 = AngleInPlane(XLine1Point - CenterPoint), a2 = AngleInPlane(XLine2Point - CenterPoint);
             double sweep = Norm(a2 - a1);
-            if (Norm(G.AngleInPlane(Normal, G.Sub(ArcPoint, CenterPoint)) - a1) > sweep) return Tuple.Create(a2, 2 * Math.PI - sweep);
+            if (Norm(AngleInPlane(ArcPoint - CenterPoint) - a1) > sweep) return Tuple.Create(a2, 2 * Math.PI - sweep);
             return Tuple.Create(a1, sweep);
         }
         internal override double Measured { get { return Span().Item2; } }
         internal override Tuple<Point3d, Vector3d> Parts(List<Entity> o)
         {
             var s = Span();
-            double r = G.Dist(ArcPoint, CenterPoint), a0 = s.Item1, a1 = s.Item1 + s.Item2;
-            Func<double, Point3d> at = a => G.Add(CenterPoint, G.InPlane(Normal, a), r);
+            double r = ArcPoint.DistanceTo(CenterPoint), a0 = s.Item1, a1 = s.Item1 + s.Item2;
+            Func<double, Point3d> at = a => CenterPoint + InPlane(a) * r;
             Point3d p1 = at(a0), p2 = at(a1);
-            ExtLine(o, XLine1Point, G.Dist(XLine1Point, CenterPoint) > 0 ? at(G.AngleInPlane(Normal, G.Sub(XLine1Point, CenterPoint))) : p1);
-            ExtLine(o, XLine2Point, G.Dist(XLine2Point, CenterPoint) > 0 ? at(G.AngleInPlane(Normal, G.Sub(XLine2Point, CenterPoint))) : p2);
+            ExtLine(o, XLine1Point, XLine1Point.DistanceTo(CenterPoint) > 0 ? at(AngleInPlane(XLine1Point - CenterPoint)) : p1);
+            ExtLine(o, XLine2Point, XLine2Point.DistanceTo(CenterPoint) > 0 ? at(AngleInPlane(XLine2Point - CenterPoint)) : p2);
             double da = r > 0 ? Math.Min(Asz / r, s.Item2 / 2) : 0;
             if (r > 0) o.Add(new Arc(CenterPoint, Normal, r, a0 + da, a1 - da));
             if (da > 0) { Arrow(o, p1, at(a0 + da)); Arrow(o, p2, at(a1 - da)); }
             double mid = a0 + s.Item2 / 2;
-            return Tuple.Create(Above(at(mid), G.InPlane(Normal, mid + Math.PI / 2)), G.InPlane(Normal, mid + Math.PI / 2));
+            return Tuple.Create(Above(at(mid), InPlane(mid + Math.PI / 2)), InPlane(mid + Math.PI / 2));
         }
         internal override void XfPoints(Matrix3d m)
         {

@@ -11,58 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum Intersect { OnBothOperands, ExtendThis, ExtendArgument, ExtendBoth }
     public enum Poly3dType { SimplePoly, QuadSplinePoly, CubicSplinePoly }
 
-    internal static class G
-    {
-        internal static Vector3d V(double x, double y, double z) { return new Vector3d(x, y, z); }
-        internal static Vector3d Sub(Point3d a, Point3d b) { return V(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
-        internal static Point3d Add(Point3d p, Vector3d v, double s = 1) { return new Point3d(p.X + v.X * s, p.Y + v.Y * s, p.Z + v.Z * s); }
-        internal static Vector3d Mul(Vector3d v, double s) { return V(v.X * s, v.Y * s, v.Z * s); }
-        internal static Vector3d Sum(Vector3d a, Vector3d b) { return V(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-        internal static double Dot(Vector3d a, Vector3d b) { return a.X * b.X + a.Y * b.Y + a.Z * b.Z; }
-        internal static Vector3d Cross(Vector3d a, Vector3d b) { return V(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X); }
-        internal static double Len(Vector3d v) { return Math.Sqrt(Dot(v, v)); }
-        internal static Vector3d Unit(Vector3d v) { double l = Len(v); return l < 1e-12 ? v : Mul(v, 1 / l); }
-        internal static double Dist(Point3d a, Point3d b) { return Len(Sub(a, b)); }
-        internal static Point3d Lerp(Point3d a, Point3d b, double t) { return Add(a, Sub(b, a), t); }
-        // The plane axes the host derives from a normal (arbitrary axis rule).
-        internal static Vector3d AxisX(Vector3d n)
-        {
-            n = Unit(n);
-            return Unit(Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? Cross(V(0, 1, 0), n) : Cross(V(0, 0, 1), n));
-        }
-        internal static Vector3d AxisY(Vector3d n) { return Cross(Unit(n), AxisX(n)); }
-        internal static Vector3d InPlane(Vector3d n, double angle) { return Sum(Mul(AxisX(n), Math.Cos(angle)), Mul(AxisY(n), Math.Sin(angle))); }
-        internal static double AngleInPlane(Vector3d n, Vector3d d)
-        {
-            double a = Math.Atan2(Dot(d, AxisY(n)), Dot(d, AxisX(n)));
-            return a < 0 ? a + 2 * Math.PI : a;
-        }
-        internal static Extents3d Box(IEnumerable<Point3d> pts)
-        {
-            var l = pts.ToList();
-            if (l.Count == 0) throw new InvalidOperationException("eInvalidExtents");
-            var e = new Extents3d(l[0], l[0]);
-            foreach (var p in l) e.AddPoint(p);
-            return e;
-        }
-        const double Eps = 1e-9;
-        // Crossing of two segments in space; ext1/ext2 let either one run on as an infinite line.
-        internal static Point3d? Cross(Point3d a0, Point3d a1, Point3d b0, Point3d b1, bool ext1, bool ext2)
-        {
-            Vector3d u = Sub(a1, a0), v = Sub(b1, b0), w = Sub(a0, b0);
-            double aa = Dot(u, u), bb = Dot(u, v), cc = Dot(v, v), d = Dot(u, w), e = Dot(v, w);
-            double den = aa * cc - bb * bb;
-            if (aa < Eps * Eps || cc < Eps * Eps || den <= 1e-12 * aa * cc) return null;
-            double s = (bb * e - cc * d) / den, t = (aa * e - bb * d) / den;
-            double ts = 1e-9 + 1e-9 / Math.Sqrt(aa), tt = 1e-9 + 1e-9 / Math.Sqrt(cc);
-            if (!ext1 && (s < -ts || s > 1 + ts)) return null;
-            if (!ext2 && (t < -tt || t > 1 + tt)) return null;
-            Point3d p = Add(a0, u, s), q = Add(b0, v, t);
-            double scale = Math.Max(1, Math.Max(Len(u), Len(v)));
-            return Dist(p, q) <= 1e-8 * scale ? p : (Point3d?)null;
-        }
-    }
-
     public abstract class Entity : DBObject
     {
         public void TransformBy(Matrix3d transform) { Xf(transform); }
@@ -74,7 +22,32 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual bool Extendable { get { return false; } }
         internal virtual void Expl(DBObjectCollection c) { throw new InvalidOperationException("eNotApplicable"); }
 
-        public Extents3d GeometricExtents { get { return G.Box(Pts()); } }
+        internal static Extents3d Box(IEnumerable<Point3d> pts)
+        {
+            var l = pts.ToList();
+            if (l.Count == 0) throw new InvalidOperationException("eInvalidExtents");
+            var e = new Extents3d(l[0], l[0]);
+            foreach (var p in l) e.AddPoint(p);
+            return e;
+        }
+        const double Eps = 1e-9;
+        // Crossing of two segments in space; ext1/ext2 let either one run on as an infinite line.
+        static Point3d? Cross(Point3d a0, Point3d a1, Point3d b0, Point3d b1, bool ext1, bool ext2)
+        {
+            Vector3d u = a1 - a0, v = b1 - b0, w = a0 - b0;
+            double aa = u.DotProduct(u), bb = u.DotProduct(v), cc = v.DotProduct(v), d = u.DotProduct(w), e = v.DotProduct(w);
+            double den = aa * cc - bb * bb;
+            if (aa < Eps * Eps || cc < Eps * Eps || den <= 1e-12 * aa * cc) return null;
+            double s = (bb * e - cc * d) / den, t = (aa * e - bb * d) / den;
+            double ts = 1e-9 + 1e-9 / Math.Sqrt(aa), tt = 1e-9 + 1e-9 / Math.Sqrt(cc);
+            if (!ext1 && (s < -ts || s > 1 + ts)) return null;
+            if (!ext2 && (t < -tt || t > 1 + tt)) return null;
+            Point3d p = a0 + u * s, q = b0 + v * t;
+            double scale = Math.Max(1, Math.Max(u.Length, v.Length));
+            return p.DistanceTo(q) <= 1e-8 * scale ? p : (Point3d?)null;
+        }
+
+        public Extents3d GeometricExtents { get { return Box(Pts()); } }
         public void Explode(DBObjectCollection entitySet) { Expl(entitySet); }
         public void SetDatabaseDefaults(Database db) { }
 
@@ -88,8 +61,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     for (int i = 0; i + 1 < c1.Length; i++)
                         for (int j = 0; j + 1 < c2.Length; j++)
                         {
-                            var p = G.Cross(c1[i], c1[i + 1], c2[j], c2[j + 1], e1, e2);
-                            if (p != null && !found.Any(q => G.Dist(q, p.Value) < 1e-8)) found.Add(p.Value);
+                            var p = Cross(c1[i], c1[i + 1], c2[j], c2[j + 1], e1, e2);
+                            if (p != null && !found.Any(q => q.DistanceTo(p.Value) < 1e-8)) found.Add(p.Value);
                         }
             foreach (var p in found) points.Add(p);
         }
@@ -115,18 +88,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // The point of the curve that lies closest to givenPoint when both are seen along direction.
         public Point3d GetClosestPointTo(Point3d givenPoint, Vector3d direction, bool extend)
         {
-            Vector3d d = G.Unit(direction);
-            Func<Vector3d, Vector3d> flat = v => G.Sum(v, G.Mul(d, -G.Dot(v, d)));
+            Vector3d d = direction.GetNormal();
+            Func<Vector3d, Vector3d> flat = v => v + d * -v.DotProduct(d);
             Point3d best = StartPoint;
             double bestDist = double.MaxValue;
             foreach (var c in Chains())
                 for (int i = 0; i + 1 < c.Length; i++)
                 {
-                    Vector3d s = flat(G.Sub(c[i + 1], c[i])), w = flat(G.Sub(givenPoint, c[i]));
-                    double ss = G.Dot(s, s), t = ss < 1e-24 ? 0 : G.Dot(w, s) / ss;
+                    Vector3d s = flat(c[i + 1] - c[i]), w = flat(givenPoint - c[i]);
+                    double ss = s.DotProduct(s), t = ss < 1e-24 ? 0 : w.DotProduct(s) / ss;
                     if (!(extend && Extendable)) t = Math.Max(0, Math.Min(1, t));
-                    double dist = G.Len(G.Sum(w, G.Mul(s, -t)));
-                    if (dist < bestDist) { bestDist = dist; best = G.Lerp(c[i], c[i + 1], t); }
+                    double dist = (w + s * -t).Length;
+                    if (dist < bestDist) { bestDist = dist; best = c[i] + (c[i + 1] - c[i]) * t; }
                 }
             return best;
         }
@@ -138,10 +111,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Point3d _s, _e;
         public override Point3d StartPoint { get { return _s; } set { _s = value; } }
         public override Point3d EndPoint { get { return _e; } set { _e = value; } }
-        public double Length { get { return G.Dist(_s, _e); } }
+        public double Length { get { return _s.DistanceTo(_e); } }
         public override double StartParam { get { return 0; } }
         public override double EndParam { get { return Length; } }
-        public override Point3d GetPointAtParameter(double value) { double l = Length; return l == 0 ? _s : G.Lerp(_s, _e, value / l); }
+        public override Point3d GetPointAtParameter(double value) { double l = Length; return l == 0 ? _s : _s + (_e - _s) * (value / l); }
         internal override bool Extendable { get { return true; } }
         internal override void Xf(Matrix3d m) { _s = _s.TransformBy(m); _e = _e.TransformBy(m); }
     }
@@ -151,17 +124,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Circle : Curve
     {
         internal Point3d C;
-        internal Vector3d Ax = G.V(1, 0, 0), Ay = G.V(0, 1, 0);
+        internal Vector3d Ax = Vector3d.XAxis, Ay = Vector3d.YAxis;
         public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Set(center, normal, radius); }
         internal void Set(Point3d center, Vector3d normal, double radius)
         {
-            C = center; Ax = G.Mul(G.AxisX(normal), radius); Ay = G.Mul(G.AxisY(normal), radius);
+            var p = new Plane(center, normal);
+            C = center; Ax = p.UAxis * radius; Ay = p.VAxis * radius;
         }
         public override double StartParam { get { return 0; } }
         public override double EndParam { get { return 2 * Math.PI; } }
         public override bool Closed { get { return true; } set { } }
-        public override Point3d GetPointAtParameter(double value) { return G.Add(G.Add(C, Ax, Math.Cos(value)), Ay, Math.Sin(value)); }
+        public override Point3d GetPointAtParameter(double value) { return C + Ax * Math.Cos(value) + Ay * Math.Sin(value); }
         internal override int Steps { get { return (int)Math.Ceiling(Math.Abs(EndParam - StartParam) / (Math.PI / 36)); } }
         internal override void Xf(Matrix3d m) { C = C.TransformBy(m); Ax = Ax.TransformBy(m); Ay = Ay.TransformBy(m); }
     }
@@ -193,7 +167,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (V.Count == 0) throw new InvalidOperationException("eDegenerateGeometry");
             int i = Math.Max(0, Math.Min((int)Math.Floor(value), V.Count - 1));
             if (i == (int)EndParam && i > 0) i--;
-            return G.Lerp(V[i % V.Count], V[(i + 1) % V.Count], value - i);
+            return V[i % V.Count] + (V[(i + 1) % V.Count] - V[i % V.Count]) * (value - i);
         }
         internal override void Xf(Matrix3d m) { V = V.Select(p => p.TransformBy(m)).ToList(); }
         internal override void Expl(DBObjectCollection c)
@@ -230,7 +204,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         internal override IEnumerable<Point3d> Pts() { return Enumerable.Empty<Point3d>(); }
-        internal override void Xf(Matrix3d m) { Normal = G.Unit(Normal.TransformBy(m)); }
+        internal override void Xf(Matrix3d m) { Normal = Normal.TransformBy(m).GetNormal(); }
     }
 
     // Host types the callers only test for; the stand-in never makes them.
@@ -277,7 +251,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _block = blockTableRecord;
             var b = Def;
             Point3d o = b == null ? Point3d.Origin : b.Origin;
-            _m = Matrix3d.Displacement(G.Sub(position, o));
+            _m = Matrix3d.Displacement(position - o);
             _props = b == null ? new List<DynamicBlockReferenceProperty>() : b.Parameters.Select(p => new DynamicBlockReferenceProperty(p.Key, p.Value)).ToList();
         }
 
@@ -288,7 +262,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position
         {
             get { return (Def == null ? Point3d.Origin : Def.Origin).TransformBy(_m); }
-            set { _m = Matrix3d.Displacement(G.Sub(value, Position)) * _m; }
+            set { _m = Matrix3d.Displacement(value - Position) * _m; }
         }
         public bool IsDynamicBlock { get { return _props.Count > 0; } }
         public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection { get { return new DynamicBlockReferencePropertyCollection(_props); } }
@@ -315,7 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var b = Def;
             Point3d o = b == null ? Point3d.Origin : b.Origin;
-            return G.Box(Shown(Matrix3d.Displacement(G.Sub(Point3d.Origin, o))).SelectMany(e => e.Pts()));
+            return Box(Shown(Matrix3d.Displacement(Point3d.Origin - o)).SelectMany(e => e.Pts()));
         }
 
         internal override DBObject CopyDetached()

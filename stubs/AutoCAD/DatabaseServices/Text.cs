@@ -19,16 +19,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Point3d P;
         internal Vector3d X, N;
-        internal static TextFrame World { get { return new TextFrame { P = Point3d.Origin, X = G.V(1, 0, 0), N = G.V(0, 0, 1) }; } }
-        internal Vector3d Y { get { return G.Cross(N, X); } }
-        internal double Rotation { get { return G.AngleInPlane(N, X); } set { X = G.InPlane(N, value); } }
-        internal Vector3d Normal { get { return N; } set { double r = Rotation; N = G.Unit(value); X = G.InPlane(N, r); } }
-        internal Point3d At(double x, double y) { return G.Add(G.Add(P, X, x), Y, y); }
+        internal static TextFrame World { get { return new TextFrame { P = Point3d.Origin, X = Vector3d.XAxis, N = Vector3d.ZAxis }; } }
+        internal Vector3d Y { get { return N.CrossProduct(X); } }
+        internal double Rotation
+        {
+            get { return X.Convert2d(new Plane(Point3d.Origin, N)).Angle; }
+            set { X = new Vector3d(Math.Cos(value), Math.Sin(value), 0).TransformBy(Matrix3d.PlaneToWorld(N)); }
+        }
+        internal Vector3d Normal { get { return N; } set { double r = Rotation; N = value.GetNormal(); Rotation = r; } }
+        internal Point3d At(double x, double y) { return P + X * x + Y * y; }
         internal void Xf(Matrix3d m, out double sx, out double sy)
         {
             Vector3d x = X.TransformBy(m), y = Y.TransformBy(m);
-            sx = G.Len(x); sy = G.Len(y);
-            P = P.TransformBy(m); X = G.Unit(x); N = G.Unit(G.Cross(x, y));
+            sx = x.Length; sy = y.Length;
+            P = P.TransformBy(m); X = x.GetNormal(); N = x.CrossProduct(y).GetNormal();
         }
         internal Point3d[] Ring(double x0, double y0, double x1, double y1)
         {
