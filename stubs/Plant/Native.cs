@@ -31,7 +31,6 @@ public struct AcPp3dSpecPart
 /// <summary>The native command that moves an equipment nozzle.</summary>
 public struct AcPp3dEquipmentNozzleMoveCmd
 {
-    public int PortIndex;
 }
 
 /// <summary>A native part outside any spec, built from a content geometry.</summary>
@@ -102,7 +101,6 @@ public static unsafe class Module1
     public static AcEdJig.DragStatus bcm(AcPp3dEquipmentNozzleMoveCmd* cmd, int portIndex, string focusedParameter)
     {
         if (cmd == null) return AcEdJig.DragStatus.kCancel;
-        cmd->PortIndex = portIndex;
         return AcEdJig.DragStatus.kNormal;
     }
 

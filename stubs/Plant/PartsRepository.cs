@@ -118,10 +118,8 @@ namespace Autodesk.ZenlaTro.PartsRepository
             if (units == Imperial) EUnits = LenUnit.Inches;
             else if (units == Metric) EUnits = LenUnit.Millimeters;
             else throw new ArgumentException("unknown length unit " + units, "units");
-            Value = value;
         }
 
-        public double Value { get; }
         public LenUnit EUnits { get; set; }
         public string Units { get { return EUnits == LenUnit.Inches ? Imperial : Metric; } }
 

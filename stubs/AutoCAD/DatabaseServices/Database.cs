@@ -22,7 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             TransactionManager = new TransactionManager(this);
             BlockTableId = Add(new BlockTable());
-            LayerTableId = Add(new LayerTable());
             TextStyleTableId = Add(new TextStyleTable());
             DimStyleTableId = Add(new DimStyleTable());
             RegAppTableId = Add(new RegAppTable());
@@ -30,7 +29,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var bt = (BlockTable)BlockTableId.Resolve();
             bt.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
             bt.Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
-            ((LayerTable)LayerTableId.Resolve()).Add(new LayerTableRecord { Name = "0" });
             ((RegAppTable)RegAppTableId.Resolve()).Add(new RegAppTableRecord { Name = "ACAD" });
             var nod = (DBDictionary)NamedObjectsDictionaryId.Resolve();
             nod.SetAt("ACAD_TABLESTYLE", new DBDictionary());
@@ -44,7 +42,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public TransactionManager TransactionManager { get; private set; }
         public ObjectId BlockTableId { get; private set; }
-        public ObjectId LayerTableId { get; private set; }
         public ObjectId TextStyleTableId { get; private set; }
         public ObjectId DimStyleTableId { get; private set; }
         public ObjectId RegAppTableId { get; private set; }

@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetDimstyleData(DimStyleTableRecord source) { St = (DimStyleTableRecord)source.CopyDetached(); }
         public Point3d TextPosition { get { return _tp ?? DefaultText().Item1; } set { _tp = value; } }
         public void GenerateLayout() { }
-        public double Dimtxt { get { return St.Dimtxt; } set { St.Dimtxt = value; } }
+        public double Dimtxt { get { return St.Dimtxt; } }
         // Direction at an angle in the plane of the normal, and the angle of a direction (the plane's axes).
         internal Vector3d InPlane(double angle) { return new Vector3d(Math.Cos(angle), Math.Sin(angle), 0).TransformBy(Matrix3d.PlaneToWorld(Normal)); }
         internal double AngleInPlane(Vector3d d) { return d.Convert2d(new Plane(Point3d.Origin, Normal)).Angle; }

@@ -3,7 +3,6 @@
 // angles in radians, every attribute but names optional, numbers with a '.' decimal point):
 //
 // <drawing>
-//   <layer name="Pipe"/>
 //   <textStyle name="Standard"/>
 //   <dimStyle name="Standard" dimlunit="2" dimdec="2" dimlfac="1" dimpost="" dimfrac="0"
 //             dimdsep="." dimtxt="0.18" dimasz="0.18" dimexe="0.18" dimexo="0.0625"
@@ -45,7 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 string name = S(x, "name");
                 switch (x.Name.LocalName)
                 {
-                    case "layer": Put((SymbolTable)LayerTableId.Resolve(), new LayerTableRecord { Name = name }); break;
                     case "textStyle":
                         Put((SymbolTable)TextStyleTableId.Resolve(), new TextStyleTableRecord { Name = name });
                         break;

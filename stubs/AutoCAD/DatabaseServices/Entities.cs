@@ -199,15 +199,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void Xf(Matrix3d m) { _p = _p.Select(p => p.TransformBy(m)).ToArray(); }
     }
 
-    // Its boundary is not kept, so a hatch has no extents here.
-    public class Hatch : Entity
-    {
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        internal override IEnumerable<Point3d> Pts() { return Enumerable.Empty<Point3d>(); }
-        internal override void Xf(Matrix3d m) { Normal = Normal.TransformBy(m).GetNormal(); }
-    }
-
-    // Host types the callers only test for; the stand-in never makes them.
+    // Host types the callers only test for (and read a hatch's normal of); the stand-in never makes them.
+    public abstract class Hatch : Entity { public abstract Vector3d Normal { get; } }
     public abstract class Ellipse : Curve { }
     public abstract class Leader : Curve { }
     public abstract class Ray : Curve { }
@@ -259,11 +252,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get { return _block; } }
         public string Name { get { return Def?.Name ?? ""; } }
         public Matrix3d BlockTransform { get { return _m; } set { _m = value; } }
-        public Point3d Position
-        {
-            get { return (Def == null ? Point3d.Origin : Def.Origin).TransformBy(_m); }
-            set { _m = Matrix3d.Displacement(value - Position) * _m; }
-        }
+        public Point3d Position { get { return (Def == null ? Point3d.Origin : Def.Origin).TransformBy(_m); } }
         public bool IsDynamicBlock { get { return _props.Count > 0; } }
         public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection { get { return new DynamicBlockReferencePropertyCollection(_props); } }
 

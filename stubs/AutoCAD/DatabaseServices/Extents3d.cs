@@ -37,8 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsEqualTo(Extents3d e) => IsEqualTo(e, Tolerance.Global);
         public bool IsEqualTo(Extents3d e, Tolerance tol) => MinPoint.IsEqualTo(e.MinPoint, tol) && MaxPoint.IsEqualTo(e.MaxPoint, tol);
 
-        public static bool operator ==(Extents3d a, Extents3d b) => a.Equals(b);
-        public static bool operator !=(Extents3d a, Extents3d b) => !a.Equals(b);
         public bool Equals(Extents3d e) => _set == e._set && MinPoint == e.MinPoint && MaxPoint == e.MaxPoint;
         public override bool Equals(object o) => o is Extents3d e && Equals(e);
         public override int GetHashCode() => MinPoint.GetHashCode() * 397 ^ MaxPoint.GetHashCode();

@@ -102,12 +102,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     public sealed class BlockTable : SymbolTable { }
-    public sealed class LayerTable : SymbolTable { }
     public sealed class TextStyleTable : SymbolTable { }
     public sealed class DimStyleTable : SymbolTable { }
     public sealed class RegAppTable : SymbolTable { }
 
-    public sealed class LayerTableRecord : SymbolTableRecord { }
     public sealed class RegAppTableRecord : SymbolTableRecord { }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord { }
