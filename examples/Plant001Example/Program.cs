@@ -64,6 +64,7 @@ static class Program
         PlantProject project = new PlantProject();
         project.ProjectParts.Add("Piping", new PipingProject { DataLinksManager = dlm, SpecSheetsDirectory = dir, ProjectUnitsType = ProjectUnitsType.Metric });
         PlantApplication.CurrentProject = project;
+        project.GetStringTableReader().AddString(AppStringTableReader.StringTableType.StringTableTypePortTable, "Elbow", "PartSizeLongDesc", "Long Description");
         PnP3dACPAdapter.AddScript(new PnP3dACPScript("CPP", new PnP3dACPParam("D", "LENGTH", "100", "Diameter", "Outside diameter"),
             new PnP3dACPParam("L", "LENGTH", "1000", "Length", "Pipe length"), new PnP3dACPParam("OF", "LENGTH0", "0", "Offset", "Offset")));
         PnP3dACPAdapter.AddScript(new PnP3dACPScript("ELL", new PnP3dACPParam("D", "LENGTH", "100", "Diameter", "Outside diameter"),
@@ -108,7 +109,7 @@ static class Program
         ph.CurrentPart = rep.FindPart("6c1e2a7e-1b2c-4d3e-8f40-000000000002");
         Console.WriteLine("placeholder catalog: " + PlaceholderType.GetPlaceholderSpecName(units.ToString()) + ", part " + ph.PartType
             + ", " + ph.PartProperties.Count + " properties, EndType " + ph.PartProperties["EndType"].Value
-            + ", long description " + ph.PartProperties["PartSizeLongDesc"].Value);
+            + ", long description " + ph.PartProperties["PartSizeLongDesc"].Value + " (display name " + ph.PartProperties["PartSizeLongDesc"].DisplayName + ")");
         ParameterList pl = ph.Parameters; // loads them from the catalog part; ToDefinitionString needs them loaded
         Console.WriteLine("placeholder parameters: " + ph.ToDefinitionString() + " (types " + pl[0].Type + "," + pl[1].Type + "," + pl[2].Type + ")");
         Console.WriteLine("project row 101 is placeholder: " + PlaceholderType.isPartPlaceholder(101) + ", custom part: " + PlaceholderType.isPartCustomPart(101));

@@ -45,6 +45,9 @@ namespace Autodesk.ZenlaTro.ProjectManager
 
         readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
 
+        /// <summary>The host adds a localized string.</summary>
+        public void AddString(StringTableType type, string table, string name, string value) { m_strings[type + "|" + table + "|" + name] = value; }
+
         /// <summary>Sets value and returns true when the string is known; otherwise leaves value.</summary>
         public bool FindLocalizedString(StringTableType type, string table, string name, ref string value)
         {
