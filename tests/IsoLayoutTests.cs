@@ -14,7 +14,7 @@ using IsoDimension = Autodesk.ZenlaTro.Iso.Data.Dimension;
 namespace AutodeskZenlaTro.Tests
 {
     /// <summary>
-    /// Issue 7, through the start: the layout of each drawing of the example's sample (the sample's
+    /// Through the start: the layout of each drawing of the example's sample (the sample's
     /// config, model, drawing template and symbol library), with the CAD host stand-in current.
     /// </summary>
     public class IsoLayoutTests : TempFolderTest

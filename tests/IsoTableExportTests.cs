@@ -11,7 +11,7 @@ using Xunit;
 namespace AutodeskZenlaTro.Tests
 {
     /// <summary>
-    /// Issue 8, through the start (IsoEngine): the bill of materials of a drawing (flange, pipe, an
+    /// Through the start (IsoEngine): the bill of materials of a drawing (flange, pipe, an
     /// equal flange) exported by its table scheme as Data.Table.ExportTable writes it.
     /// </summary>
     public class IsoTableExportTests : TempFolderTest
