@@ -93,39 +93,23 @@ namespace AutodeskZenlaTro.Tests
             return drawing.Components.Where(c => !Util.IsEndConnection(c.Model));
         }
 
-        IList<string> RunWithTwoBreakPoints(out long[] ids)
-        {
-            string line = WriteLine(out ids);
-            return IsoEngine.Run(null, null, new[] { line }, Out, new[] { new Point3d(1000, 0, 0), new Point3d(2000, 0, 0) });
-        }
-
         [Fact]
-        public void TwoBreakPointsGiveThreeDrawingsHoldingTheInputComponents()
+        public void TwoBreakPointsGiveThreeDrawingsHoldingTheInputComponentsASplitPointMapAndALog()
         {
             long[] ids;
-            List<IsoModel> drawings = Drawings(RunWithTwoBreakPoints(out ids));
+            string line = WriteLine(out ids);
+            IList<string> files = IsoEngine.Run(null, null, new[] { line }, Out, new[] { new Point3d(1000, 0, 0), new Point3d(2000, 0, 0) });
+            List<IsoModel> drawings = Drawings(files);
 
             Assert.Equal(3, drawings.Count);
             Assert.All(drawings, d => Assert.NotEmpty(Own(d)));
             Assert.Equal(ids.OrderBy(i => i), drawings.SelectMany(Own).Select(c => c.Id).OrderBy(i => i));
-        }
 
-        [Fact]
-        public void SplitPointMapHoldsTheSplitPoints()
-        {
-            long[] ids;
-            string map = RunWithTwoBreakPoints(out ids).Single(f => f.EndsWith("-SplitPoints.xml"));
-
+            string map = files.Single(f => f.EndsWith("-SplitPoints.xml"));
             var points = XMLFileMapUtil.DeserializeSplitPointMap(map).lineNumbers.Single().splitPoints;
             Assert.Equal(new[] { "1000,0,0", "2000,0,0" }, points.Select(p => p.X + "," + p.Y + "," + p.Z).OrderBy(s => s));
-        }
 
-        [Fact]
-        public void LogFileIsWritten()
-        {
-            long[] ids;
-            string log = RunWithTwoBreakPoints(out ids).Single(f => f.EndsWith(".txt"));
-
+            string log = files.Single(f => f.EndsWith(".txt"));
             Assert.Equal(Path.Combine(Out, "IsoCreationLog.txt"), log);
             Assert.Contains("1.xml", File.ReadAllText(log));
         }
