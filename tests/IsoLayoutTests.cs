@@ -175,6 +175,44 @@ namespace AutodeskZenlaTro.Tests
             }
         }
 
+        static IsoComponent Part(IsoModel model, Component comp, Point3d start, Point3d end)
+        {
+            comp.Start = new IsoPoint3d("S1", start, 100, "FL", new Vector3d());
+            comp.End = new IsoPoint3d("S2", end, 100, "FL", new Vector3d());
+            var isoc = new IsoComponent(comp);
+            model.Add(isoc);
+            return isoc;
+        }
+
+        [Fact]
+        public void ALineWithASkewedPipeStaysConnectedThroughTheConstraintEdits()
+        {
+            Controller controller = InitController();
+            try
+            {
+                // Flange, pipe along X, elbow, pipe 30 degrees off X in plan, elbow, pipe along X, flange.
+                Vector3d x = Vector3d.XAxis, d = x.RotateBy(Math.PI / 6, Vector3d.ZAxis);
+                Point3d p1 = new Point3d(10, 0, 0), p2 = p1 + 990 * x, c3 = p2 + 100 * x, p3 = c3 + 100 * d, p4 = p3 + 1000 * d, c5 = p4 + 100 * d, p5 = c5 + 100 * x, p6 = p5 + 1000 * x;
+                var model = new IsoModel(controller);
+                model.Units.Coordinates = new MeasurementInfo(true);
+                var line = new[] { Part(model, new Flange(), Point3d.Origin, p1), Part(model, new Pipe(), p1, p2),
+                    Part(model, new Elbow { Center = new IsoPoint3d("CP", c3, 100, "", new Vector3d()) }, p2, p3), Part(model, new Pipe(), p3, p4),
+                    Part(model, new Elbow { Center = new IsoPoint3d("CP", c5, 100, "", new Vector3d()) }, p4, p5), Part(model, new Pipe(), p5, p6), Part(model, new Flange(), p6, p6 + 10 * x) };
+                for (int i = 0; i + 1 < line.Length; i++) model.Relate(RelationType.ConnectsTo, line[i], line[i + 1], "S2", "S1");
+
+                IsoModel laidOut = new IsoModelLayout(controller).Layout(model);
+
+                foreach (Connection<IsoComponent> c in laidOut.FindRelations(RelationType.ConnectsTo).OfType<Connection<IsoComponent>>())
+                    Assert.True(((Point3d)c.GetSourcePoint(ModelType.Representation)).IsEqualTo((Point3d)c.GetTargetPoint(ModelType.Representation)), c.Source.Id + " - " + c.Target.Id + " come apart");
+                Component skewed = laidOut.FindComponentById(line[3].Id).Representation;
+                Assert.Equal(Math.PI / 4, x.GetAngleTo(skewed.Start.Point.GetVectorTo(skewed.End.Point)), 6);
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+        }
+
         [Fact]
         public void FittingsAreDrawnAsTheirLibrarySymbolsOrThePlaceholder()
         {

@@ -47,7 +47,10 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
         /// <summary>
         /// Applies the pending transforms to their components in the order they were queued and
-        /// empties the queue.
+        /// empties the queue. Then, as the solver kept connected components connected, each
+        /// connected part is walked from its first component, which stays where it is, and every
+        /// component reached is translated so that it meets the one it is reached from; a queued
+        /// component keeps its rotation or scale.
         /// </summary>
         GeomStatus Evaluate()
         {
@@ -58,7 +61,45 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             m_transforms.Clear();
 
+            List<IsoComponent> visitedComps = new List<IsoComponent>();
+
+            foreach (IsoComponent comp in Model.Components)
+            {
+                if (!visitedComps.Contains(comp))
+                {
+                    KeepConnected(comp, visitedComps);
+                }
+            }
+
             return GeomStatus.Success;
+        }
+
+        /// <summary>
+        /// Moves each component connected to comp and not visited yet onto its connection point
+        /// with comp, then walks on from it.
+        /// </summary>
+        void KeepConnected(IsoComponent comp, List<IsoComponent> visitedComps)
+        {
+            visitedComps.Add(comp);
+
+            foreach (Connection<IsoComponent> conn in Model.FindRelations(RelationType.ConnectsTo, comp).OfType<Connection<IsoComponent>>())
+            {
+                bool bSource = conn.Source == comp;
+                IsoComponent connComp = bSource ? conn.Target : conn.Source;
+
+                if (!visitedComps.Contains(connComp))
+                {
+                    Point3d pt = (Point3d)(bSource ? conn.GetSourcePoint(ModelType) : conn.GetTargetPoint(ModelType)).Value;
+                    Point3d connPt = (Point3d)(bSource ? conn.GetTargetPoint(ModelType) : conn.GetSourcePoint(ModelType)).Value;
+
+                    if (!pt.IsEqualTo(connPt))
+                    {
+                        connComp[ModelType].TransformBy(Matrix3d.Displacement(connPt.GetVectorTo(pt)));
+                    }
+
+                    KeepConnected(connComp, visitedComps);
+                }
+            }
         }
 
         /// <summary>
