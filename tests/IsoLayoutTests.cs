@@ -175,6 +175,24 @@ namespace AutodeskZenlaTro.Tests
             }
         }
 
+        [Fact]
+        public void AnOptimisationThatAcceptsNoMoveKeepsTheModel()
+        {
+            Config("Iterations=\"200\"", "Iterations=\"0\"");
+            Controller controller = InitController();
+            try
+            {
+                IsoModel model = Util.Deserialize<IsoModel>(Sample("model.xml"));
+                model.Controller = controller;
+
+                Assert.Same(model, new IsoModelLayout(controller).Layout(model));
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+        }
+
         static IsoComponent Part(IsoModel model, Component comp, Point3d start, Point3d end)
         {
             comp.Start = new IsoPoint3d("S1", start, 100, "FL", new Vector3d());

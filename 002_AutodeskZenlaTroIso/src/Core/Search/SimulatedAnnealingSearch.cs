@@ -44,7 +44,8 @@ namespace Search.Framework
 
         /// <summary>
         /// Runs the search and returns the accepted actions in order; the last one leads to the
-        /// final state.
+        /// final state. When no action is accepted it returns one null action, which leads to no
+        /// state.
         /// </summary>
         public IEnumerable<IAction<T>> Execute(Problem<T> problem, ISearchStopper stopper)
         {
@@ -82,6 +83,7 @@ namespace Search.Framework
             }
 
             Instrumentation.ElapsedTime = watch.Elapsed;
+            if (accepted.Count == 0) accepted.Add(null);
             return accepted;
         }
     }
