@@ -1354,7 +1354,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 dParamDelta = 0.01;
             }
 
-            if (!BasePointCanChanged(dBasePtParam, dParamDelta, traversalDirection,
+            if (BasePointCanChanged(dBasePtParam, dParamDelta, traversalDirection,
                                 traversalCount, out newParam))
             {
                 return originAnnoData2D;
