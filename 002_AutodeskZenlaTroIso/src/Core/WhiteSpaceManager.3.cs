@@ -271,10 +271,10 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 annoFactor /= sizeFixFactor;
                 // The canvas grows to cover the model extents, so the white-space boundary always
                 // contains every component even when the model overruns the title block draw area.
+                _canvasWidth = Math.Max(modelMax.X, _canvasXStart + _canvasWidth) - Math.Min(modelMin.X, _canvasXStart);
+                _canvasHeight = Math.Max(modelMax.Y, _canvasYStart + _canvasHeight) - Math.Min(modelMin.Y, _canvasYStart);
                 _canvasXStart = Math.Min(modelMin.X, _canvasXStart);
                 _canvasYStart = Math.Min(modelMin.Y, _canvasYStart);
-                _canvasWidth = Math.Max(deltaX, _canvasWidth);
-                _canvasHeight = Math.Max(deltaY, _canvasHeight);
                 var wsBoundary = new List<Point2d> { new Point2d(_canvasXStart, _canvasYStart),
                                                      new Point2d(_canvasXStart, _canvasYStart + _canvasHeight),
                                                      new Point2d(_canvasXStart + _canvasWidth, _canvasYStart + _canvasHeight),
