@@ -81,10 +81,10 @@ namespace AutodeskZenlaTro.Tests
 
         static Point2d InView(Point3d p) { Point3d v = p.TransformBy(View); return new Point2d(v.X, v.Y); }
 
-        /// <summary>The drawn box of a text annotation in the drawing plane.</summary>
-        static Extents3d Box(AnnotationText anno)
+        /// <summary>The drawn box of a text annotation in the drawing plane (at the given text height).</summary>
+        static Extents3d Box(AnnotationText anno, double height = 0.2)
         {
-            var text = new MText { Contents = anno.Content, Attachment = anno.Align };
+            var text = new MText { Contents = anno.Content, Attachment = anno.Align, TextHeight = height };
             text.TransformBy(anno.Transform);
             text.TransformBy(View);
             return text.GeometricExtents;
@@ -112,13 +112,13 @@ namespace AutodeskZenlaTro.Tests
         }
 
         /// <summary>Every text annotation of the drawing lies off the pipes' lines and off the others.</summary>
-        static void AssertInFreeSpace(IsoModel drawing)
+        static void AssertInFreeSpace(IsoModel drawing, double height = 0.2)
         {
             var pipes = drawing.Components.Where(c => c.Representation is Pipe).Select(c => c.Representation).ToList();
             var boxes = new List<Extents3d>();
             foreach (AnnotationText anno in drawing.Components.Select(c => c.Representation).OfType<AnnotationText>())
             {
-                Extents3d box = Box(anno);
+                Extents3d box = Box(anno, height);
                 Assert.False(pipes.Any(p => Crosses(InView(p.Start), InView(p.End), box)), anno.Content + " lies on a pipe");
                 Assert.False(boxes.Any(b => Overlap(b, box)), anno.Content + " lies on another annotation");
                 boxes.Add(box);
@@ -133,7 +133,7 @@ namespace AutodeskZenlaTro.Tests
             Assert.Equal(3, drawings.Count);
             // The four annotations start on their pipe or valve; each drawing keeps its own.
             Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
-            Assert.All(drawings, AssertInFreeSpace);
+            Assert.All(drawings, d => AssertInFreeSpace(d));
         }
 
         [Fact]
@@ -143,7 +143,25 @@ namespace AutodeskZenlaTro.Tests
 
             Assert.Contains("Final severity", Log());
             Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
-            Assert.All(drawings, AssertInFreeSpace);
+            Assert.All(drawings, d => AssertInFreeSpace(d));
+        }
+
+        [Fact]
+        public void TagsOfALinePastTheDrawingAreaAreAllPlacedInTheirTemplateTextStyle()
+        {
+            // A drawing area that starts left of and below the line, which runs past its right edge.
+            Config("Origin=\"-50 -900\" Width=\"2700\"", "Origin=\"-300 -600\" Width=\"1200\"");
+            Config("StopEarlyThreshold=\"100\"", "StopEarlyThreshold=\"100\" LogDetails=\"1\"");
+            // The pipe and valve tags take the template's text style Tall, twice the default text height.
+            Config("<AnnotationSchemes>", "<AnnotationStyles><AnnotationStyle Name=\"Tag\" TextStyle=\"Tall\" /></AnnotationStyles><AnnotationSchemes>");
+            string config = Config("Enabled=\"true\" LeaderStyle", "AnnotationStyle=\"Tag\" Enabled=\"true\" LeaderStyle");
+            File.WriteAllText(Sample("Iso.dwt"), File.ReadAllText(Sample("Iso.dwt")).Replace("</drawing>", "<textStyle name=\"Tall\" height=\"0.4\" /></drawing>"));
+
+            List<IsoModel> drawings = Run(config);
+
+            Assert.DoesNotContain("NOT SET", Log());
+            Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
+            Assert.All(drawings, d => AssertInFreeSpace(d, 0.4));
         }
 
         [Fact]

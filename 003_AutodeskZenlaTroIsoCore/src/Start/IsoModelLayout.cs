@@ -100,6 +100,9 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 // that selects the annotated component is taken.
                 if (anno.Scheme == null && config.AnnotationSchemes != null)
                     anno.Scheme = config.AnnotationSchemes.OfType<IsoCompAnnoScheme>().FirstOrDefault(s => s.Enabled && model.FilterComponents(s).Contains(baseComp));
+                // A text that names no text style takes the one of the annotation style its scheme names.
+                IsoAnnoStyle annoStyle = anno.Scheme == null ? null : config.GetAnnotationStyle(anno.Scheme);
+                if (anno is AnnotationText && ((AnnotationText)anno).TextStyle == null && annoStyle != null) ((AnnotationText)anno).TextStyle = annoStyle.TextStyle;
                 IsoAnnoLeaderStyle leaderStyle = LeaderStyle(config, anno.Scheme);
                 // The optimisation moves only annotations whose scheme names a configured leader style.
                 bool search = useSASearch && anno.Scheme != null && config.GetAnnotationLeaderStyle(anno.Scheme) != null;

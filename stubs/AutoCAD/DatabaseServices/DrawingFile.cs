@@ -4,7 +4,7 @@
 //
 // <drawing>
 //   <layer name="Pipe"/>
-//   <textStyle name="Standard"/>
+//   <textStyle name="Standard" height="0"/>            (height: fixed text height, 0 for none)
 //   <dimStyle name="Standard" dimlunit="2" dimdec="2" dimlfac="1" dimpost="" dimfrac="0"
 //             dimdsep="." dimtxt="0.18" dimasz="0.18" dimexe="0.18" dimexo="0.0625"
 //             dimgap="0.09" dimscale="1"/>
@@ -47,7 +47,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 {
                     case "layer": Put((SymbolTable)LayerTableId.Resolve(), new LayerTableRecord { Name = name }); break;
                     case "textStyle":
-                        Put((SymbolTable)TextStyleTableId.Resolve(), new TextStyleTableRecord { Name = name });
+                        Put((SymbolTable)TextStyleTableId.Resolve(), new TextStyleTableRecord { Name = name, TextSize = D(x, "height", 0) });
                         break;
                     case "dimStyle":
                         var ds = new DimStyleTableRecord { Name = name };

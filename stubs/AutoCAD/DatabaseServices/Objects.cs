@@ -110,7 +110,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LayerTableRecord : SymbolTableRecord { }
     public sealed class RegAppTableRecord : SymbolTableRecord { }
 
-    public sealed class TextStyleTableRecord : SymbolTableRecord { }
+    // TextSize is the style's fixed text height; 0 leaves the height to each text.
+    public sealed class TextStyleTableRecord : SymbolTableRecord
+    {
+        public double TextSize { get; set; }
+    }
 
     public sealed class DimStyleTableRecord : SymbolTableRecord
     {

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host API (DatabaseServices): single-line text, attribute definitions and
 // multiline text. Every character is taken as Height * WidthFactor wide (Height for multiline
-// text); multiline rows are 5/3 of the text height apart and are not word-wrapped.
+// text); multiline rows are 5/3 of the text height apart and are not word-wrapped. A multiline
+// text given a text style with a fixed height takes that height.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -72,6 +73,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Rotation { get { return _f.Rotation; } set { _f.Rotation = value; } }
         public Vector3d Normal { get { return _f.Normal; } set { _f.Normal = value; } }
         public double TextHeight { get; set; } = 0.2;
+        ObjectId _style;
+        public ObjectId TextStyleId
+        {
+            get { return _style; }
+            set { _style = value; var r = value.Resolve() as TextStyleTableRecord; if (r != null && r.TextSize > 0) TextHeight = r.TextSize; }
+        }
         public double Width { get; set; }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public string Contents { get; set; } = "";

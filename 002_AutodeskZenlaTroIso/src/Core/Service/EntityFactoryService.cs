@@ -67,6 +67,15 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
             return Database != null ? Controller.Symbol.CloneDimStyle(style, Database) : Controller.Symbol.FindDimStyle(style);
         }
 
+        /// <summary>
+        /// The template's text style of that name, copied into Database when one is set.
+        /// </summary>
+        ObjectId TextStyleId(string style)
+        {
+            if (string.IsNullOrEmpty(style)) return ObjectId.Null;
+            return Database != null ? Controller.Symbol.CloneTextStyle(style, Database) : Controller.Symbol.FindTextStyle(style);
+        }
+
         List<Entity> CreateEntities(Component component)
         {
             var ents = new List<Entity>();
@@ -91,7 +100,7 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
             }
             else if (text != null)
             {
-                var mtext = new MText { Contents = text.Content ?? "", Attachment = text.Align, Width = text.MaxWidth > 0 ? text.MaxWidth : 0 };
+                var mtext = new MText { Contents = text.Content ?? "", Attachment = text.Align, Width = text.MaxWidth > 0 ? text.MaxWidth : 0, TextStyleId = TextStyleId(text.TextStyle) };
                 mtext.TransformBy(text.Transform);
                 ents.Add(mtext);
             }
