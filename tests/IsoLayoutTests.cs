@@ -81,10 +81,10 @@ namespace AutodeskZenlaTro.Tests
 
         static Point2d InView(Point3d p) { Point3d v = p.TransformBy(View); return new Point2d(v.X, v.Y); }
 
-        /// <summary>The drawn box of a text annotation in the drawing plane.</summary>
-        static Extents3d Box(AnnotationText anno)
+        /// <summary>The drawn box of a text annotation in the drawing plane (at the given text height).</summary>
+        static Extents3d Box(AnnotationText anno, double height = 0.2)
         {
-            var text = new MText { Contents = anno.Content, Attachment = anno.Align };
+            var text = new MText { Contents = anno.Content, Attachment = anno.Align, TextHeight = height };
             text.TransformBy(anno.Transform);
             text.TransformBy(View);
             return text.GeometricExtents;
@@ -112,13 +112,13 @@ namespace AutodeskZenlaTro.Tests
         }
 
         /// <summary>Every text annotation of the drawing lies off the pipes' lines and off the others.</summary>
-        static void AssertInFreeSpace(IsoModel drawing)
+        static void AssertInFreeSpace(IsoModel drawing, double height = 0.2)
         {
             var pipes = drawing.Components.Where(c => c.Representation is Pipe).Select(c => c.Representation).ToList();
             var boxes = new List<Extents3d>();
             foreach (AnnotationText anno in drawing.Components.Select(c => c.Representation).OfType<AnnotationText>())
             {
-                Extents3d box = Box(anno);
+                Extents3d box = Box(anno, height);
                 Assert.False(pipes.Any(p => Crosses(InView(p.Start), InView(p.End), box)), anno.Content + " lies on a pipe");
                 Assert.False(boxes.Any(b => Overlap(b, box)), anno.Content + " lies on another annotation");
                 boxes.Add(box);
@@ -133,7 +133,7 @@ namespace AutodeskZenlaTro.Tests
             Assert.Equal(3, drawings.Count);
             // The four annotations start on their pipe or valve; each drawing keeps its own.
             Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
-            Assert.All(drawings, AssertInFreeSpace);
+            Assert.All(drawings, d => AssertInFreeSpace(d));
         }
 
         [Fact]
@@ -143,7 +143,25 @@ namespace AutodeskZenlaTro.Tests
 
             Assert.Contains("Final severity", Log());
             Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
-            Assert.All(drawings, AssertInFreeSpace);
+            Assert.All(drawings, d => AssertInFreeSpace(d));
+        }
+
+        [Fact]
+        public void TagsOfALinePastTheDrawingAreaAreAllPlacedInTheirTemplateTextStyle()
+        {
+            // A drawing area that starts left of and below the line, which runs past its right edge.
+            Config("Origin=\"-50 -900\" Width=\"2700\"", "Origin=\"-300 -600\" Width=\"1200\"");
+            Config("StopEarlyThreshold=\"100\"", "StopEarlyThreshold=\"100\" LogDetails=\"1\"");
+            // The pipe and valve tags take the template's text style Tall, twice the default text height.
+            Config("<AnnotationSchemes>", "<AnnotationStyles><AnnotationStyle Name=\"Tag\" TextStyle=\"Tall\" /></AnnotationStyles><AnnotationSchemes>");
+            string config = Config("Enabled=\"true\" LeaderStyle", "AnnotationStyle=\"Tag\" Enabled=\"true\" LeaderStyle");
+            File.WriteAllText(Sample("Iso.dwt"), File.ReadAllText(Sample("Iso.dwt")).Replace("</drawing>", "<textStyle name=\"Tall\" height=\"0.4\" /></drawing>"));
+
+            List<IsoModel> drawings = Run(config);
+
+            Assert.DoesNotContain("NOT SET", Log());
+            Assert.Equal(4, drawings.Sum(d => d.Components.Count(c => c.Representation is AnnotationText)));
+            Assert.All(drawings, d => AssertInFreeSpace(d, 0.4));
         }
 
         [Fact]
@@ -168,6 +186,62 @@ namespace AutodeskZenlaTro.Tests
                 dim = (IsoDimension)laidOut.FindComponentById(dimComp.Id).Representation;
                 Assert.True(dim.TextPositionOverride);
                 Assert.True(new LineSegment2d(a, b).GetDistanceTo(InView(dim.TextPosition)) > textHeight / 2, "text placed off the pipe");
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+        }
+
+        [Fact]
+        public void AnOptimisationThatAcceptsNoMoveKeepsTheModel()
+        {
+            Config("Iterations=\"200\"", "Iterations=\"0\"");
+            Controller controller = InitController();
+            try
+            {
+                IsoModel model = Util.Deserialize<IsoModel>(Sample("model.xml"));
+                model.Controller = controller;
+
+                Assert.Same(model, new IsoModelLayout(controller).Layout(model));
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+        }
+
+        static IsoComponent Part(IsoModel model, Component comp, Point3d start, Point3d end)
+        {
+            comp.Start = new IsoPoint3d("S1", start, 100, "FL", new Vector3d());
+            comp.End = new IsoPoint3d("S2", end, 100, "FL", new Vector3d());
+            var isoc = new IsoComponent(comp);
+            model.Add(isoc);
+            return isoc;
+        }
+
+        [Fact]
+        public void ALineWithASkewedPipeStaysConnectedThroughTheConstraintEdits()
+        {
+            Controller controller = InitController();
+            try
+            {
+                // Flange, pipe along X, elbow, pipe 30 degrees off X in plan, elbow, pipe along X, flange.
+                Vector3d x = Vector3d.XAxis, d = x.RotateBy(Math.PI / 6, Vector3d.ZAxis);
+                Point3d p1 = new Point3d(10, 0, 0), p2 = p1 + 990 * x, c3 = p2 + 100 * x, p3 = c3 + 100 * d, p4 = p3 + 1000 * d, c5 = p4 + 100 * d, p5 = c5 + 100 * x, p6 = p5 + 1000 * x;
+                var model = new IsoModel(controller);
+                model.Units.Coordinates = new MeasurementInfo(true);
+                var line = new[] { Part(model, new Flange(), Point3d.Origin, p1), Part(model, new Pipe(), p1, p2),
+                    Part(model, new Elbow { Center = new IsoPoint3d("CP", c3, 100, "", new Vector3d()) }, p2, p3), Part(model, new Pipe(), p3, p4),
+                    Part(model, new Elbow { Center = new IsoPoint3d("CP", c5, 100, "", new Vector3d()) }, p4, p5), Part(model, new Pipe(), p5, p6), Part(model, new Flange(), p6, p6 + 10 * x) };
+                for (int i = 0; i + 1 < line.Length; i++) model.Relate(RelationType.ConnectsTo, line[i], line[i + 1], "S2", "S1");
+
+                IsoModel laidOut = new IsoModelLayout(controller).Layout(model);
+
+                foreach (Connection<IsoComponent> c in laidOut.FindRelations(RelationType.ConnectsTo).OfType<Connection<IsoComponent>>())
+                    Assert.True(((Point3d)c.GetSourcePoint(ModelType.Representation)).IsEqualTo((Point3d)c.GetTargetPoint(ModelType.Representation)), c.Source.Id + " - " + c.Target.Id + " come apart");
+                Component skewed = laidOut.FindComponentById(line[3].Id).Representation;
+                Assert.Equal(Math.PI / 4, x.GetAngleTo(skewed.Start.Point.GetVectorTo(skewed.End.Point)), 6);
             }
             finally
             {

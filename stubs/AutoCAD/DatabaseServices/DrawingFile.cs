@@ -3,7 +3,7 @@
 // angles in radians, every attribute but names optional, numbers with a '.' decimal point):
 //
 // <drawing>
-//   <textStyle name="Standard"/>
+//   <textStyle name="Standard" height="0"/>            (height: fixed text height, 0 for none)
 //   <dimStyle name="Standard" dimlunit="2" dimdec="2" dimlfac="1" dimpost="" dimfrac="0"
 //             dimdsep="." dimtxt="0.18" dimasz="0.18" dimexe="0.18" dimexo="0.0625"
 //             dimgap="0.09" dimscale="1"/>
@@ -45,7 +45,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 switch (x.Name.LocalName)
                 {
                     case "textStyle":
-                        Put((SymbolTable)TextStyleTableId.Resolve(), new TextStyleTableRecord { Name = name });
+                        Put((SymbolTable)TextStyleTableId.Resolve(), new TextStyleTableRecord { Name = name, TextSize = D(x, "height", 0) });
                         break;
                     case "dimStyle":
                         var ds = new DimStyleTableRecord { Name = name };
