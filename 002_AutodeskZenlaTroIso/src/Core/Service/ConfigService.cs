@@ -6,8 +6,8 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
 {
     /// <summary>
     /// Holds the iso settings. Init reads them from ConfigFile, lays Overrides over them and applies
-    /// the angle tolerances. The Controller inits
-    /// this service first, so the others can read Settings in their Init.
+    /// the angle tolerances. The Controller inits this service first, so the others can read
+    /// Settings in their Init.
     /// </summary>
     public class ConfigService : ControlledService
     {
