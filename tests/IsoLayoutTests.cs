@@ -165,6 +165,17 @@ namespace AutodeskZenlaTro.Tests
         }
 
         [Fact]
+        public void TagsOfALineLargerThanTheDrawingAreaBothWaysAreAllPlaced()
+        {
+            // The line overruns the area in width and height, so the annotation scale is lowered below the default.
+            Config("Origin=\"-50 -900\" Width=\"2700\" Height=\"950\"", "Origin=\"0 -300\" Width=\"300\" Height=\"200\"");
+            List<IsoModel> drawings = Run(Config("StopEarlyThreshold=\"100\"", "StopEarlyThreshold=\"100\" LogDetails=\"1\""));
+
+            Assert.DoesNotContain("NOT SET", Log());
+            Assert.All(drawings, d => AssertInFreeSpace(d));
+        }
+
+        [Fact]
         public void DimensionTextOnAPipeIsPlacedOffIt()
         {
             Controller controller = InitController();

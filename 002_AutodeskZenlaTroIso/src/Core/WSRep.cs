@@ -521,20 +521,20 @@ namespace Autodesk.ZenlaTro.Iso.Core
         }
 
         /// <summary>
-        /// Halved when sliding, then multiplied by the truncated ratio. Example: MAXRADIUS 150,
-        /// sliding, and ScaleFactor twice the default give 75 × 2 = 150. A ratio below 1 truncates
-        /// to 0, which makes the maximum 0 and skips the outward search.
+        /// Halved when sliding, then multiplied by the scale ratio and truncated. Example: MAXRADIUS
+        /// 150, sliding, and ScaleFactor twice the default give 75 × 2 = 150; half the default gives
+        /// 37.
         /// </summary>
         public int GetMaxRadius(bool bChangeBasePoint)
         {
             int maxRadius = bChangeBasePoint ? MAXRADIUS/2 : MAXRADIUS;
-            maxRadius = maxRadius * (int)(ScaleFactor / DefaultScaleFactor);
+            maxRadius = (int)(maxRadius * ScaleFactor / DefaultScaleFactor);
             return maxRadius;
         }
 
         /// <summary>
         /// Minimum search radius in grid cells: the larger of Weight and half the bumper (at least
-        /// 1), capped at DEFAULTMAXMINRADIUS times the truncated scale ratio. For arrowed non-text
+        /// 1), capped at DEFAULTMAXMINRADIUS times the scale ratio, truncated. For arrowed non-text
         /// leaders it is then raised, past the cap if needed, to 2.5 arrow sizes plus either half
         /// the label height (for labels wider than 1.5 heights) or half the diagonal. Example: an
         /// arrow of 4 cells with a 40 × 10 label gives 10 + 5 = 15; a 20 × 16 label gives 10 +
@@ -547,9 +547,9 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             int minRadius = Math.Max(wsSearchParams.Weight, bumperRadius);
 
-            if(minRadius > DEFAULTMAXMINRADIUS * (int)(ScaleFactor/DefaultScaleFactor))
+            if(minRadius > (int)(DEFAULTMAXMINRADIUS * ScaleFactor / DefaultScaleFactor))
             {
-                 minRadius = DEFAULTMAXMINRADIUS * (int)(ScaleFactor / DefaultScaleFactor);
+                 minRadius = (int)(DEFAULTMAXMINRADIUS * ScaleFactor / DefaultScaleFactor);
             }
 
             if (_controller != null && _controller.Symbol != null && !wsSearchParams.IsTextAnnotation
