@@ -614,8 +614,7 @@ namespace Autodesk.ZenlaTro.Iso
             Vector3d z = x.CrossProduct(y);
             Point3d c = comp.CenterPoint;
             Matrix3d toWorld = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, c, x, y, z);
-            Matrix3d toLocal = Matrix3d.AlignCoordinateSystem(c, x, y, z, Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis);
-            return toWorld.PostMultiplyBy(local).PostMultiplyBy(toLocal);
+            return toWorld.PostMultiplyBy(local).PostMultiplyBy(toWorld.Inverse());
         }
 
         /// <summary>
