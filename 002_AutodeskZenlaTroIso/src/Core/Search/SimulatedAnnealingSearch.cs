@@ -79,7 +79,6 @@ namespace Search.Framework
                     (next.Action as UndoableAction<T>)?.Undo();
                     OnReject?.Invoke(this, new SearchEventArgs<T>(next.State));
                 }
-                Instrumentation.ElapsedTime = watch.Elapsed;
             }
 
             Instrumentation.ElapsedTime = watch.Elapsed;
