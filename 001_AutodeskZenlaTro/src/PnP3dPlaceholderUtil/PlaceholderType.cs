@@ -23,20 +23,20 @@ namespace Autodesk.ZenlaTro.PnP3dPlaceholderUtil
         #region Constructors
 
         /// <summary>
-        /// Deep copy of another placeholder type. Every reference field except m_part is cloned, so
-        /// each must be non-null in the source or Clone() throws; the catalog part itself is
+        /// Deep copy of another placeholder type. Every reference field except m_part is cloned,
+        /// and a null field in the source stays null in the copy; the catalog part itself is
         /// shared, not copied.
         /// </summary>
         public PlaceholderType(PlaceholderType other) : base(other)
         {
-            m_Parameters = (ParameterList)other.m_Parameters.Clone();
-            m_Properties = (PropertyList)other.m_Properties.Clone();
+            m_Parameters = (null == other.m_Parameters) ? null : (ParameterList)other.m_Parameters.Clone();
+            m_Properties = (null == other.m_Properties) ? null : (PropertyList)other.m_Properties.Clone();
             m_part = other.m_part;
-            m_PartType = (string)other.m_PartType.Clone();
-            Unit = (string)other.Unit.Clone();
-            m_Image = (Bitmap)other.m_Image.Clone();
-            m_scriptName = (string)other.m_scriptName.Clone();
-            m_PartDisplayName= (string)other.m_PartDisplayName.Clone();
+            m_PartType = (null == other.m_PartType) ? null : (string)other.m_PartType.Clone();
+            Unit = (null == other.Unit) ? null : (string)other.Unit.Clone();
+            m_Image = (null == other.m_Image) ? null : (Bitmap)other.m_Image.Clone();
+            m_scriptName = (null == other.m_scriptName) ? null : (string)other.m_scriptName.Clone();
+            m_PartDisplayName= (null == other.m_PartDisplayName) ? null : (string)other.m_PartDisplayName.Clone();
         }
 
         /// <summary>
