@@ -188,11 +188,16 @@ namespace Autodesk.ZenlaTro.Iso.Config
             Alignment = obj.Alignment;
             AlignmentSpecified = obj.AlignmentSpecified;
             Positioning = obj.Positioning;
+            PositioningSpecified = obj.PositioningSpecified;
             LeaderStyle = obj.LeaderStyle;
             Grouping = obj.Grouping;
+            GroupingSpecified = obj.GroupingSpecified;
             GroupingOrder = obj.GroupingOrder;
+            GroupingOrderSpecified = obj.GroupingOrderSpecified;
             DefaultsOverride = obj.DefaultsOverride;
+            DefaultsOverrideSpecified = obj.DefaultsOverrideSpecified;
             Global = obj.Global;
+            GlobalSpecified = obj.GlobalSpecified;
         }
     }
 
@@ -243,6 +248,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
 
             //Copy all members at ones
             this.Format = obj.Format;
+            this.FormatSpecified = obj.FormatSpecified;
             this.Tag = obj.Tag;
             // The copy gets its own list, so adding to or removing from one field's names leaves
             // the other's unchanged.
