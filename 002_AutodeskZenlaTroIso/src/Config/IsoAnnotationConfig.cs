@@ -245,6 +245,10 @@ namespace Autodesk.ZenlaTro.Iso.Config
             GroupLeaderStyle = obj.GroupLeaderStyle;
             GroupAlignment = obj.GroupAlignment;
 
+            Defaults = obj.Defaults;
+            DefaultsSpecified = obj.DefaultsSpecified;
+            DefaultText = obj.DefaultText;
+            DefaultTextSpecified = obj.DefaultTextSpecified;
             DefaultTag = obj.DefaultTag;
             DefaultTagSpecified = obj.DefaultTagSpecified;
 
