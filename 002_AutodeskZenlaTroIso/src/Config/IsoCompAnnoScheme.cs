@@ -40,6 +40,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
         _fields.Add(f);
 
       Placement = obj.Placement;
+      PlacementSpecified = obj.PlacementSpecified;
     }
 
     #region IFilterDefinition Members
