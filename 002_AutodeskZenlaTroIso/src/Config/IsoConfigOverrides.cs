@@ -221,11 +221,17 @@ namespace Autodesk.ZenlaTro.Iso.Config
                 SpoolList = obj.SpoolList.Clone();
             }
 
-            // AppendToLogFile is copied, but A360DrawingFolderUrn, GenerateInCloud, UnitType,
-            // ProjectFloder, UserName, UserId and CloudSharedConfigFile are not, so a copy has
-            // them null or false.
+            // AppendToLogFile, A360DrawingFolderUrn, GenerateInCloud, UnitType, ProjectFloder,
+            // UserName, UserId and CloudSharedConfigFile are copied as well.
             DisableAutoSplit = obj.DisableAutoSplit;
             AppendToLogFile = obj.AppendToLogFile;
+            A360DrawingFolderUrn = obj.A360DrawingFolderUrn;
+            GenerateInCloud = obj.GenerateInCloud;
+            UnitType = obj.UnitType;
+            ProjectFloder = obj.ProjectFloder;
+            UserName = obj.UserName;
+            UserId = obj.UserId;
+            CloudSharedConfigFile = obj.CloudSharedConfigFile;
             OverwriteIfExisting = obj.OverwriteIfExisting;
             CongestionLevel = obj.CongestionLevel;
             IgnoreIsoAnnotations = obj.IgnoreIsoAnnotations;
