@@ -291,7 +291,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
 
             // The valve operator settings are copied whole from the overlay, not merged field by
             // field.
-            if (overlay.ValveOperatorDimension != null)
+            if (overlay.ValveOperatorDimensionSpecified && overlay.ValveOperatorDimension != null)
                 this.ValveOperatorDimension = new IsoValveOperatorDimensionConfig(overlay.ValveOperatorDimension);
         }
 
