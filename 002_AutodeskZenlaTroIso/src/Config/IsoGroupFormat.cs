@@ -75,6 +75,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
             Format = obj.Format;
             Count = obj.Count;
             AnnotationStyle = obj.AnnotationStyle;
+            TagsSpecified = obj.TagsSpecified;
             // A fresh collection keeps later tag edits on the copy away from the source. Copying
             // the string references is enough because strings are immutable.
             _tags = new Collection<string>();
