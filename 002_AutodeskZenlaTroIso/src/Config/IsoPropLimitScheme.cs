@@ -63,6 +63,7 @@ namespace Autodesk.ZenlaTro.Iso.Config {
             EndFormat = obj.EndFormat;
             Filter = obj.Filter;
             Field = obj.Field;
+            Value = obj.Value;
         }
 
         /// <summary>
