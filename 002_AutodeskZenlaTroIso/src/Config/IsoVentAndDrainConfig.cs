@@ -177,6 +177,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
 			if (varonsConfig != null)
 			{
 				MaxComponentCount = varonsConfig.MaxComponentCount;
+				MaxPipeCount = varonsConfig.MaxPipeCount;
 				StartsWith = varonsConfig.StartsWith;
 				EndsWith = varonsConfig.EndsWith;
 				DoesNotContain = varonsConfig.DoesNotContain;
