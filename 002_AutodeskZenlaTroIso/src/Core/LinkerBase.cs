@@ -257,10 +257,10 @@ namespace Autodesk.ZenlaTro.Iso.Core
             // meets the equal condition is the model to be searched for.
             foreach (var modelCompsList in this.ModelReferCompsMappingDict)
             {
-                // The first model in dictionary enumeration order with any shared main-branch
-                // component wins; the pioneer model itself is not excluded if it is a key.
+                // The first model of the given list, in dictionary enumeration order, with any shared
+                // main-branch component wins; the pioneer model itself is not excluded if it is a key.
                 var comm_list = modelCompsList.Value.Intersect(refedComponentsInPioneerModelAndOnMainBranch);
-                if (comm_list.Count() > 0)
+                if (models.Contains(modelCompsList.Key) && comm_list.Count() > 0)
                 {
                     return modelCompsList.Key;
                 }
