@@ -485,11 +485,10 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
                 foreach (IsoComponent comp in refComps)
                 {
-                    // The indexer throws KeyNotFoundException if a referenced component is not
-                    // among these models, so the null check only guards a null value stored in the
-                    // map.
-                    IsoModel refModel = CompInModelMappingDict[comp];
-                    if (refModel != null)
+                    // A referenced component that is not among these models is skipped, and a null
+                    // value stored in the map is skipped too.
+                    IsoModel refModel;
+                    if (CompInModelMappingDict.TryGetValue(comp, out refModel) && refModel != null)
                     {
                         Relate(ModelRelationType.ConnectsTo, m, refModel);
                     }
@@ -769,10 +768,11 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             // Bridge test: with this edge removed, count the vertices reachable from each end. If
             // the edge was a bridge the two sides are disjoint, so the counts add up to the whole
-            // component; the test compares that sum against the whole graph's vertex count
-            // instead. Example: in a 4-model chain A-B-C-D, removing B-C gives 2 + 2 = 4, so the
+            // component; the test compares that sum against the vertex count of the edge's own
+            // component. Example: in a 4-model chain A-B-C-D, removing B-C gives 2 + 2 = 4, so the
             // edge is not taken as a loop edge. In a triangle the two ends still reach each other,
             // giving 3 + 3 = 6 > 3, so the edge is kept as a loop edge.
+            int componentCount = CountVertexNumberNondirectionalConnectToComponent(graph, edge.Source);
             graph.RemoveEdge(edge);
             int vertex2 = CountVertexNumberNondirectionalConnectToComponent(graph, edge.Source);
             int vertex1 = CountVertexNumberNondirectionalConnectToComponent(graph, edge.Target);
@@ -780,9 +780,9 @@ namespace Autodesk.ZenlaTro.Iso.Core
             // returning, or later edges in the loop would be tested against a damaged graph.
             graph.AddEdge(edge);
 
-            // The sum can only go above vertexCount when both ends still reach each other, that
+            // The sum can only go above componentCount when both ends still reach each other, that
             // is, when the edge lies on a cycle.
-            return (vertex1 + vertex2) <= vertexCount;
+            return (vertex1 + vertex2) <= componentCount;
         }
         #endregion
 
