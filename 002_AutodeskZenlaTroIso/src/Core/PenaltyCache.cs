@@ -84,7 +84,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             bool filled = false;
             IntersectEvaluateResults results = null;
 
-            if (m_penalty_cache.TryGetValue(annotationId, out results))
+            if (m_penalty_cache.TryGetValue(annotationId, out results) && results != null)
             {
                 foreach (long contributor_id in results.Contributors)
                 {
@@ -126,7 +126,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         {
             IntersectEvaluateResults results = null;
 
-            if (m_penalty_cache.TryGetValue(annotationId, out results))
+            if (m_penalty_cache.TryGetValue(annotationId, out results) && results != null)
             {
                 foreach (long contributor_id in results.Contributors)
                 {
