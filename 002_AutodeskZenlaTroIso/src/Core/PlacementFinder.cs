@@ -275,7 +275,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             else
             {
                 //check if there is a better solution
-                if (!wsFinderParams.finalAnnData.bAnnotationPositionSet || (wsFinderParams.finalAnnData.nSeverity > wsFinderParams.currAnnData.nSeverity))
+                if (!wsFinderParams.finalAnnData.bAnnotationPositionSet || (wsFinderParams.currAnnData.bAnnotationPositionSet && wsFinderParams.finalAnnData.nSeverity > wsFinderParams.currAnnData.nSeverity))
                 {
                     // A later result replaces the stored one only if nothing was stored or it has
                     // strictly lower severity; ties keep the earlier result.
@@ -379,7 +379,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 if (!wsFinderParams.currAnnData.bAnnotationPositionSet || (wsFinderParams.currAnnData.nSeverity > _wsm.Controller.Config.Settings.LayoutOptimization.AnnotationOptimization.ComponentSeverity))
                 {
                     //weighting by the annotation diagonal
-                    wsFinderParams.finalAnnData = wsFinderParams.currAnnData;
+                    if (wsFinderParams.currAnnData.bAnnotationPositionSet && (!wsFinderParams.finalAnnData.bAnnotationPositionSet || (wsFinderParams.finalAnnData.nSeverity > wsFinderParams.currAnnData.nSeverity)))
+                        wsFinderParams.finalAnnData = wsFinderParams.currAnnData;
                     // Switches weighting away from text distance for the retry.
                     wsFinderParams.bIsText = false;
                     FunnelScheme_tmp = WSRep.FUNNEL_OPOSITETODIRECTION;
@@ -404,7 +405,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 {
                     wsFinderParams.finalAnnData = wsFinderParams.currAnnData;
                 }
-                else if (!wsFinderParams.finalAnnData.bAnnotationPositionSet || (wsFinderParams.finalAnnData.nSeverity > wsFinderParams.currAnnData.nSeverity))
+                else if (wsFinderParams.currAnnData.bAnnotationPositionSet && (wsFinderParams.finalAnnData.nSeverity > wsFinderParams.currAnnData.nSeverity))
                 {
                     //save the best solution
                     wsFinderParams.finalAnnData = wsFinderParams.currAnnData;

@@ -485,6 +485,7 @@ namespace Autodesk.ZenlaTro.Iso.Core {
                 if(finder.PrepareParams(ref iParams)) {
                     break;
                 }
+                finalAnnData = iParams.finalAnnData;
 
                 searchWordParams.StartToEndVec = startToEndVec;
                 searchWordParams.PerpendicularVec = perpvecInVS;

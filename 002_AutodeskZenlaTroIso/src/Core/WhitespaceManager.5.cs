@@ -145,6 +145,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
         {
           break;
         }
+        annotationFinalData = placementParams.finalAnnData;
 
       queryParams.StartToEndVec = startToEndVecVS;
       queryParams.PerpendicularVec = perpendicularVec;
