@@ -169,7 +169,9 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
                         DynamicBlockReferenceProperty prop = props[pp];
                         if (prop.UnitsType != DynamicBlockReferencePropertyUnitsType.Distance) { continue; }
                         // Old style parameter names only have one space, new ones may have more (i.e. TapPoint (left) X).
-                        string[] paramParts = prop.PropertyName.Split(new char[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                        string propName = prop.PropertyName.Trim();
+                        int lastSpace = propName.LastIndexOf(' ');
+                        string[] paramParts = (lastSpace < 0) ? new string[0] : new string[] { propName.Substring(0, lastSpace).Trim(), propName.Substring(lastSpace + 1) };
                         paramParts = paramParts.Select(p => p.ToLower()).ToArray();
                         if (paramParts.Length != 2) { continue; }
                         string ptName = paramParts.First();
@@ -240,7 +242,9 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
                     DynamicBlockReferenceProperty prop = props[pp];
                     if (prop.UnitsType != DynamicBlockReferencePropertyUnitsType.Distance) { continue; }
                     // Old style parameter names only have one space, new ones may have more (i.e. TapPoint (left) X).
-                    string[] paramParts = prop.PropertyName.Split(new char[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    string propName = prop.PropertyName.Trim();
+                    int lastSpace = propName.LastIndexOf(' ');
+                    string[] paramParts = (lastSpace < 0) ? new string[0] : new string[] { propName.Substring(0, lastSpace).Trim(), propName.Substring(lastSpace + 1) };
                     paramParts = paramParts.Select(p => p.ToLower()).ToArray();
                     if (paramParts.Length != 2) { continue; }
                     string ptName = paramParts.First();
