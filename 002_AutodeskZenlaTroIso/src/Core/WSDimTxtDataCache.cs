@@ -562,7 +562,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
             // Create a LineSegment2d from center going out in the specified direction for the dimtxt's length...
             using (LineSegment2d lineseg1
-                       = new LineSegment2d(new Point2d(midPt.X, midPt.Y), new Vector2d(Math.Cos(angle) * data.DimLineLength, Math.Sin(angle) * data.DimLineLength)))
+                       = new LineSegment2d(new Point2d(midPt.X, midPt.Y), new Vector2d(Math.Cos(angle) * data.DimTextLength, Math.Sin(angle) * data.DimTextLength)))
             {
                 // Create a LineSegment2d for the current extension line.
                 LineSegment2d lineseg2 = new LineSegment2d(new Point2d(extLine.StartPoint.X, extLine.StartPoint.Y),
@@ -570,7 +570,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 // Find out if the dim extension line intersect in this direction...
                 try
                 {
-                    // The probe starts at midPt, runs along angle and is DimLineLength long. A
+                    // The probe starts at midPt, runs along angle and is DimTextLength long. A
                     // direction is skipped only when the probe crosses the extension line.
                     Point2d[] pts = lineseg1.IntersectWith(lineseg2);
                     if (pts != null && pts.Length > 0)
