@@ -239,14 +239,13 @@ namespace Autodesk.ZenlaTro.Iso.Core
             ref bool bOutOfBounds,WSGridComponentType componentType)
         {
             bOutOfBounds = false;
-            // This mapping clamps the point into range, so the explicit negative-coordinate test
-            // below is what catches points left or below the grid. Points past the right or top
-            // edge are clamped onto the last column or row instead of being reported as out of
-            // bounds.
+            // This mapping clamps the point into range, so the explicit coordinate tests below
+            // are what catch points outside the grid on any side.
             int index = GetGridIndexFromGridPoint(gridpt.X,gridpt.Y);
 
             //Check whether the end coordinates are falling inside the Gridindex range or not
-            if (index >= GridCount || index < 0 || gridpt.X < 0 || gridpt.Y < 0)
+            if (index >= GridCount || index < 0 || gridpt.X < 0 || gridpt.Y < 0 ||
+                gridpt.X >= RectWidth || gridpt.Y >= RectHeight)
             {
                 bOutOfBounds = true;
                 // Out of bounds counts as taken, so callers treat the border as blocked.
@@ -292,11 +291,12 @@ namespace Autodesk.ZenlaTro.Iso.Core
         {
             WSIntersections wsi = new WSIntersections();
 
-            // This mapping does not clamp the high side, so an x past the right edge wraps into
-            // the next row unless the index leaves the range. For example, on a width of 10, point
-            // (12,0) gives index 12, which is cell (2,1).
+            // This mapping does not clamp the high side, so an x past the right edge would wrap
+            // into the next row. For example, on a width of 10, point (12,0) gives index 12,
+            // which is cell (2,1). The width test below rejects such points.
             int index = GetGridIndexFromGridPointNoInBounds(gridpt.X, gridpt.Y);
-            if (index >= GridCount || index < 0 || gridpt.X < 0 || gridpt.Y < 0)
+            if (index >= GridCount || index < 0 || gridpt.X < 0 || gridpt.Y < 0 ||
+                gridpt.X >= RectWidth)
             {
                 wsi.OutOfBounds = 1;
                 return wsi; //out of bounds
@@ -362,7 +362,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
             int index = GetGridIndexFromGridPoint(gridpt.X, gridpt.Y);
             
             //Check whether the end coordinates are falling inside the Gridindex range or not
-            if (index >= GridCount || index < 0 || gridpt.X < 0 || gridpt.Y < 0)
+            if (index >= GridCount || index < 0 || gridpt.X < 0 || gridpt.Y < 0 ||
+                gridpt.X >= RectWidth || gridpt.Y >= RectHeight)
             {
                 bOutOfBounds = true;
                 // Out of bounds counts as not free, the opposite of IsGridPositionTakenBy's
