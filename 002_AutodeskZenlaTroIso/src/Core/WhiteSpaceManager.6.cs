@@ -345,10 +345,11 @@ namespace Autodesk.ZenlaTro.Iso.Core {
             // original base point is kept and only its direction changes.
             bpt = bpt.TransformBy(Matrix2d.Rotation(ang, opt));
 
-            Point3d newbasept3d = new Point3d(bpt.X, bpt.Y, annData3D.basePoint.Z);
-            // Only X and Y were rotated. The Z of the current base point is kept before mapping
-            // back out of view space.
-            annData3D.basePoint = newbasept3d.TransformBy(_viewXform.Inverse());
+            Point3d newbasept3d = bpt.Convert3d(plane) +
+                plane.Normal * (basept3d - Point3d.Origin).DotProduct(plane.Normal);
+            // Only the in-plane coordinates were rotated. The depth of the current base point
+            // along the view direction is kept.
+            annData3D.basePoint = newbasept3d;
             plane.Dispose();
         }
 

@@ -32,6 +32,7 @@ namespace Autodesk.AutoCAD.Geometry
 
         internal Point2d ToPlane(Point3d p) { Vector3d d = p - O; return new Point2d(d.DotProduct(U), d.DotProduct(V)); }
         internal Vector2d ToPlane(Vector3d v) => new Vector2d(v.DotProduct(U), v.DotProduct(V));
+        internal Point3d FromPlane(Point2d p) => O + U * p.X + V * p.Y;
 
         public override bool IsOn(Point3d p, Tolerance tol) => DistanceTo(p) <= tol.EqualPoint;
         public override bool IsEqualTo(Entity3d other, Tolerance tol)

@@ -17,6 +17,7 @@ namespace Autodesk.AutoCAD.Geometry
         public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance tol) => GetDistanceTo(p) <= tol.EqualPoint;
         public Point2d TransformBy(Matrix2d m) => m.Apply(this);
+        public Point3d Convert3d(PlanarEntity plane) => plane.FromPlane(this);
 
         // Reflection across the (unbounded) line.
         public Point2d Mirror(Line2d line)
