@@ -171,9 +171,10 @@ namespace Autodesk.ZenlaTro.Iso.Core
       Test = finder.Execute(queryParams);
 
       // The first placement of this pass seeds the current data for the next pass. FirstOrDefault
-      // returns null on an empty result, so an empty result fails on the next line.
+      // returns null on an empty result, in which case the current data is kept.
       PlacementInfo info = Test.FirstOrDefault();
-      annotationData = info.AnnotationData2D;
+      if (info != null)
+        annotationData = info.AnnotationData2D;
 
       ++numberOfPlanes;
       }
