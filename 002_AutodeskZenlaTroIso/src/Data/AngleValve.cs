@@ -46,6 +46,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             // New list with the same body instances, so the clone shares its body objects with the
             // original.
             this.ValveBodies = new List<AngleValveBody>(obj.ValveBodies);
+            this.ValveCenter = obj.ValveCenter;
         }
         #endregion
 
