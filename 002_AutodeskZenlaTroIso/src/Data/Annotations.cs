@@ -218,6 +218,11 @@ namespace Autodesk.ZenlaTro.Iso.Data
             for (int i = 0; i < this.Vertices.Count; i++)
                 this.Vertices[i] = this.Vertices[i].TransformBy(matrix);
 
+            this.Position = this.Position.TransformBy(matrix);
+
+            if (this.Direction != null)
+                this.Direction = this.DirectionVector.TransformBy(matrix).ToArray();
+
             // Only a normal that was actually set is transformed; a missing normal stays null so
             // SetDefaults can still fill it from the view.
             if (this.Normal != null)
