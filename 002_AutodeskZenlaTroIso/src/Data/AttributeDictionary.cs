@@ -43,8 +43,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
         /// <param name="reader"></param>
         public void ReadXml(XmlReader reader)
         {
-            if (reader.IsEmptyElement) return;
-            if (!reader.ReadToDescendant(ITEM)) return;
+            if (reader.IsEmptyElement) { reader.Read(); return; }
+            if (!reader.ReadToDescendant(ITEM)) { reader.ReadEndElement(); return; }
             // Each Item is expected to be an empty element. reader.Read moves to the next sibling,
             // and the loop stops at the parent's end tag, which is then consumed.
             while (reader.IsStartElement(ITEM))
