@@ -841,12 +841,12 @@ namespace Autodesk.ZenlaTro.Iso.Data
                     connPoint.Point = breakPoint.HasValue ? breakPoint.Value :
                         pipes[index].Start + c2ndV * squashRatio;
                 }
-                // If the other model's split would fall on its start, both ends are restored and
-                // null means no split. The cut points on the index model are not restored.
+                // If the other model's split would fall on its start, the cut ends of the first
+                // model are restored and null means no split.
                 if (connPoint.Point.IsEqualTo(pipeStartPt))
                 {
-                    pipes[index].Start.Point = pipeStart;
-                    pipes[index].End.Point = pipeEnd;
+                    pipes[1 - index].Start.Point = pipeStart;
+                    pipes[1 - index].End.Point = pipeEnd;
                     return null;
                 }
 
@@ -871,8 +871,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
                 if (connPoint.Point.IsEqualTo(pipeStartPt))
                 {
-                    pipes[index].Start.Point = pipeStart;
-                    pipes[index].End.Point = pipeEnd;
+                    pipes[1 - index].Start.Point = pipeStart;
+                    pipes[1 - index].End.Point = pipeEnd;
                     return null;
                 }
 
