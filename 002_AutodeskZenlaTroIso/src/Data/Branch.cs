@@ -1477,6 +1477,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             }
             End = branch.End;
             endPointType = branch.endPointType;
+            _ordered = null;
 
             return true;
         }
