@@ -224,15 +224,15 @@ namespace Autodesk.ZenlaTro.Iso.Data
             var startPoint = centerLine.GetClosestPointTo(this.Start).Point;
             var endPoint = centerLine.GetClosestPointTo(this.End).Point;
 
-            this.Start = new IsoPoint3d(this.Start.Point.RotateBy(angle, ax, startPoint));
-            this.End = new IsoPoint3d(this.End.Point.RotateBy(angle, ax, endPoint));
+            this.Start = this.Start.TransformBy(Matrix3d.Rotation(angle, ax, startPoint));
+            this.End = this.End.TransformBy(Matrix3d.Rotation(angle, ax, endPoint));
             if (null != this.Normal)
                 this.Normal = this.NormalVector.RotateBy(angle, ax).ToArray();
 
             for (int p = 0; p < this.DynamicConnectionPoints.Count; p++)
             {
                 var drPoint = centerLine.GetClosestPointTo(this.DynamicConnectionPoints[p]).Point;
-                this.DynamicConnectionPoints[p] = new IsoPoint3d(this.DynamicConnectionPoints[p].Point.RotateBy(angle, ax, drPoint));
+                this.DynamicConnectionPoints[p] = this.DynamicConnectionPoints[p].TransformBy(Matrix3d.Rotation(angle, ax, drPoint));
             }
         }
 

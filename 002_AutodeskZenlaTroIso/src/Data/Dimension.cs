@@ -277,7 +277,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 // Each mark rotates about the axis through its own closest point on the
                 // centerline, with the centerline direction as the axis.
                 Point3d pointOnCenterline = centerLine.GetClosestPointTo(GasketHacheMarkPositions[i]).Point;
-                GasketHacheMarkPositions[i] = new IsoPoint3d(GasketHacheMarkPositions[i].Point.RotateBy(angle, dir, pointOnCenterline));
+                GasketHacheMarkPositions[i] = GasketHacheMarkPositions[i].TransformBy(Matrix3d.Rotation(angle, dir, pointOnCenterline));
             }
         }
 
