@@ -225,9 +225,9 @@ namespace Autodesk.ZenlaTro.Iso.Data
             // written on every vertex.
             namespaces.Add(string.Empty, string.Empty);
 
-            // A new serializer is built for each vertex because the runtime type differs. WriteXml
-            // passes null, so the root name is never overridden.
-            XmlSerializer serializer = new XmlSerializer(obj.GetType(), root);
+            // The serializer is looked up by runtime type because it differs per vertex. WriteXml
+            // passes null, so the root name is never overridden and the runtime's cached serializer is used.
+            XmlSerializer serializer = root == null ? new XmlSerializer(obj.GetType()) : new XmlSerializer(obj.GetType(), root);
             serializer.Serialize(writer, obj, namespaces);
         }
 
