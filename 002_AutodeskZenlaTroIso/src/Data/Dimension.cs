@@ -130,7 +130,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             {
                 // The reverse test uses a small tolerance, so a dimension line at exactly π/2 or
                 // 3π/2 is not counted as past the boundary.
-                if(!Util.IsAngleALittleBiggerThan(dimlineAngle, Math.PI/2) && !Util.IsAngleALittleBiggerThan(dimlineAngle, Math.PI * 1.5))
+                if(!Util.IsAngleALittleBiggerThan(dimlineAngle, Math.PI/2) || Util.IsAngleALittleBiggerThan(dimlineAngle, Math.PI * 1.5))
                 {
                     bIsReverse = false;
                 }
