@@ -19,7 +19,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
         public int GetHashCode(double obj)
         {
-            return obj.GetHashCode();
+            // Values that compare equal within tolerance must share a hash code.
+            return 0;
         }
     }
 }
