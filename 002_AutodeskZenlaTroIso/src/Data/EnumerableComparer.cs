@@ -34,7 +34,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
             // The hash is built from the concatenated ToString of the elements. GetHashCode throws
             // on a null sequence, unlike Equals.
-            string combined = obj.Aggregate(string.Empty, (string s, T x) => s + x.ToString());
+            string combined = obj.Aggregate(string.Empty, (string s, T x) => s + x);
             return combined.GetHashCode();
         }
     }
