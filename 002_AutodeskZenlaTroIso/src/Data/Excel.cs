@@ -172,8 +172,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
             }
             SetProperty(_excelApp, "UserControl", new Object[] { false });
             input[0] = tempFile;
-            // File format code 42 is passed to SaveAs for the CSV export.
-            input[1] = 42;
+            // File format code 6 is passed to SaveAs for the CSV export.
+            input[1] = 6;
             for (int i = 2; i < input.Length; i++)
                 input[i] = Missing.Value;
             InvokeMethod(_workSheet, "SaveAs", input);
@@ -193,13 +193,19 @@ namespace Autodesk.ZenlaTro.Iso.Data
             if (string.Compare(strExtension, ".xlsx", true) != 0 && string.Compare(strExtension, ".xls", true) != 0)
                 return;
 
-            InitExcel();
-            OpenWorkbook();
-            // Only the first worksheet of the workbook is used.
-            object objWorkSheet = GetCurrentWorkSheet();
-            object[] parms = InitParameters(strFilePathName, strExtension);
-            InvokeMethod(objWorkSheet, "SaveAs", parms);
-            ExitExcel();
+            try
+            {
+                InitExcel();
+                OpenWorkbook();
+                // Only the first worksheet of the workbook is used.
+                object objWorkSheet = GetCurrentWorkSheet();
+                object[] parms = InitParameters(strFilePathName, strExtension);
+                InvokeMethod(objWorkSheet, "SaveAs", parms);
+            }
+            finally
+            {
+                ExitExcel();
+            }
         }
 
         protected object GetCurrentWorkSheet()
@@ -228,7 +234,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             }
             parms[0] = strFilePathName;
             parms[1] = 51;//this is the xlsx file extention
-            if ((int)_version == 12 && string.Compare(strExtension, ".xls", true) == 0)
+            if ((int)_version >= 12 && string.Compare(strExtension, ".xls", true) == 0)
                 parms[1] = 56;//this is the xls file extension in excel2007
             for (int i = 2; i < parms.Length; i++)
                 parms[i] = Missing.Value;
