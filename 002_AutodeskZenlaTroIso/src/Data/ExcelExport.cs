@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 
@@ -71,12 +72,14 @@ namespace Autodesk.ZenlaTro.Iso.Data {
 
                 Object oexcelversion = GetProperty(_excelApp, "Version", new object[] { });
                 string excelversion = (string)oexcelversion;
+                double excelversionnumber;
+                bool isExcel12OrLater = double.TryParse(excelversion, NumberStyles.Float, CultureInfo.InvariantCulture, out excelversionnumber) && excelversionnumber >= 12.0;
                 //default save as xlsx file
                 object ofileextension = Missing.Value;
-                // An exact version string of "12.0" selects format 56 for .xls or 51 for .xlsx. A
+                // Version 12.0 or later selects format 56 for .xls; exactly "12.0" selects 51 for .xlsx. A
                 // .csv target uses format 6 and a .txt target uses -4158. Every other case leaves
                 // the format missing, so the application picks its default.
-                if (excelversion == "12.0" && string.Compare(fi.Extension, ".xls", true) == 0)
+                if (isExcel12OrLater && string.Compare(fi.Extension, ".xls", true) == 0)
                     ofileextension = 56;
                 else if (excelversion == "12.0" && string.Compare(fi.Extension, ".xlsx", true) == 0)
                     ofileextension = 51;
