@@ -82,7 +82,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
             // Protection is removed before deleting and put back afterwards, because a protected
             // sheet rejects the deletion. The workbook is then saved straight away.
-            ProtectSheet(false);
+            InvokeMethod(_workSheet, "Unprotect", new object[] { Missing.Value });
             bool protect = (bool)GetProperty(used, "Locked", new object[] { });
             if (protect)
                 SetProperty(used, "Locked", new object[] { false });
