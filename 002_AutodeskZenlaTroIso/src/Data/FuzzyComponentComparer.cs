@@ -81,8 +81,10 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
         public int GetHashCode(IsoComponent obj)
         {
-            string s = obj.Id.ToString() + obj.Model.ClassName + obj.Model.Start.Point.ToString();
-            return s.GetHashCode();
+            // Only values that Equals requires to match exactly can feed the hash.
+            if (MoreFuzzy)
+                return obj.Id.GetHashCode();
+            return obj.Model.GetEndPoints().Count;
         }
     }
 }    
