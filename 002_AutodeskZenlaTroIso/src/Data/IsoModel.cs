@@ -2394,7 +2394,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 throw new ArgumentOutOfRangeException();
 
             if (type == RelationType.All)
-                return this.ComponentGraph.IsOutEdgesEmpty(component);
+                return !this.ComponentGraph.IsOutEdgesEmpty(component);
 
             if (this.ComponentGraph.IsOutEdgesEmpty(component))
                 return false;
@@ -2418,7 +2418,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 throw new ArgumentOutOfRangeException();
 
             if (type == RelationType.All)
-                return this.ComponentGraph.IsInEdgesEmpty(component);
+                return !this.ComponentGraph.IsInEdgesEmpty(component);
 
             if (this.ComponentGraph.IsInEdgesEmpty(component))
                 return false;
