@@ -144,7 +144,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
                 // Check if we are trying to add a gap inside a existing gap
                 if (((gapStartOffset >= itemStart && gapStartOffset <= itemFinish)
-                    || (gapFinishOffset >= itemStart && gapFinishOffset <= itemFinish)))
+                    || (gapFinishOffset >= itemStart && gapFinishOffset <= itemFinish)
+                    || (gapStartOffset <= itemStart && gapFinishOffset >= itemFinish)))
                 {
                     double finalMinValue = (Math.Min(gapStartOffset, itemStart));
                     double finalMaxValue = (Math.Max(gapFinishOffset, itemFinish));
