@@ -146,7 +146,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
                         }
                     }
 
-                    if (match != null)
+                    // A tree already placed through an earlier cross edge is not added again.
+                    if (match != null && !DownStream.Contains(match.First().Key) && !UpStream.Contains(match.First().Key))
                     {
                         // A tree's first Source is its root, which is not a key in the dictionary,
                         // so it is added separately unless the tree is only a self-relation for an
@@ -177,7 +178,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                         }
                     }
 
-                    if (match != null)
+                    if (match != null && !DownStream.Contains(match.First().Key) && !UpStream.Contains(match.First().Key))
                     {
                         if (match.Count > 1 ||
                             (match.Count == 1 && match.First().Value.Source != match.First().Value.Target))
@@ -206,7 +207,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                         }
                     }
 
-                    if (match != null)
+                    if (match != null && !DownStream.Contains(match.First().Key) && !UpStream.Contains(match.First().Key))
                     {
                         if (match.Count > 1 || 
                             (match.Count == 1 && match.First().Value.Source != match.First().Value.Target)) 
@@ -234,7 +235,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                         }
                     }
 
-                    if (match != null)
+                    if (match != null && !DownStream.Contains(match.First().Key) && !UpStream.Contains(match.First().Key))
                     {
                         if (match.Count > 1 ||
                             (match.Count == 1 && match.First().Value.Source != match.First().Value.Target))
@@ -366,6 +367,17 @@ namespace Autodesk.ZenlaTro.Iso.Data
             return tree.TryGetPath(source, out path);
         }
 
+        // Path within the tree being built; the current DFS root has an empty path.
+        private bool TryGetTreePath(IsoComponent v, out IEnumerable<Relation<IsoComponent>> path)
+        {
+            if (v == root)
+            {
+                path = Enumerable.Empty<Relation<IsoComponent>>();
+                return true;
+            }
+            return TryGetPath(temp, v, out path);
+        }
+
         /// <summary>
         /// Performed when the depth first search has finished a vertex
         /// </summary>
@@ -420,8 +432,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 // tree differs from trees.Count.
                 if (tree == trees.Count)
                 {
-                    var pathstart = TryGetPath(temp, e.Source, out var startpathA);
-                    var pathend = TryGetPath(temp, e.Target, out var endpathA);
+                    var pathstart = TryGetTreePath(e.Source, out var startpathA);
+                    var pathend = TryGetTreePath(e.Target, out var endpathA);
 
                     if (pathstart && pathend)
                     {
@@ -465,8 +477,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
             {
                 if (temp.ContainsKey(e.Target) && tree == trees.Count)
                 {
-                    var pathstart = TryGetPath(temp, e.Source, out var startpathA);
-                    var pathend = TryGetPath(temp, e.Target, out var endpathA);
+                    var pathstart = TryGetTreePath(e.Source, out var startpathA);
+                    var pathend = TryGetTreePath(e.Target, out var endpathA);
 
                     if (pathstart && pathend)
                     {
@@ -477,6 +489,11 @@ namespace Autodesk.ZenlaTro.Iso.Data
                         if (diff.Count() > 0)
                         {
                             thepath.Add(diff.First().Source);
+                        }
+                        else
+                        {
+                            // A forward edge leaves an ancestor of its target, which opens the loop.
+                            thepath.Add(e.Source);
                         }
                         foreach (var i in diff)
                         {
