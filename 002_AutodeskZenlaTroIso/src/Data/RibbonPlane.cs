@@ -1099,12 +1099,17 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 Start.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString(END,
                 End.ToString(CultureInfo.InvariantCulture));
-            // XAxis and YAxis are the drawn dimension vector and the longest extension vector, not
-            // the axes first given to the constructor.
+            // XAxis is the drawn dimension vector. The Y axis is written at the length that
+            // InitializeLines turns back into the current extension lines: twice the shorter line
+            // when the plane was stretched, else the longest extension length.
             writer.WriteAttributeString(XAXIS,
                 XAxis.ToString(CultureInfo.InvariantCulture));
+            double longLen = ExtensionLines.Max(e => e.Length);
+            double shortLen = ExtensionLines.Min(e => e.Length);
+            double yLen = (shortLen > 0.0 && 2.0 * shortLen < longLen) ?
+                2.0 * shortLen : longLen;
             writer.WriteAttributeString(YAXIS,
-                YAxis.ToString(CultureInfo.InvariantCulture));
+                (yLen * YAxis.GetNormal()).ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString(LINESONBRANCH,
                 _numExtLinesOnBranch.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString(LINESOVERLAP,
