@@ -231,12 +231,12 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 else if (!Fall && (Skew3D.Box == Skew3d || Skew3D.BoxWithTriangles == Skew3d) || (Fall && Slope.Box3d == Slope))
                 {
                     // Builds the two faces of the box from vertices 0-3 and 4-7; each face closes
-                    // back to vertex 0, so the second face ends at vertex 0 rather than vertex 4.
+                    // back to its own first vertex, 0 or 4.
                     for (int idx = 0; idx < 8; idx += 4)
                     {
                         for (int i = idx; i < idx + 4; i++)
                         {
-                            segments.Add(new LineSegment3d(this.Vertices[i].Point, i == idx + 3 ? this.Vertices[0].Point : this.Vertices[i + 1].Point));
+                            segments.Add(new LineSegment3d(this.Vertices[i].Point, i == idx + 3 ? this.Vertices[idx].Point : this.Vertices[i + 1].Point));
                         }
                     }
                     // Joins each corner of the first face to the matching corner of the second
