@@ -1095,9 +1095,9 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
 			List<Connection<IsoComponent>> edges = new List<Connection<IsoComponent>>();
 			// 这里这么写可能不是很安全，因为原始的edge集合受到了影响。
-			for (int ii = 0; ii < graph.EdgeCount; ii++)
+			List<Relation<IsoComponent>> allEdges = graph.Edges.ToList();
+			foreach (Relation<IsoComponent> er in allEdges)
 			{
-				Relation<IsoComponent> er = graph.Edges.ElementAt(ii);
 				if (!SplitterBase.IsFullySplit(graph, er, vertexCount))
 				{
 					if (er is Connection<IsoComponent>)
