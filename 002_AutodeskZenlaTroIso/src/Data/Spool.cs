@@ -127,6 +127,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 else
                 {
                     _curIndex = DefaultIndex;
+                    GetExtents(false);
                 }
 
                 return next;
@@ -261,7 +262,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                         matrix= AlignToXYPlane(items.ElementAt(0), items.ElementAt(1));
                         foreach (Vector3d item in items)
                         {
-                            matrix = matrix.PostMultiplyBy(AlignToXAxis(item.TransformBy(matrix)));
+                            matrix = matrix.PreMultiplyBy(AlignToXAxis(item.TransformBy(matrix)));
                             if (!_matrices.Contains(matrix))
                                 _matrices.Add(matrix);
                         }
@@ -450,9 +451,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
                     // The new component's extents come in the current orientation, so a rotated
                     // candidate stays consistent.
                     _extents.AddExtents(GetComponentExtents(isocomp));
+                    _addedExtents++;
                 }
-
-                _addedExtents++;
             }
         }
         #endregion
