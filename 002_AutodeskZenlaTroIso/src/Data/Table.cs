@@ -68,10 +68,10 @@ namespace Autodesk.ZenlaTro.Iso.Data
             _subTables = new List<SubTable>();
             // The subtables and table infos are deep-cloned, so the copy shares no list items with
             // the source. OverflowSheet, however, is the same reference.
-            _subTables.AddRange(obj.SubTables.Select((subTable) => subTable.Clone()));
+            _subTables.AddRange((obj.SubTables ?? Enumerable.Empty<SubTable>()).Select((subTable) => subTable.Clone()));
 
             _tableInfos = new List<TableInfo>();
-            _tableInfos.AddRange(obj.TableInfos.Select((tbl) => tbl.Clone()));
+            _tableInfos.AddRange((obj.TableInfos ?? Enumerable.Empty<TableInfo>()).Select((tbl) => tbl.Clone()));
         }
 
         public override Component Clone()
