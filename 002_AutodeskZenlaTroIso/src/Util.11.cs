@@ -860,23 +860,23 @@ namespace Autodesk.ZenlaTro.Iso
             nondrawareas = nondrawareas.Where((a)=>a!=northArrow);
             foreach (var d in nondrawareas)
             {
-                // The overlap test and the deltas use the full, unpadded width and height with the
-                // padded start. The cuts are applied one after another, so each area works on the
-                // running start but with the original size.
+                // The overlap test and the deltas use the padded, running start and size. The cuts
+                // are applied one after another, so each area works on the running start and the
+                // running size.
                 if ((d.Origin[0] + d.Width < x1_start) ||
-                    (d.Origin[0] > x1_start + drawArea.Width) ||
+                    (d.Origin[0] > x1_start + X1) ||
                     (d.Origin[1] + d.Height < y1_start) ||
-                    (d.Origin[1] > y1_start + drawArea.Height))
+                    (d.Origin[1] > y1_start + Y1))
                 {
                     continue;
                 }
 
 
                 double x1_delta = ((d.Origin[0] + d.Width) - x1_start);
-                double x2_delta = (x1_start + drawArea.Width - d.Origin[0]);
+                double x2_delta = (x1_start + X1 - d.Origin[0]);
                 double min_delta_x = Math.Abs(Math.Min(x1_delta, x2_delta));
                 double y1_delta = ((d.Origin[1] + d.Height) - y1_start);
-                double y2_delta = (y1_start + drawArea.Height - d.Origin[1]);
+                double y2_delta = (y1_start + Y1 - d.Origin[1]);
                 double min_delta_y = Math.Abs(Math.Min(y1_delta, y2_delta));
 
                 if (min_delta_x > min_delta_y)
