@@ -687,6 +687,7 @@ namespace Autodesk.ZenlaTro.Iso
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
