@@ -33,7 +33,9 @@ namespace Autodesk.ZenlaTro.Iso
             IdMapping output = new IdMapping();
             // With DuplicateRecordCloning.Ignore, a destination record that already has the same
             // name is kept and not overwritten.
-            destTableId.Database.WblockCloneObjects(sourceIds, destTableId,
+            Database sourceDb = (sourceIds != null && sourceIds.Count > 0)
+                ? sourceIds[0].Database : destTableId.Database;
+            sourceDb.WblockCloneObjects(sourceIds, destTableId,
                 output, DuplicateRecordCloning.Ignore, false);
             return output;
         }
@@ -92,7 +94,7 @@ namespace Autodesk.ZenlaTro.Iso
             IdMapping idMap = new IdMapping();
             ObjectIdCollection idList = new ObjectIdCollection();
             idList.Add(sourceEntryId);
-            destDictId.Database.WblockCloneObjects(
+            sourceEntryId.Database.WblockCloneObjects(
                idList, destDictId, idMap, DuplicateRecordCloning.Ignore, false);
 
             // The mapping pairs the source id with the id of its clone in the destination

@@ -125,6 +125,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly List<ObjectId> _ids = new List<ObjectId>();
         public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
+        public int Count => _ids.Count;
+        public ObjectId this[int index] => _ids[index];
         public IEnumerator GetEnumerator() { return _ids.GetEnumerator(); }
     }
 
