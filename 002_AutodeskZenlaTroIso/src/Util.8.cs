@@ -636,10 +636,12 @@ namespace Autodesk.ZenlaTro.Iso
                 DimStyleTable dimTable = (DimStyleTable)acTrans.GetObject( symbols.Template.DimStyleTableId, OpenMode.ForRead );
                 if( dimTable.Has( standardStyle ) )
                 {
-                    DimStyleTableRecord dimRecord = (DimStyleTableRecord)acTrans.GetObject( dimTable[ standardStyle ], OpenMode.ForRead );
+                    DimStyleTableRecord dimRecord = (DimStyleTableRecord)acTrans.GetObject( dimTable[ standardStyle ], OpenMode.ForWrite );
+
+                    if( styleInfo != null ) styleInfo.SetDimensionStyleFromIsoUnitsStyle( dimRecord );
+
                     // Only DIMDEC is used, as a fixed-point .NET format; e.g. 2 places gives
-                    // 12.346 → "12.35". Units, rounding steps and the suffix are ignored, and the
-                    // record is opened read-only.
+                    // 12.346 → "12.35". Units, rounding steps and the suffix are ignored.
                     returnString = measurement.ToString( string.Format( "F{0}", dimRecord.Dimdec ) );
                 }
                 acTrans.Abort();
