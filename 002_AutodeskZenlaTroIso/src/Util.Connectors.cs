@@ -337,7 +337,7 @@ namespace Autodesk.ZenlaTro.Iso
             foreach (var comp in pcomps)
             {
                 var pcomp = comp.Model as PipeRunComponent;
-                if (pcomp.Continuation)
+                if (pcomp.Continuation || IsReferenceDimensionStuff(comp.Model))
                     continue;
 
                 // A zero-length pipe has no segment to test, so it only matches when the point
