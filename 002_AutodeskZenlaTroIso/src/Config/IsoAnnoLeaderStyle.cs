@@ -136,8 +136,6 @@ namespace Autodesk.ZenlaTro.Iso.Config
                 throw new ArgumentNullException();
             }
 
-            // The UseAngleSpecified, AngleSpecified and LandingDistanceSpecified flags are not
-            // copied, so a copy starts with them false whatever the source held.
             this.Name = obj.Name;
             this.LeaderUsage = obj.LeaderUsage;
             this.LeaderConnectionPoint = obj.LeaderConnectionPoint;
@@ -145,10 +143,13 @@ namespace Autodesk.ZenlaTro.Iso.Config
             this.Offset = obj.Offset;
             this.MLeaderStyle = obj.MLeaderStyle;
             this.UseAngle = obj.UseAngle;
+            this.UseAngleSpecified = obj.UseAngleSpecified;
             this.Angle = obj.Angle;
+            this.AngleSpecified = obj.AngleSpecified;
             this.UseArrow = obj.UseArrow;
             this.LandingEnabled = obj.LandingEnabled;
             this.LandingDistance = obj.LandingDistance;
+            this.LandingDistanceSpecified = obj.LandingDistanceSpecified;
         }
 
         /// <summary>

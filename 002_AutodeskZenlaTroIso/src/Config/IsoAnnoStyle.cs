@@ -70,8 +70,8 @@ namespace Autodesk.ZenlaTro.Iso.Config
             this.Name = obj.Name;
             this.BlockName = obj.BlockName;
             this.TextStyle = obj.TextStyle;
-            // ResizeBlockSpecified is not copied, so a copy always starts with it false.
             this.ResizeBlock = obj.ResizeBlock;
+            this.ResizeBlockSpecified = obj.ResizeBlockSpecified;
         }
 
         /// <summary>

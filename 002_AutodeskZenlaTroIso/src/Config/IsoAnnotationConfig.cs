@@ -227,23 +227,38 @@ namespace Autodesk.ZenlaTro.Iso.Config
             Enabled = obj.Enabled;
 
             ScaleFactor = obj.ScaleFactor;
+            ScaleFactorSpecified = obj.ScaleFactorSpecified;
             MTextWidthLimit = obj.MTextWidthLimit;
+            MTextWidthLimitSpecified = obj.MTextWidthLimitSpecified;
 
             North = obj.North;
+            NorthSpecified = obj.NorthSpecified;
             East = obj.East;
+            EastSpecified = obj.EastSpecified;
             South = obj.South;
+            SouthSpecified = obj.SouthSpecified;
             West = obj.West;
+            WestSpecified = obj.WestSpecified;
             ElevationPos = obj.ElevationPos;
+            ElevationPosSpecified = obj.ElevationPosSpecified;
             ElevationNeg = obj.ElevationNeg;
+            ElevationNegSpecified = obj.ElevationNegSpecified;
             PointDelimiter = obj.PointDelimiter;
+            PointDelimiterSpecified = obj.PointDelimiterSpecified;
 
             AlignedOffset = obj.AlignedOffset;
+            AlignedOffsetSpecified = obj.AlignedOffsetSpecified;
             MinLeaderLength = obj.MinLeaderLength;
+            MinLeaderLengthSpecified = obj.MinLeaderLengthSpecified;
             BumperDistance = obj.BumperDistance;
+            BumperDistanceSpecified = obj.BumperDistanceSpecified;
 
             Grouping = obj.Grouping;
+            GroupingSpecified = obj.GroupingSpecified;
             GroupLeaderStyle = obj.GroupLeaderStyle;
+            GroupLeaderStyleSpecified = obj.GroupLeaderStyleSpecified;
             GroupAlignment = obj.GroupAlignment;
+            GroupAlignmentSpecified = obj.GroupAlignmentSpecified;
 
             Defaults = obj.Defaults;
             DefaultsSpecified = obj.DefaultsSpecified;

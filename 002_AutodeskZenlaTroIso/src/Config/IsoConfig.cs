@@ -660,7 +660,9 @@ namespace Autodesk.ZenlaTro.Iso.Config
             Name = obj.Name;
             Filter = obj.Filter;
             Enabled = obj.Enabled;
+            EnabledSpecified = obj.EnabledSpecified;
             Reporting = obj.Reporting;
+            ReportingSpecified = obj.ReportingSpecified;
 
             // Sub-objects may be null in overlays.
             Dimensions = (obj.Dimensions != null) ? obj.Dimensions.Clone() : null;

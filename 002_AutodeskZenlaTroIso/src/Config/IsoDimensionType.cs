@@ -52,12 +52,11 @@ namespace Autodesk.ZenlaTro.Iso.Config
         /// <param name="obj">Filter definition that needs to be copied</param>
         public DimensionComponent(DimensionComponent obj)
         {
-            // Only these four members are copied; GlobalSpecified is not, so a copy starts with it
-            // false.
             this.Filter = obj.Filter;
             this.Enabled = obj.Enabled;
             this.Name = obj.Name;
             this.Global = obj.Global;
+            this.GlobalSpecified = obj.GlobalSpecified;
         }
 
         /// <summary>
@@ -420,15 +419,18 @@ namespace Autodesk.ZenlaTro.Iso.Config
             this.Enabled = obj.Enabled;
             this.StackOrder = obj.StackOrder;
             this.Constrained = obj.Constrained;
+            this.ConstrainedSpecified = obj.ConstrainedSpecified;
             this.DimensionBranch = obj.DimensionBranch;
             this.DimensionOnlyInlineFittingBranch = obj.DimensionOnlyInlineFittingBranch;
             this.UseBranchAsRefPoint = obj.UseBranchAsRefPoint;
             this.FittingToFittingGasketDimension = obj.FittingToFittingGasketDimension;
+            this.FittingToFittingGasketDimensionSpecified = obj.FittingToFittingGasketDimensionSpecified;
 
             // Each item is cloned through DimensionComponent.Clone, so a DimensionAnchorPoint held
             // in Exclusions comes out as a plain DimensionComponent without its anchor-point data.
             this.Exclusions = new List<DimensionComponent>(obj.Exclusions.Select<DimensionComponent, DimensionComponent>(
                                                                 (DimensionComponent r) => r.Clone()));
+            this.ExclusionsSpecified = obj.ExclusionsSpecified;
 
             // The new Clone on DimensionAnchorPoint is used here because the lambda's parameter is
             // typed DimensionAnchorPoint.
@@ -437,9 +439,8 @@ namespace Autodesk.ZenlaTro.Iso.Config
 
             this.PropertyChangeAnchorPoints = new List<PropertyChangeAnchorPoint>(obj.PropertyChangeAnchorPoints.Select<PropertyChangeAnchorPoint, PropertyChangeAnchorPoint>(
                                                                 (PropertyChangeAnchorPoint p) => p.Clone()));
+            this.PropertyChangeAnchorPointsSpecified = obj.PropertyChangeAnchorPointsSpecified;
 
-            // ConstrainedSpecified, ExclusionsSpecified, PropertyChangeAnchorPointsSpecified and
-            // FittingToFittingGasketDimensionSpecified are not copied and start false.
             this.DimensionBranchSpecified = obj.DimensionBranchSpecified;
             this.DimensionOnlyInlineFittingBranchSpecified = obj.DimensionOnlyInlineFittingBranchSpecified;
             this.UseBranchAsRefPointSpecified = obj.UseBranchAsRefPointSpecified;

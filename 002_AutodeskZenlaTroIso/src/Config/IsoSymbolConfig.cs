@@ -44,7 +44,9 @@ namespace Autodesk.ZenlaTro.Iso.Config
 		public IsoSymbolConfig(IsoSymbolConfig obj)
 		{
 			Placeholder = obj.Placeholder;
+			PlaceholderSpecified = obj.PlaceholderSpecified;
 			Scale = obj.Scale;
+			ScaleSpecified = obj.ScaleSpecified;
 
 			if (obj.LayerSchemes != null)
 			{

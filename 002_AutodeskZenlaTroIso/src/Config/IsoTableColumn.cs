@@ -114,11 +114,14 @@ namespace Autodesk.ZenlaTro.Iso.Config {
             if (column == null) { throw new ArgumentNullException(); }
 
             this.Alignment = column.Alignment;
+            this.AlignmentSpecified = column.AlignmentSpecified;
             this.HeaderDisplayName = column.HeaderDisplayName;
             this.Label = column.Label;
             this.RelativeWidth = column.RelativeWidth;
             this.StyleName = column.StyleName;
+            this.StyleNameSpecified = column.StyleNameSpecified;
             this.Title = column.Title;
+            this.TitleSpecified = column.TitleSpecified;
         }
         #endregion
 

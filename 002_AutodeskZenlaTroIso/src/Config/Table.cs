@@ -173,22 +173,29 @@ namespace Autodesk.ZenlaTro.Iso.Config
         }
         /// <summary>
         /// Collections and child settings are cloned, but StartPoint and TableStartPoint arrays are
-        /// shared with the source, so changing an element changes both. The *Specified flags are
-        /// not copied and start false.
+        /// shared with the source, so changing an element changes both.
         /// </summary>
         public TableScheme(TableScheme ts)
         {
             this.AutoWidth = ts.AutoWidth.Clone();
+            this.AutoWidthSpecified = ts.AutoWidthSpecified;
             this._columnMappings = new Collection<IsoColumnMapping>(ts.ColumnMappings.Select(cm => cm.Clone()).ToList());
+            this.ColumnMappingsSpecified = ts.ColumnMappingsSpecified;
             this.CombinationName = ts.CombinationName;
+            this.CombinationNameSpecified = ts.CombinationNameSpecified;
             this._templates = new Collection<IsoTableTemplate>(ts.Templates.Select(t => t.Clone()).ToList());
+            this.TemplatesSpecified = ts.TemplatesSpecified;
             this.ExportToFile = ts.ExportToFile.Clone();
+            this.ExportToFileSpecified = ts.ExportToFileSpecified;
             this.Grouping = ts.Grouping.Clone();
+            this.GroupingSpecified = ts.GroupingSpecified;
             this.HeaderVisible = ts.HeaderVisible;
             this.InternalSpacing = ts.InternalSpacing;
+            this.InternalSpacingSpecified = ts.InternalSpacingSpecified;
             this.MaxHeight = ts.MaxHeight;
             this.Name = ts.Name;
             this.Spacing = ts.Spacing;
+            this.SpacingSpecified = ts.SpacingSpecified;
             this.StartPoint = ts.StartPoint;
             this.TableDirection = ts.TableDirection;
             this.TableLayoutName = ts.TableLayoutName;
