@@ -14,8 +14,8 @@ using Xunit;
 namespace AutodeskZenlaTro.Tests
 {
     /// <summary>
-    /// 002: a style file loaded through the Controller's ConfigService, and an IsoModel round trip
-    /// through its XML form.
+    /// 002: a style file loaded through the Controller's ConfigService, a merge of dimension
+    /// settings, and an IsoModel round trip through its XML form, a save and a transform.
     /// </summary>
     public class IsoConfigAndModelTests : TempFolderTest
     {
@@ -131,6 +131,47 @@ namespace AutodeskZenlaTro.Tests
                 .Select(r => r.Source.Id + ":" + r.SourcePointName + "-" + r.Target.Id + ":" + r.TargetPointName)
                 .OrderBy(s => s);
             Assert.Equal(new[] { a.Id + ":S2-" + pipe.Id + ":S1", pipe.Id + ":S2-" + b.Id + ":S1" }.OrderBy(s => s), relations);
+
+            // An attribute list holding only white space reads as empty, and what follows it is still read.
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<Attributes />", "<Attributes>\n    </Attributes>"));
+            Assert.Equal(3, Util.Deserialize<IsoModel>(file).Components.Count());
+        }
+
+        [Fact]
+        public void SavingAModelIntoAMissingFolderFails()
+        {
+            Assert.Throws<DirectoryNotFoundException>(() => Util.Serialize(Path.Combine(_dir, "missing", "model.xml"), new IsoModel(), false));
+        }
+
+        [Fact]
+        public void TransformingAModelTurnsItsAnnotationTextsWithIt()
+        {
+            IsoModel model = new IsoModel();
+            var text = new AnnotationText("TAG") { Position = new IsoPoint3d(new Point3d(1, 0, 0)), DirectionVector = Vector3d.XAxis };
+            IsoComponent anno = Add(model, text, new Point3d(1, 0, 0), new Point3d(1, 0, 0));
+
+            model.TransformBy(ModelType.Representation, Matrix3d.Rotation(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin));
+
+            var turned = (AnnotationText)anno.Representation;
+            Assert.True(turned.Position.Point.IsEqualTo(new Point3d(0, 1, 0)), "position " + turned.Position.Point);
+            Assert.True(turned.DirectionVector.IsEqualTo(Vector3d.YAxis), "direction " + turned.DirectionVector);
+        }
+
+        static T Read<T>(string xml)
+        {
+            using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml))) return Util.Deserialize<T>(stream);
+        }
+
+        [Fact]
+        public void MergingADimensionOverlayKeepsTheValveOperatorSettingsItLeavesOut()
+        {
+            var dims = Read<IsoDimensionConfig>("<IsoDimensionConfig><ValveOperatorDimension DimensionType='Dimensioned'><Dimensioned OperatorTxt='OP' /></ValveOperatorDimension></IsoDimensionConfig>");
+
+            dims.Merge(Read<IsoDimensionConfig>("<IsoDimensionConfig Enabled='true' />"));
+
+            Assert.True(dims.Enabled);
+            Assert.Equal(ValveOperatorDimension.Dimensioned, dims.ValveOperatorDimension.DimensionType);
+            Assert.Equal("OP", dims.ValveOperatorDimension.Dimensioned.OperatorTxt);
         }
     }
 }

@@ -222,6 +222,16 @@ namespace AutodeskZenlaTro.Tests
             }
         }
 
+        [Fact]
+        public void APointPastTheRightEdgeOfTheFreeSpaceGridIsOutOfBoundsAndTaken()
+        {
+            var grid = new WhiteSpaceGrid(new System.Drawing.Rectangle(0, 0, 10, 5));
+            bool outOfBounds = false;
+
+            Assert.True(grid.IsGridPositionTakenBy(new System.Drawing.Point(12, 2), ref outOfBounds, WSGridComponentType.BaseComponent));
+            Assert.True(outOfBounds);
+        }
+
         static IsoComponent Part(IsoModel model, Component comp, Point3d start, Point3d end)
         {
             comp.Start = new IsoPoint3d("S1", start, 100, "FL", new Vector3d());

@@ -13,7 +13,8 @@ namespace AutodeskZenlaTro.Tests
 {
     /// <summary>
     /// The start of the iso engine (IsoEngine.Run), called as the host example calls it: model files
-    /// in, drawing files, split and start point maps and the log out.
+    /// in, drawing files, split and start point maps and the log out; and the split, spool and link
+    /// steps it runs, on small models.
     /// </summary>
     public class IsoStartTests : TempFolderTest
     {
@@ -135,6 +136,47 @@ namespace AutodeskZenlaTro.Tests
         }
 
         [Fact]
+        public void ASkewedSpoolIsMeasuredAgainInItsOwnOrientationAtEachSizeCheck()
+        {
+            var spool = new Spool();
+            spool.Add(Add(new IsoModel(), new Pipe(), "Pipe", 0, 0, 1000, 1000));
+
+            Assert.False(spool.WithinSizeLimit(new double[] { 1, 1, 1 }));
+            Assert.True(spool.WithinSizeLimit(new double[] { 1000, 1000, 1 }));
+        }
+
+        [Fact]
+        public void APipeSplitThatFallsOnTheStartOfItsDrawnPipeLeavesBothWhole()
+        {
+            IsoModel model = new IsoModel();
+            IsoComponent pipe = Add(model, new Pipe(), "Pipe", 0, 0, 10, 0);
+            pipe.Representation.End.Point = Point3d.Origin;
+
+            Assert.Null(BasicIsoModelSplitter.SplitAtTheMiddleOfPipe(model, pipe, new Point3d(4, 0, 0), ModelType.Geometric, null));
+
+            Assert.Equal(new[] { Point3d.Origin, new Point3d(10, 0, 0) }, new[] { pipe.Model.Start.Point, pipe.Model.End.Point });
+            Assert.Equal(new[] { Point3d.Origin, Point3d.Origin }, new[] { pipe.Representation.Start.Point, pipe.Representation.End.Point });
+        }
+
+        [Fact]
+        public void EveryEdgeOfALoopIsFound()
+        {
+            IsoModel model = new IsoModel();
+            IsoComponent a = Add(model, new Pipe(), "Pipe", 0, 0, 1000, 0), b = Add(model, new Pipe(), "Pipe", 1000, 0, 1000, 1000),
+                c = Add(model, new Pipe(), "Pipe", 1000, 1000, 0, 0);
+            model.Relate(RelationType.ConnectsTo, a, b, "S2", "S1");
+            model.Relate(RelationType.ConnectsTo, a, c, "S1", "S2");
+            model.Relate(RelationType.ConnectsTo, b, c, "S2", "S1");
+
+            Assert.Equal(3, SplitterBase.FindLoopsInModel(model).Count());
+            // The first pipe only leads and the last only follows.
+            Assert.True(model.HasToRelations(RelationType.All, a));
+            Assert.False(model.HasFromRelations(RelationType.All, a));
+            Assert.True(model.HasFromRelations(RelationType.All, c));
+            Assert.False(model.HasToRelations(RelationType.All, c));
+        }
+
+        [Fact]
         public void AutoSplitSplitsACongestedDrawingAtAPreferredPoint()
         {
             long[] ids;
@@ -161,6 +203,17 @@ namespace AutodeskZenlaTro.Tests
             List<IsoModel> drawings = Drawings(IsoEngine.Run(WriteConfig(""), null, new[] { a, c, b }, Out));
 
             Assert.Equal(new double[] { 1000, 2000, 3000 }, drawings.Select(d => d.Components.Single(x => x.Model is Pipe).Model.End.Point.X));
+        }
+
+        [Fact]
+        public void LinkingKeepsAModelReferringToAComponentOfAModelNotGiven()
+        {
+            IsoModel other = new IsoModel(), model = new IsoModel();
+            var end = new EndConnection();
+            end.SetReference(Add(other, new Pipe(), "Pipe", 1000, 0, 2000, 0), true);
+            Chain(model, new[] { Add(model, new Pipe(), "Pipe", 0, 0, 1000, 0), Add(model, end, "EndConnection", 1000, 0, 1000, 0) });
+
+            Assert.Equal(new[] { model }, new ModelLinker(new List<IsoModel> { model }, null).LinkModels());
         }
 
         [Fact]

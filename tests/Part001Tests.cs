@@ -196,6 +196,8 @@ namespace AutodeskZenlaTro.Tests
                 Assert.Equal("D=4.5,R=6,A=90", elbow.Parameters.ToString());
                 Assert.Equal("d,d,a", string.Join(",", elbow.Parameters.ConvertAll(p => p.Type)));
                 Assert.Equal("Radius", elbow.Parameters["R"].Tooltip);
+                // A copy of a type with no image, script or display name.
+                Assert.Equal("D=4.5,R=6,A=90", ((PlaceholderType)elbow.Clone()).Parameters.ToString());
 
                 // A pipe drops its old offset and length.
                 PlaceholderType pipe = new PlaceholderType { CurrentPart = rep.FindPart("00000000-0000-0000-0000-00000000000A") };
