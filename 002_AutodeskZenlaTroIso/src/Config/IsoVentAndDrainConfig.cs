@@ -173,15 +173,15 @@ namespace Autodesk.ZenlaTro.Iso.Config
 		/// </summary>
 		public void Merge(IIsoConfig overlay)
 		{
-			var varonsConfig = overlay as IsoVentAndDrainConfig;
-			if (varonsConfig != null)
+			var ventAndDrainConfig = overlay as IsoVentAndDrainConfig;
+			if (ventAndDrainConfig != null)
 			{
-				MaxComponentCount = varonsConfig.MaxComponentCount;
-				MaxPipeCount = varonsConfig.MaxPipeCount;
-				StartsWith = varonsConfig.StartsWith;
-				EndsWith = varonsConfig.EndsWith;
-				DoesNotContain = varonsConfig.DoesNotContain;
-				Contains = varonsConfig.Contains;
+				MaxComponentCount = ventAndDrainConfig.MaxComponentCount;
+				MaxPipeCount = ventAndDrainConfig.MaxPipeCount;
+				StartsWith = ventAndDrainConfig.StartsWith;
+				EndsWith = ventAndDrainConfig.EndsWith;
+				DoesNotContain = ventAndDrainConfig.DoesNotContain;
+				Contains = ventAndDrainConfig.Contains;
 			}
 		}
 

@@ -318,10 +318,10 @@ namespace Autodesk.ZenlaTro.Iso.Core
         public double GetPriorityOfWholeSpace()
         {
             double result = 0.0;
-            foreach (var plmtForMaybe in this.PossiblePlacements4Annotation)
+            foreach (var annotationPlacements in this.PossiblePlacements4Annotation)
             {
                 // Only the first placement marked current counts, even if more than one is marked.
-                var mark = plmtForMaybe.Value.Where(c => c.Current).FirstOrDefault();
+                var mark = annotationPlacements.Value.Where(c => c.Current).FirstOrDefault();
                 if (mark != null)
                 {
                     result += mark.Priority;

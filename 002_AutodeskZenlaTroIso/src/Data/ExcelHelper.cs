@@ -102,11 +102,11 @@ namespace Autodesk.ZenlaTro.Iso.Data
 
         public static string UserDefaultLocaleDelimiter()
         {
-            string Szbuforh = CultureInfo.CurrentCulture.TextInfo.ListSeparator;
+            string listSeparator = CultureInfo.CurrentCulture.TextInfo.ListSeparator;
             // If the current culture has no list separator, a comma is used instead.
-            if (string.IsNullOrEmpty(Szbuforh))
+            if (string.IsNullOrEmpty(listSeparator))
                 return DEFAULT_DELIMIT;
-            return Szbuforh;
+            return listSeparator;
         }
     }
 }
