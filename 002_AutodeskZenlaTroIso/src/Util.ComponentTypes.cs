@@ -529,7 +529,7 @@ namespace Autodesk.ZenlaTro.Iso
         public static void GetFraction(double ratio, out int numerator, out int denominator)
         {
             // A zero ratio is rejected here because its logarithm is negative infinity.
-            if (ratio == (double)0)
+            if (ratio == 0)
             {
                 throw new ArgumentException();
             }
@@ -562,7 +562,7 @@ namespace Autodesk.ZenlaTro.Iso
         /// </summary>
         public static void GetFraction(double ratio, int numerator, out int denominator)
         {
-            if (ratio == (double)0)
+            if (ratio == 0)
             {
                 throw new ArgumentException();
             }

@@ -726,7 +726,7 @@ namespace Autodesk.ZenlaTro.Iso
             {
                 // The clone keeps the model's settings, but its component graph is replaced by an
                 // empty one. Only this piece's components are then added.
-                IsoModel iso = model.Clone() as IsoModel;
+                IsoModel iso = model.Clone();
                 iso.SetComponents(new BidirectionalGraph<IsoComponent, Relation<IsoComponent>>());
                 iso.IsSplit = true;
                 // Components maps each vertex to a piece index from 0 to ComponentCount - 1.

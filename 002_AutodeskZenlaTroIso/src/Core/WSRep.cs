@@ -590,7 +590,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             int cnt = points.Count;
             for (int i = 0; i < points.Count; i++)
             {
-                Point3d p1 = (Point3d)points[i];
+                Point3d p1 = points[i];
                 centerPt = new Point3d((int)(centerPt.X + p1.X), (int)(centerPt.Y + p1.Y),
                                         (int)(centerPt.Z + p1.Z));
             }
@@ -790,8 +790,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
         public static LineSegment3d ExtrudeLineSegment(Point3dCollection coll, int idx, Point3d ptinside, double distance)
         {
             // convenient variables
-            Point3d p0 = (Point3d)coll[idx % coll.Count];
-            Point3d p1 = (Point3d)coll[(idx + 1) % coll.Count];
+            Point3d p0 = coll[idx % coll.Count];
+            Point3d p1 = coll[(idx + 1) % coll.Count];
 
             using (Line3d line = new Line3d(p0, p1))
             {

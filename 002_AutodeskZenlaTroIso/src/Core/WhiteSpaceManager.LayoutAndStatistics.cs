@@ -259,7 +259,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 _log.Message(LogLevel.Debug, string.Format("SA optimization failed."));
                 return this.Model;
             }
-            WhiteSpaceState currentState = (WhiteSpaceState) pcurrentState.To;
+            WhiteSpaceState currentState = pcurrentState.To;
             _log.Message(LogLevel.Debug, string.Format("Model: {0} - Final severity: {1} - Iterations: {2} - Duration: {3}", Model.FileName.Trim(), currentState.Severity,
                 search.Instrumentation.Visited, search.Instrumentation.ElapsedTime));
 

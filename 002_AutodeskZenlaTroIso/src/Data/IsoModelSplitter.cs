@@ -177,7 +177,7 @@ namespace Autodesk.ZenlaTro.Iso.Data {
                         // points checked after this one. isolatedAlone is never reset inside the
                         // loop, so once it is set, every later point also triggers the rebuild and
                         // recount.
-                        graph = (BidirectionalGraph<IsoComponent, Relation<IsoComponent>>)GetGraph(model);
+                        graph = GetGraph(model);
                         // If the rebuilt graph is null the point is dropped, and it goes into
                         // neither list.
                         if(graph == null)
@@ -227,7 +227,7 @@ namespace Autodesk.ZenlaTro.Iso.Data {
             List<Point3d> goodPoints = new List<Point3d>();
             List<Point3d> badPoints = new List<Point3d>();
 
-            var graph = (BidirectionalGraph<IsoComponent, Relation<IsoComponent>>) GetGraph(model);
+            var graph = GetGraph(model);
             // Without a graph the input points are returned unchecked.
             if(graph == null)
                 return pts;
@@ -446,7 +446,7 @@ namespace Autodesk.ZenlaTro.Iso.Data {
                 return null;
             }
 
-            var graph = (BidirectionalGraph<IsoComponent, Relation<IsoComponent>>)GetGraph(model);
+            var graph = GetGraph(model);
             if(graph == null)
                 return null;
 
