@@ -446,8 +446,7 @@ namespace Autodesk.ZenlaTro.Iso
                 return false;
             }
 
-            bool pred = string.Compare(point.ConnectionType, "FTG", true) == 0;
-            return pred;
+            return string.Compare(point.ConnectionType, "FTG", true) == 0;
         }
 
         public static bool IsMaleOrFemaleEndType(IsoPoint3d point)
@@ -499,8 +498,7 @@ namespace Autodesk.ZenlaTro.Iso
 
         public static bool IsInCludedSpecialCase(Component comp)
         {
-            bool pred = IsMaleFemaleComp(comp) || IsPipeSplitMark(comp);
-            return pred;
+            return IsMaleFemaleComp(comp) || IsPipeSplitMark(comp);
         }
 
         public static bool IsPulledPipe(Component comp)

@@ -107,8 +107,7 @@ namespace Autodesk.ZenlaTro.PnP3dPlaceholderUtil
             {
                 return null;
             }
-            PnP3dACPAdapter adapter = contentManager.findAdapterByContentDomain("P3D") as PnP3dACPAdapter;;
-            return adapter;
+            return contentManager.findAdapterByContentDomain("P3D") as PnP3dACPAdapter;
         }
 	
         /// <summary>

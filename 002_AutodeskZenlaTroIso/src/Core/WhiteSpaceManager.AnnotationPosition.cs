@@ -363,8 +363,7 @@ namespace Autodesk.ZenlaTro.Iso.Core {
                 else
                     startToEndVec = Vector3d.XAxis;
             }
-            Vector3d vec = startToEndVec.TransformBy(_viewXform);
-            return vec;
+            return startToEndVec.TransformBy(_viewXform);
         }
 
         public WSAnnotationData3D GetAnnotationPosition(Annotation annotation,

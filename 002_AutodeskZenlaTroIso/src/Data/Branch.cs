@@ -1486,8 +1486,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
         public bool IsConnectedTo(Branch branch)
         {
             Point3d point;
-            bool ret = IsConnectedTo(branch, out point);
-            return ret;
+            return IsConnectedTo(branch, out point);
         }
 
         public bool IsConnectedTo(Branch branch, out Point3d connectPt)
