@@ -204,7 +204,6 @@ namespace Autodesk.ZenlaTro.Iso.Core
         /// <param name="originAnnoData2D">Annotation2d placement param.</param>
         protected void FindPossiblePlacements(WSSearchParams wsSearchParams, List<PlacementInfo> placements, WSAnnotationData2D originAnnoData2D)
         {
-            const int STACK_COUNT = 6;
             int step = 1;
 
             int initial_step = 5;

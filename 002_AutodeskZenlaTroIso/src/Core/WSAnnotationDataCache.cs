@@ -344,7 +344,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 }
                 else
                 {
-                    retVal = 0;
+                    retVal = NOSERVERITY;
                 }
 
                 return retVal;
