@@ -679,7 +679,6 @@ namespace Autodesk.ZenlaTro.Iso.Core
                 return null;
             }
 
-            int vertexCount = graph.Vertices.Count();
             int edgeCount = graph.EdgeCount;
             List<ModelConnection<IsoModel>> findintactLoops = new List<ModelConnection<IsoModel>>();
 
@@ -694,7 +693,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             for (int index = 0; index < edgeCount; index++)
             {
                 ModelConnection<IsoModel> eachModelConnection = allConnections[index];
-                if (!IsFullySplit(graph, eachModelConnection, vertexCount))
+                if (!IsFullySplit(graph, eachModelConnection))
                 {
                     findintactLoops.Add(eachModelConnection);
                 }
@@ -757,9 +756,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
         /// </summary>
         /// <param name="graph"></param>
         /// <param name="edge"></param>
-        /// <param name="vertexCount"></param>
         /// <returns></returns>
-        private static bool IsFullySplit(BidirectionalGraph<IsoModel, ModelRelation<IsoModel>> graph, ModelRelation<IsoModel> edge, int vertexCount)
+        private static bool IsFullySplit(BidirectionalGraph<IsoModel, ModelRelation<IsoModel>> graph, ModelRelation<IsoModel> edge)
         {
             if (graph == null || edge == null)
             {
