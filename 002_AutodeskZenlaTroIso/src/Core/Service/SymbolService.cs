@@ -169,9 +169,7 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
                         DynamicBlockReferenceProperty prop = props[pp];
                         if (prop.UnitsType != DynamicBlockReferencePropertyUnitsType.Distance) { continue; }
                         // Old style parameter names only have one space, new ones may have more (i.e. TapPoint (left) X).
-                        string propName = prop.PropertyName.Trim();
-                        int lastSpace = propName.LastIndexOf(' ');
-                        string[] paramParts = (lastSpace < 0) ? new string[0] : new string[] { propName.Substring(0, lastSpace).Trim(), propName.Substring(lastSpace + 1) };
+                        string[] paramParts = SplitTapPointParameterName(prop.PropertyName);
                         paramParts = paramParts.Select(p => p.ToLower()).ToArray();
                         if (paramParts.Length != 2) { continue; }
                         string ptName = paramParts.First();
@@ -208,6 +206,17 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
             }
             return result;
         }
+
+        // Splits a tap point parameter name at its last space into the point name and the axis,
+        // for example "TapPoint (left) X" into "TapPoint (left)" and "X"; a name without a space
+        // gives no parts.
+        private static string[] SplitTapPointParameterName(string propertyName)
+        {
+            string propName = propertyName.Trim();
+            int lastSpace = propName.LastIndexOf(' ');
+            return (lastSpace < 0) ? new string[0] : new string[] { propName.Substring(0, lastSpace).Trim(), propName.Substring(lastSpace + 1) };
+        }
+
         public Extents3d GetBlockExtents(BlockReference bref, Fitting fitting)
         {
             /* This method attempts to replicate how AutoCAD handles dynamic block extents
@@ -242,9 +251,7 @@ namespace Autodesk.ZenlaTro.Iso.Core.Service
                     DynamicBlockReferenceProperty prop = props[pp];
                     if (prop.UnitsType != DynamicBlockReferencePropertyUnitsType.Distance) { continue; }
                     // Old style parameter names only have one space, new ones may have more (i.e. TapPoint (left) X).
-                    string propName = prop.PropertyName.Trim();
-                    int lastSpace = propName.LastIndexOf(' ');
-                    string[] paramParts = (lastSpace < 0) ? new string[0] : new string[] { propName.Substring(0, lastSpace).Trim(), propName.Substring(lastSpace + 1) };
+                    string[] paramParts = SplitTapPointParameterName(prop.PropertyName);
                     paramParts = paramParts.Select(p => p.ToLower()).ToArray();
                     if (paramParts.Length != 2) { continue; }
                     string ptName = paramParts.First();
