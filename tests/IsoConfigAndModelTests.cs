@@ -173,5 +173,21 @@ namespace AutodeskZenlaTro.Tests
             Assert.Equal(ValveOperatorDimension.Dimensioned, dims.ValveOperatorDimension.DimensionType);
             Assert.Equal("OP", dims.ValveOperatorDimension.Dimensioned.OperatorTxt);
         }
+
+        [Fact]
+        public void CopyingADimensionConfigKeepsItsAnchorPointsWhole()
+        {
+            var dims = Read<IsoDimensionConfig>(@"<IsoDimensionConfig xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'><DimensionTypes><DimensionType Name='T'>
+<Exclusions><Exclusion xsi:type='DimensionAnchorPoint' Name='Valve' IsLocatingPoint='true' ConnectionType='FL' /></Exclusions>
+<PropertyChangeAnchorPoints><PropertyChangeAnchorPoint Name='Piping' Global='true' PropertyName='Size' /></PropertyChangeAnchorPoints>
+</DimensionType></DimensionTypes></IsoDimensionConfig>");
+
+            IsoDimensionType copy = new IsoDimensionConfig(dims).DimensionTypes.Single();
+
+            var exclusion = Assert.IsType<DimensionAnchorPoint>(copy.Exclusions.Single());
+            Assert.Equal(new object[] { "Valve", true, "FL" }, new object[] { exclusion.Name, exclusion.IsLocatingPoint, exclusion.ConnectionType });
+            PropertyChangeAnchorPoint change = copy.PropertyChangeAnchorPoints.Single();
+            Assert.Equal(new object[] { "Piping", true, true, "Size" }, new object[] { change.Name, change.Global, change.GlobalSpecified, change.PropertyName });
+        }
     }
 }

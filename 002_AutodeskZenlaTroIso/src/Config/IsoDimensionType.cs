@@ -198,10 +198,8 @@ namespace Autodesk.ZenlaTro.Iso.Config
         /// Copy constructor
         /// </summary>
         /// <param name="obj">The object this instance should be copied from.</param>
-        public PropertyChangeAnchorPoint(PropertyChangeAnchorPoint obj)
+        public PropertyChangeAnchorPoint(PropertyChangeAnchorPoint obj) : base((DimensionComponent)obj)
         {
-            // The base default constructor runs here, so Name and Global are not copied from the
-            // source; they take that constructor's values instead of the source's.
             this.Filter = obj.Filter;
             this.PropertyName = obj.PropertyName;
             this.Enabled = obj.Enabled;
@@ -426,10 +424,9 @@ namespace Autodesk.ZenlaTro.Iso.Config
             this.FittingToFittingGasketDimension = obj.FittingToFittingGasketDimension;
             this.FittingToFittingGasketDimensionSpecified = obj.FittingToFittingGasketDimensionSpecified;
 
-            // Each item is cloned through DimensionComponent.Clone, so a DimensionAnchorPoint held
-            // in Exclusions comes out as a plain DimensionComponent without its anchor-point data.
+            // A DimensionAnchorPoint held in Exclusions is cloned as one, keeping its anchor-point data.
             this.Exclusions = new List<DimensionComponent>(obj.Exclusions.Select<DimensionComponent, DimensionComponent>(
-                                                                (DimensionComponent r) => r.Clone()));
+                                                                (DimensionComponent r) => r is DimensionAnchorPoint ? ((DimensionAnchorPoint)r).Clone() : r.Clone()));
             this.ExclusionsSpecified = obj.ExclusionsSpecified;
 
             // The new Clone on DimensionAnchorPoint is used here because the lambda's parameter is
