@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.ZenlaTro.Iso;
+using Autodesk.ZenlaTro.Iso.Config;
 using Autodesk.ZenlaTro.Iso.Core;
 using Autodesk.ZenlaTro.Iso.Data;
 using Autodesk.ZenlaTro.Iso.IO;
@@ -291,6 +292,53 @@ namespace AutodeskZenlaTro.Tests
             string log = File.ReadAllText(files.Single(f => f.EndsWith(".txt")));
             Assert.Contains("ERROR", log);
             Assert.Contains(missing, log);
+        }
+
+        [Fact]
+        public void SheetingAnEndConnectionNamesTheOtherDrawingInItsLineReferenceAndLeavesItsSourceAlone()
+        {
+            var target = new IsoComponent(new Pipe());
+            var end = new EndConnection { IsEndConnectionPipe = true, RefComp = target };
+            end.Attributes[EndConnection.PipelineReferenceAttributeName] = @"\#L-101\#-3""-RH";
+            end.SetReference(target, true);
+
+            ((EndConnection)end.Clone()).SetReference(null, true);
+            end.SetStringReference(new IsoModel(), new Dictionary<IsoComponent, IsoModel> { { target, new IsoModel { DrawingName = "D-2" } } });
+
+            Assert.Same(target, end.ReferenceToComponent);
+            Assert.Equal(@"D-2-3""-RH", end.Attributes[EndConnection.PipelineReferenceAttributeName]);
+        }
+
+        [Fact]
+        public void ASpoolOverTheSizeLimitsFailsTheSpoolSplitThoughALonePipeBeforeItIsAccepted()
+        {
+            IsoModel model = new IsoModel();
+            Chain(model, new[]
+            {
+                Add(model, new Pipe(), "Pipe", 0, 0, 3000, 0), Add(model, new Flange(), "Flange", 3000, 0, 3010, 0),
+                Add(model, new Pipe(), "Pipe", 3010, 0, 4010, 0), Add(model, new Flange(), "Flange", 4010, 0, 4020, 0),
+                Add(model, new Pipe(), "Pipe", 4020, 0, 5020, 0), Add(model, new Flange(), "Flange", 5020, 0, 5030, 0),
+            });
+            foreach (IsoComponent pulled in model.Components.Skip(2).Take(3)) pulled.Model.Attributes["PULLEDPIPE-ID"] = "P1";
+            string line = Save(model, "line.xml");
+            var controller = new Controller { WorkingDirectory = Directory.CreateDirectory(Out).FullName };
+            controller.Config.ConfigFile = WriteConfig(@"<Split>
+  <DefaultSplitPoints><SplitPoint Filter=""Type = 'Flange'"" /></DefaultSplitPoints>
+  <Auto SpoolSplit=""true"" />
+  <Spool SpoolSplitMethod=""OnSize"" SizeLimits=""1500 1500 1500"" OverflowLength=""0"" MaxPipeLength=""0"" />
+</Split>");
+            controller.Init();
+            try
+            {
+                model = Util.Deserialize<IsoModel>(line);
+                model.Controller = controller;
+
+                Assert.Null(new SpoolSplitter(controller).IdentifySpools(model, controller.Config.Settings.Split));
+            }
+            finally
+            {
+                controller.Terminate();
+            }
         }
     }
 }

@@ -323,9 +323,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
             this.DynamicConnection = end.DynamicConnection;
             this.IsEndPositionClosed = end.IsEndPositionClosed;
             this.IsEndConnectionPipe = end.IsEndConnectionPipe;
-            // The dictionary is shared, not copied; calling SetReference on a clone also changes
-            // the source.
-            this.RefModelDict = end.RefModelDict;
+            // The dictionary is copied, so calling SetReference on a clone leaves the source as it is.
+            this.RefModelDict = new Dictionary<string, IsoComponent>(end.RefModelDict);
             this.RefComp = end.RefComp;
         }
 
@@ -373,8 +372,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
                 if (!string.IsNullOrEmpty(dwgName))
                 {
                     // Split with a capture group keeps the captured line number as a separate
-                    // element, so element 0 is the text before it and is replaced with the drawing
-                    // name before rejoining.
+                    // element, element 1, which is replaced with the drawing name before rejoining.
                     Attributes[EndConnection.PipelineReferenceAttributeName] = ParseReferenceLineWithPatten(Attributes[EndConnection.PipelineReferenceAttributeName], dwgName);
                 }
             }
@@ -415,7 +413,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
             // extract reference-pipe-connection value between \\#  \\#, ie: \\#FG-SL-493-4"-102\\#-3"-RH
             var newString = System.Text.RegularExpressions.Regex.Split(pipeRefstr, EndConnection.PipeLineReferencePatten);
             if (updateLineNumber != null)
-                newString[0] = updateLineNumber;
+                newString[newString.Length > 1 ? 1 : 0] = updateLineNumber;
             // Aggregate throws on an empty array, but Split always yields at least one element.
             return newString.Aggregate((a, b) => a + b);
         }

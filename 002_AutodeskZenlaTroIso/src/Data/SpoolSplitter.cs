@@ -1193,7 +1193,7 @@ namespace Autodesk.ZenlaTro.Iso.Data
         /// <summary>
         /// Adds OverflowLength to the largest size limit, or to the first one when several are
         /// equal. Example: limits {3, 2, 12} with an overflow of 1 give {3, 2, 13}. The array
-        /// returned is config.SizeLimits itself, not a copy.
+        /// returned is the copy that config.SizeLimits gives.
         /// </summary>
         private static double[] GetMaxSpoolSizeWithOverflow(SpoolSplitConfig config)
         {
@@ -1248,8 +1248,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
         }
 
         /// <summary>
-        /// Final size check for OnSize, with the overflow added. The first spool over the limit
-        /// decides the result, and it is accepted only in the lone-pipe case.
+        /// Final size check for OnSize, with the overflow added. Every spool over the limit fails
+        /// the check, unless it is accepted in the lone-pipe case.
         /// </summary>
         private bool VerifySpoolSizeLimits(IsoModel model, Spools spools, SpoolSplitConfig config)
         {
@@ -1260,8 +1260,8 @@ namespace Autodesk.ZenlaTro.Iso.Data
             for (int i = 0; i < spools.Items.Count; i++)
             {
                 var spool = spools.Items[i];
-                if (spool != null && !spool.WithinSizeLimit(newsizes))
-                    return _specialMaxPipeLength && VerifyPipeLength(config, spool, false);
+                if (spool != null && !spool.WithinSizeLimit(newsizes) && !(_specialMaxPipeLength && VerifyPipeLength(config, spool, false)))
+                    return false;
             }
             return true;
         }
