@@ -289,5 +289,40 @@ namespace AutodeskZenlaTro.Tests
             }
             Assert.Contains("Symbol Name: BlindFlange", Log());
         }
+
+        [Fact]
+        public void AnAnnotationThatNeedsNoMirrorKeepsItsWholeDisplacement()
+        {
+            var controller = new Controller();
+            var wsm = new WhiteSpaceManager(controller, new EntityFactoryService(controller, true), new EntityFactoryService(controller, false));
+            var geometry = new AnnotationGeometry(new Point3dCollection(), new List<Curve>(), null, true, false, 1, 1, new Vector3d(1, 2, 0));
+
+            Vector3d disp = wsm.MirrorAnnotation(null, geometry, Point3d.Origin, Point3d.Origin, null, null);
+
+            Assert.True(disp.IsEqualTo(new Vector3d(1, 2, 0)), disp.ToString());
+        }
+
+        [Fact]
+        public void ACloneOnANewDatabaseLeavesTheFactoriesOfItsSourceInPlaceWhenItEnds()
+        {
+            Controller controller = InitController();
+            try
+            {
+                var factory2d = new EntityFactoryService(controller, true);
+                var factory3d = new EntityFactoryService(controller, false);
+                var db = new Database(true, true);
+                factory2d.Database = factory3d.Database = db;
+                var wsm = new WhiteSpaceManager(controller, factory2d, factory3d) { Model = new IsoModel(controller) };
+
+                wsm.DeepClone(true).Terminate();
+
+                Assert.Same(db, factory2d.Database);
+                Assert.Same(db, factory3d.Database);
+            }
+            finally
+            {
+                controller.Terminate();
+            }
+        }
     }
 }

@@ -45,11 +45,15 @@ namespace Autodesk.ZenlaTro.Iso.Core
 
         public WhiteSpaceManager DeepClone(bool initNewDatabase=false)
         {
-            var wsm = new WhiteSpaceManager(this.Controller, _factory2d, _factory3d);
-            if (!_factory2d.IsInitialized)
-                _factory2d.Init();
-            if (!_factory3d.IsInitialized)
-                _factory3d.Init();
+            // A clone with a new database gets factories of its own, so its Terminate leaves this
+            // instance's factories and database as they are.
+            var wsm = initNewDatabase
+                ? new WhiteSpaceManager(this.Controller, new EntityFactoryService(this.Controller, true), new EntityFactoryService(this.Controller, false))
+                : new WhiteSpaceManager(this.Controller, _factory2d, _factory3d);
+            if (!wsm._factory2d.IsInitialized)
+                wsm._factory2d.Init();
+            if (!wsm._factory3d.IsInitialized)
+                wsm._factory3d.Init();
             wsm.InitShallow();
             // The clone copies the placement statistics by value, but the branch stats list is
             // shared with this instance, not copied.
@@ -65,10 +69,8 @@ namespace Autodesk.ZenlaTro.Iso.Core
             if(initNewDatabase)
             {
                 wsm._db= new Database(true, true);
-                // The shared factories are pointed at the clone's new database, so this instance's
-                // factories now write there as well.
-                _factory2d.Database = wsm._db;
-                _factory3d.Database = wsm._db;
+                wsm._factory2d.Database = wsm._db;
+                wsm._factory3d.Database = wsm._db;
                 wsm.m_bOwnDb = true;
             }
             else
@@ -540,8 +542,7 @@ namespace Autodesk.ZenlaTro.Iso.Core
             Point3d insPt, IsoComponent baseComponent, List<Curve> curves)
         {
             var disp = annogeom.Displacement;
-            // The Z component copies disp.Y, not zero, as it stands.
-            var newdisp3D = new Vector3d(disp.X, disp.Y, disp.Y);
+            var newdisp3D = new Vector3d(disp.X, disp.Y, disp.Z);
             // Any zero-length input means no mirroring is possible, so the displacement is
             // returned as it is and FlipX is left untouched.
             if (newdisp3D.IsZeroLength()) return newdisp3D;
