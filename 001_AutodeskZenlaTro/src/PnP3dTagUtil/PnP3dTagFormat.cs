@@ -12,8 +12,10 @@ namespace Autodesk.ZenlaTro.PnP3dTagUtil
             // Allocates a fixed 16 bytes before the string is copied in, whatever the length of
             // the input.
             void* pptr = Module1.acutNew(16); //memory size: estimate.
-            // The HGlobal buffer from StringToHGlobalUni is not freed here.
-            return Module1.acStrCopy((AcString*)pptr, pBuf);
+            // acStrCopy copies the text, so the HGlobal buffer from StringToHGlobalUni is freed after it.
+            AcString* acStr = Module1.acStrCopy((AcString*)pptr, pBuf);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrSysStr);
+            return acStr;
         }
 
         protected unsafe static string PtrAChToSysStr(char* ptrACh) 
