@@ -351,9 +351,9 @@ namespace Autodesk.ZenlaTro.Iso.Data {
                         stop = true;
                         break;
                     }
-                    // else search to next
-                    j++;
                 }
+                // else search to next
+                j++;
             }
             // good reflects only the combination size that produced the result.
             return stop ? foundPts : null;
