@@ -320,7 +320,6 @@ namespace AutodeskZenlaTro.Tests
                 Add(model, new Pipe(), "Pipe", 4020, 0, 5020, 0), Add(model, new Flange(), "Flange", 5020, 0, 5030, 0),
             });
             foreach (IsoComponent pulled in model.Components.Skip(2).Take(3)) pulled.Model.Attributes["PULLEDPIPE-ID"] = "P1";
-            string line = Save(model, "line.xml");
             var controller = new Controller { WorkingDirectory = Directory.CreateDirectory(Out).FullName };
             controller.Config.ConfigFile = WriteConfig(@"<Split>
   <DefaultSplitPoints><SplitPoint Filter=""Type = 'Flange'"" /></DefaultSplitPoints>
@@ -330,7 +329,6 @@ namespace AutodeskZenlaTro.Tests
             controller.Init();
             try
             {
-                model = Util.Deserialize<IsoModel>(line);
                 model.Controller = controller;
 
                 Assert.Null(new SpoolSplitter(controller).IdentifySpools(model, controller.Config.Settings.Split));

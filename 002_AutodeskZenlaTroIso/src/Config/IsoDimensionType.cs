@@ -200,9 +200,7 @@ namespace Autodesk.ZenlaTro.Iso.Config
         /// <param name="obj">The object this instance should be copied from.</param>
         public PropertyChangeAnchorPoint(PropertyChangeAnchorPoint obj) : base((DimensionComponent)obj)
         {
-            this.Filter = obj.Filter;
             this.PropertyName = obj.PropertyName;
-            this.Enabled = obj.Enabled;
         }
 
         /// <summary>
